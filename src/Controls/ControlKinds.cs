@@ -1,0 +1,9 @@
+namespace Valdemex.Controls;
+
+/// <summary>
+/// Options for how a brand pill button is drawn; the destructive pair differ only in fill
+/// treatment.
+/// </summary>
+public enum BrandPillKind { Primary, Outline, Destructive, DestructiveTinted }
+public enum IndigoButtonKind { Primary, Secondary, Destructive, DestructiveTinted, DestructiveSolid }
+public enum ScreenPickerTarget { Countdown, Reminder }
