@@ -5,5 +5,5 @@ namespace Valdemex.Controls;
 /// treatment.
 /// </summary>
 public enum BrandPillKind { Primary, Outline, Destructive, DestructiveTinted }
-public enum IndigoButtonKind { Primary, Secondary, Destructive, DestructiveTinted, DestructiveSolid }
+public enum IndigoButtonKind { Primary, Secondary, Destructive, DestructiveTinted, DestructiveSolid, Round, RoundFill }
 public enum ScreenPickerTarget { Countdown, Reminder }

@@ -120,7 +120,7 @@ namespace Valdemex.Countdown
           this._bg.Fill = palette.BackgroundGradient;
           this._bg.IsHitTestVisible = false;
           screen.Children.Add(this._bg);
-          if ((layout == CountdownLayout.Default))
+          if ((layout == CountdownLayout.Ring))
           {
             this._vignette = new DefaultVignetteElement(palette.Accent);
             screen.Children.Add(this._vignette);

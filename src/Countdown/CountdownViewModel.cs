@@ -101,7 +101,7 @@ namespace Valdemex.Countdown
     // The reminder screen reuses the meeting layouts and labels by borrowing a Meeting object.
     public static Meeting StandInFor(Reminder r)
     {
-      return new Meeting(r.Id.ToString(), r.Id.ToString(), r.Title, r.FireDate, r.FireDate, null, null, null, r.RepeatRule != ReminderRepeat.Never, null, ParticipationStatus.Accepted);
+      return new Meeting(r.Id.ToString(), r.Id.ToString(), r.Title, r.FireDate, r.FireDate, null, null, null, r.RepeatRule != ReminderRepeat.Once, null, ParticipationStatus.Accepted);
     }
 
     /// <summary>Starts the countdown at the current moment.</summary>

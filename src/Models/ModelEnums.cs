@@ -2,7 +2,7 @@ using System.Text.Json.Serialization;
 
 namespace Valdemex.Models;
 
-public enum AppearanceMode { Dark, Light }
+public enum AppearanceMode { Dark, Light, System }
 
 /// <summary>
 /// Stored by member name, so renaming a member breaks settings already saved under the old name.

@@ -250,9 +250,3 @@ public sealed class CalendarService
     }
 
 }
-
-public sealed class IcsParseException : Exception
-{
-    public IcsParseError Error { get; }
-    public IcsParseException(IcsParseError error, string message) : base(message) => Error = error;
-}

@@ -959,3 +959,9 @@ public static class IcsParser
         }
     }
 }
+
+public sealed class IcsParseException : Exception
+{
+    public IcsParseError Error { get; }
+    public IcsParseException(IcsParseError error, string message) : base(message) => Error = error;
+}

@@ -376,6 +376,8 @@ public sealed partial class SettingsStore : INotifyPropertyChanged
     /// </remarks>
     public bool IsSleeping(DateTime? now = null) => _isPaused || IsScheduledSleepNow(now);
 
+    public bool IsScheduledSleepNow(DateTime? now = null) => ScheduledSleepEnd(now) != null;
+
     public void SetSleepSwitch(bool on, DateTime? now = null)
     {
         if (on) { IsPaused = true; return; }

@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Text.Json.Serialization;
 using System.Windows.Media;
 using Valdemex.Models;
 
@@ -7,7 +8,9 @@ namespace Valdemex.Theme;
 /// <summary>
 /// The selectable colour themes. <c>Valdemex</c> is the house colour; <c>Colors</c> cycles through
 /// <see cref="ColorThemeIDExtensions.Singles"/>.
+/// Persisted by name, so member names must stay stable across releases.
 /// </summary>
+[JsonConverter(typeof(JsonStringEnumConverter))]
 public enum ColorThemeID
 {
     Valdemex,   // Indigo  - the house colour

@@ -1,0 +1,43 @@
+using System.Threading;
+using System.Windows;
+using Valdemex.Services;
+using Valdemex.Views;
+
+namespace Valdemex;
+
+/// <summary>
+/// The tray app's start: one instance at a time, settings and language loaded, the look applied,
+/// then the tray icon.
+/// </summary>
+public partial class App : Application
+{
+    public static SettingsStore Settings { get; private set; } = null!;
+    public static TrayIcon Tray { get; private set; } = null!;
+
+    private Mutex? _single;
+
+    protected override void OnStartup(StartupEventArgs e)
+    {
+        base.OnStartup(e);
+        // A copy started by the language menu (--relaunched) waits for the old process to let the
+        // mutex go; any other second copy leaves at once.
+        _single = new Mutex(false, @"Local\Valdemex.SingleInstance");
+        bool owned;
+        try { owned = _single.WaitOne(e.Args.Contains("--relaunched") ? TimeSpan.FromSeconds(15) : TimeSpan.Zero); }
+        catch (AbandonedMutexException) { owned = true; }
+        if (!owned) { _single = null; Shutdown(); return; }
+
+        Settings = SettingsStore.Load();
+        Loc.Initialize(Settings.Language);
+        Loc.Install();
+        Tray = new TrayIcon();
+    }
+
+    protected override void OnExit(ExitEventArgs e)
+    {
+        Tray?.Dispose();
+        Settings?.Flush();
+        _single?.ReleaseMutex();
+        base.OnExit(e);
+    }
+}
