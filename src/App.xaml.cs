@@ -30,6 +30,9 @@ public partial class App : Application
         Settings = SettingsStore.Load();
         Loc.Initialize(Settings.Language);
         Loc.Install();
+        // The licence saved at the last check-in, then a fresh check-in when signed in.
+        LicenseService.Shared = new LicenseService();
+        if (LicenseService.Shared.IsSignedIn) _ = LicenseService.Shared.RefreshAsync();
         Tray = new TrayIcon();
     }
 
