@@ -12,6 +12,7 @@ namespace Valdemex;
 public partial class App : Application
 {
     public static SettingsStore Settings { get; private set; } = null!;
+    public static MeetingScheduler Scheduler { get; private set; } = null!;
     public static TrayIcon Tray { get; private set; } = null!;
 
     private Mutex? _single;
@@ -33,6 +34,7 @@ public partial class App : Application
         // The licence saved at the last check-in, then a fresh check-in when signed in.
         LicenseService.Shared = new LicenseService();
         if (LicenseService.Shared.IsSignedIn) _ = LicenseService.Shared.RefreshAsync();
+        Scheduler = new MeetingScheduler(Settings);
         Tray = new TrayIcon();
     }
 
