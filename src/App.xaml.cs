@@ -35,7 +35,13 @@ public partial class App : Application
         LicenseService.Shared = new LicenseService();
         if (LicenseService.Shared.IsSignedIn) _ = LicenseService.Shared.RefreshAsync();
         Scheduler = new MeetingScheduler(Settings);
+        UpdateService.Shared = new UpdateService(() => Settings.DismissedUpdateVersion, v => Settings.DismissedUpdateVersion = v);
+        UpdateService.Shared.Start();
         Tray = new TrayIcon();
+        // Settings, when open, is rebuilt in the new look.
+        Settings.AppearanceModeChanged += (_, _) => SettingsWindow.RebuildForAppearanceChange(Settings, Scheduler);
+        // A first run opens Settings on the Calendar tab.
+        if (!Settings.HasCompletedOnboarding) Tray.OpenSettings("Calendar");
     }
 
     protected override void OnExit(ExitEventArgs e)

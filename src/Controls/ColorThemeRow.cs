@@ -8,7 +8,7 @@ using Valdemex.Theme;
 namespace Valdemex.Controls;
 
 /// <summary>The Appearance color grid: a wedge-swatch tile plus a label, with a check mark on the selected theme.</summary>
-public sealed class ColorThemeRow : SelectableTile
+public sealed class ColorThemeRow : ChipTile
 {
     public ColorThemeID Theme { get; }
 
@@ -21,9 +21,8 @@ public sealed class ColorThemeRow : SelectableTile
         SelectedFill = BrandPalette.BrushWithOpacity(BrandTheme.Ui.Accent, 0.16);
         SelectedStroke = BrandTheme.Ui.AccentBrush;
         RestStroke = Brushes.Transparent;
-        RestThickness = 1;
-        SelectedThickness = 1;
-        BasePadding = new Thickness(8, 6, 8, 6);
+        StrokeThickness = 1;
+        Padding = new Thickness(8, 6, 8, 6);
         // The handler is attached for the tile's lifetime; the row keeps no way to detach it.
         Clicked += onClick;
 
@@ -88,7 +87,7 @@ public sealed class ColorThemeRow : SelectableTile
                 var wedge = new Path
                 {
                     Data = Wedge(11, 11, 11, -90 + step * i, -90 + step * (i + 1)),
-                    Fill = singles[i].Palette(Appearance.Blue).AccentBrush
+                    Fill = singles[i].Palette().AccentBrush
                 };
                 canvas.Children.Add(wedge);
             }
@@ -96,7 +95,7 @@ public sealed class ColorThemeRow : SelectableTile
         }
         else
         {
-            box.Children.Add(new Ellipse { Fill = theme.Palette(Appearance.Blue).PrimaryGradient });
+            box.Children.Add(new Ellipse { Fill = theme.Palette().PrimaryGradient });
         }
         // A faint white ring drawn over every swatch keeps dark swatches visible against a dark
         // tile; it ignores hit testing so clicks still reach the tile.

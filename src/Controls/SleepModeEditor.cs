@@ -429,7 +429,7 @@ public sealed class SleepModeEditor : UserControl
                     fill: chosen ? SleepUi.NeutralSoft : null,
                     corner: 14,
                     padding: new Thickness(10, 7, 10, 7),
-                    tab: true);
+                    hover: true);
                 optionButton.Click += (_, _) =>
                 {
                     // Picking an option changes the draft, closes the list, and rebuilds the
@@ -538,7 +538,7 @@ public sealed class SleepModeEditor : UserControl
                 "Copy " + name + " times to all days",
                 corner: 8,
                 padding: new Thickness(8, 4, 8, 4),
-                tab: true);
+                hover: true);
             copy.ToolTip = "Replace every day's times with a copy of " + name + "'s times";
             copy.Click += (_, _) =>
             {
@@ -597,7 +597,7 @@ public sealed class SleepModeEditor : UserControl
                 SleepUi.Icon("M1,1 L11,11 M11,1 L1,11", 11, SleepUi.Muted, 1.8),
                 "Remove time " + (i + 1) + " on " + name,
                 corner: 16,
-                tab: true);
+                hover: true);
             remove.Width = 32;
             remove.Height = 32;
             remove.VerticalAlignment = VerticalAlignment.Center;
@@ -659,7 +659,7 @@ public sealed class SleepModeEditor : UserControl
             addLabel + " on " + name,
             corner: 10,
             padding: new Thickness(4, 6, 8, 6),
-            tab: true);
+            hover: true);
         add.HorizontalAlignment = HorizontalAlignment.Left;
         add.HorizontalContentAlignment = HorizontalAlignment.Left;
         add.Margin = new Thickness(0, 8, 0, 0);

@@ -360,20 +360,20 @@ internal static class SleepUi
             "<ContentPresenter HorizontalAlignment='{TemplateBinding HorizontalContentAlignment}' VerticalAlignment='Center'/>" +
             "</Border></ControlTemplate>");
 
-    public static Button FlatButton(object content, string accessibleName, Brush? background = null,
-        double radius = 0, Thickness? padding = null, Brush? border = null,
+    public static Button FlatButton(object content, string accessibleName, Brush? fill = null,
+        double corner = 0, Thickness? padding = null, Brush? borderBrush = null,
         double borderThickness = 0, bool hover = true)
     {
         var b = new Button
         {
             Content = content,
-            Background = background ?? System.Windows.Media.Brushes.Transparent,
-            BorderBrush = border ?? System.Windows.Media.Brushes.Transparent,
+            Background = fill ?? System.Windows.Media.Brushes.Transparent,
+            BorderBrush = borderBrush ?? System.Windows.Media.Brushes.Transparent,
             BorderThickness = new Thickness(borderThickness),
             Padding = padding ?? new Thickness(0),
             Cursor = System.Windows.Input.Cursors.Hand, Focusable = true,
             HorizontalContentAlignment = System.Windows.HorizontalAlignment.Stretch,
-            Tag = new CornerRadius(radius),
+            Tag = new CornerRadius(corner),
             Template = FlatTemplate()
         };
         AutomationProperties.SetName(b, accessibleName);

@@ -79,7 +79,7 @@ namespace Valdemex.Views
             Card.Background = IndigoTheme.BgBrush;
             Card.BorderBrush = IndigoTheme.LineBrush;
             Card.CornerRadius = new CornerRadius(24);
-            _gateMask = new LicenseMask(23, onContinue: () => LicenseService.Shared.DismissWelcome());
+            _gateMask = new LicenseMask(23, onNotNow: () => LicenseService.Shared.DismissWelcome());
             GateHost.Children.Add(_gateMask);
             // The static sections (header, pager chrome, action bar) never
             // change once built. Build them once here; every later rebuild
@@ -248,7 +248,7 @@ namespace Valdemex.Views
             g.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             g.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-            var logo = new ValdemexLogoTile(32, innerPadding: -8) { VerticalAlignment = VerticalAlignment.Center };
+            var logo = new ValdemexLogoTile(32, rotation: -8) { VerticalAlignment = VerticalAlignment.Center };
             g.Children.Add(logo);
             var title = IndigoTheme.DisplayText("Valdemex", 19, FontWeights.ExtraBold, IndigoTheme.TextBrush);
             title.VerticalAlignment = VerticalAlignment.Center;
@@ -1112,7 +1112,7 @@ namespace Valdemex.Views
             var when = reminder.FireDate.Date == DateTime.Today ? DropdownFormat.ShortTime(reminder.FireDate) : DropdownFormat.RelativeDateTime(reminder.FireDate);
             // One-off reminders show no repeat suffix. Repeating ones append the repeat label in
             // lower case after a middle dot.
-            return reminder.RepeatRule == RepeatRule.Never ? when : $"{when} · {DropdownFormat.RepeatLabel(reminder).ToLowerInvariant()}";
+            return reminder.RepeatRule == ReminderRepeat.Once ? when : $"{when} · {DropdownFormat.RepeatLabel(reminder).ToLowerInvariant()}";
         }
 
         private void BuildReminderList(List<Reminder> reminders)
@@ -1159,7 +1159,7 @@ namespace Valdemex.Views
             title.TextTrimming = TextTrimming.CharacterEllipsis;
             title.MaxWidth = 170;
             texts.Children.Add(title);
-            if (reminder.RepeatRule != RepeatRule.Never)
+            if (reminder.RepeatRule != ReminderRepeat.Once)
             {
                 var repeat = IndigoTheme.UiText(DropdownFormat.RepeatLabel(reminder).ToLowerInvariant(), 12, FontWeights.Medium, IndigoTheme.MutedBrush);
                 repeat.TextTrimming = TextTrimming.CharacterEllipsis;

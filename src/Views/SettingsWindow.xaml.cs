@@ -127,8 +127,8 @@ public sealed partial class SettingsWindow : Window
 
     private static (string, string) MaskTexts(string tab, LicenseGate gate)
     {
-        // Text is only supplied for LicenseGate.None; for every other gate the pair is null.
-        if (gate != LicenseGate.None) return (null!, null!);
+        // Text is only supplied for LicenseGate.NeedsEmail; for every other gate the pair is null.
+        if (gate != LicenseGate.NeedsEmail) return (null!, null!);
         var action = tab == "Calendar" ? "connect a calendar" : "set reminders";
         return ("One quick step", "Add your email to " + action + ". It starts your free 21-day trial and lets us remind you before it ends. No credit card, no spam.");
     }

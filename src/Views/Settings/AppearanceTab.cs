@@ -225,7 +225,7 @@ public sealed class AppearanceTab : UserControl
     {
         var label = new StackPanel { Orientation = Orientation.Horizontal };
         var arrows = SettingsLayoutKit.Icon(
-            "M4,10 V4 H10 M4,4 L10,10 M20,14 V20 H14 M20,20 L14,14", 11, IndigoTheme.TextBrush, strokeThickness: 1.8);
+            "M4,10 V4 H10 M4,4 L10,10 M20,14 V20 H14 M20,20 L14,14", 11, IndigoTheme.TextBrush, thickness: 1.8);
         arrows.Margin = new Thickness(0, 0, 6, 0);
         label.Children.Add(arrows);
         var text = new TextBlock { Text = "Preview", Foreground = IndigoTheme.TextBrush, VerticalAlignment = VerticalAlignment.Center };

@@ -239,22 +239,9 @@ public sealed class CalendarTab : UserControl
         },
     };
 
+    // An unparsable URL gives "Calendar"; a parsed one is named by its provider.
     private static string DefaultName(string url)
-    {
-        var host = Uri.TryCreate(url, UriKind.Absolute, out var u)
-            ? u.Host.ToLowerInvariant()
-            : "";
-        // Checks run in order and match substrings, so "calendar.google.com" gives "Google". An
-        // unparsable URL gives "Calendar", and an unknown host is shown as the host itself.
-        if (host.Contains("google")) return "Google";
-        if (host.Contains("outlook") || host.Contains("office") || host.Contains("live.com")
-            || host.Contains("microsoft") || host.Contains("hotmail") || host.Contains("msn"))
-            return "Microsoft";
-        if (host.Contains("icloud") || host.Contains("apple") || host.Contains("me.com") || host.Contains("mac.com"))
-            return "Apple";
-        if (host.Contains("yahoo")) return "Yahoo";
-        return host.Length == 0 ? "Calendar" : host;
-    }
+        => Uri.TryCreate(url, UriKind.Absolute, out var u) ? Dropdown.DropdownFormat.ProviderName(u) : "Calendar";
 
     // --- Provider tiles — a logo ABOVE the name, not letter chips ---
 

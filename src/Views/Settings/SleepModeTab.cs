@@ -17,7 +17,7 @@ public sealed class SleepModeTab : UserControl
             Padding = new Thickness(28, 10, 28, 28),
             HorizontalAlignment = HorizontalAlignment.Stretch
         };
-        page.Child = new SleepModeEditor(store, showMasterToggle: true, compact: false);
+        page.Child = new SleepModeEditor(store, showSleepCard: true, compact: false);
         Border inner = page;
 
         // This mirrors the ScrollPage frame (padding 28,10,28,28, vertical scroll only) so this

@@ -1,5 +1,6 @@
 using System;
 using System.Windows;
+using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
@@ -7,42 +8,35 @@ using System.Windows.Media;
 namespace Valdemex.Controls
 {
     /// A clickable tile whose selected state recolors its own fill and border in place.
-    /// The difference between rest and selected border thickness is added to the padding,
-    /// so selecting a tile never shifts its content.
-    public class SelectableTile : Border
+    /// One border thickness serves both states and callers set Padding themselves, so
+    /// selecting a tile never shifts its content.
+    public class ChipTile : Border
     {
         private bool _hover;
         private bool _selected;
-        /// <summary>
-        /// Setting BasePadding or IsSelected reapplies the look at once; the brush and thickness
-        /// properties only take effect on the next Apply.
-        /// </summary>
-        private Thickness _basePadding;
 
         public event Action? Clicked;
 
-        public Thickness BasePadding
-        {
-            get => _basePadding;
-            set { _basePadding = value; Apply(); }
-        }
-
+        /// <summary>
+        /// Setting IsSelected reapplies the look at once; the brush and thickness
+        /// properties only take effect on the next Apply.
+        /// </summary>
         public bool IsSelected
         {
             get => _selected;
             set { _selected = value; Apply(); }
         }
 
+        public Brush RestFill { get; set; } = Brushes.Transparent;
         public Brush SelectedFill { get; set; } =
             Theme.BrandPalette.BrushWithOpacity(Theme.BrandTheme.Ui.Accent, 0.16);
         public Brush SelectedStroke { get; set; } = Theme.BrandTheme.Ui.AccentBrush;
         public Brush RestStroke { get; set; } = Brushes.Transparent;
         public Brush HoverFill { get; set; } =
             Theme.BrandPalette.BrushWithOpacity(Colors.White, 0.06);
-        public double RestThickness { get; set; } = 1;
-        public double SelectedThickness { get; set; } = 1;
+        public double StrokeThickness { get; set; } = 1;
 
-        public SelectableTile()
+        public ChipTile()
         {
             Focusable = true;
             // The default focus rectangle is removed; the tile shows no focus cue of its own.
@@ -52,19 +46,16 @@ namespace Valdemex.Controls
             Apply();
         }
 
+        /// <summary>The name automation tools read for the tile.</summary>
+        public void SetAutomation(string name) => AutomationProperties.SetName(this, name);
+
         public void Apply()
         {
-            var sel = _selected ? SelectedThickness : RestThickness;
-            // With rest 1 and selected 2, the unselected tile gets 1px extra padding and the
-            // selected one gets 0, so the border plus padding stays constant.
-            var extra = Math.Max(SelectedThickness, RestThickness) - sel;
             // Selection takes priority over hover, so hovering a selected tile leaves its fill
             // unchanged.
-            Background = _selected ? SelectedFill : _hover ? HoverFill : Brushes.Transparent;
+            Background = _selected ? SelectedFill : _hover ? HoverFill : RestFill;
             BorderBrush = _selected ? SelectedStroke : RestStroke;
-            BorderThickness = new Thickness(sel);
-            Padding = new Thickness(_basePadding.Left + extra, _basePadding.Top + extra,
-                                    _basePadding.Right + extra, _basePadding.Bottom + extra);
+            BorderThickness = new Thickness(StrokeThickness);
         }
 
         protected override void OnMouseEnter(MouseEventArgs e)
