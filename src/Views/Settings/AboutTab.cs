@@ -9,7 +9,7 @@ using Valdemex.Theme;
 namespace Valdemex.Views.Settings;
 
 /// <summary>
-/// “About” settings tab — the version of the running app, the credits, and removing Valdemex:
+/// “About” settings tab — the version of the running app, the credits, launch at login, and removing Valdemex:
 /// launch at login off, the data folder (settings and licence) deleted, then quit.
 /// </summary>
 public sealed class AboutTab : UserControl
@@ -33,13 +33,17 @@ public sealed class AboutTab : UserControl
             SettingsLayoutKit.LabelText("Typefaces: Bricolage Grotesque, DM Sans and Manrope, under the SIL Open Font License."),
             SettingsLayoutKit.LabelText("Licence signatures are checked with Bouncy Castle, under the MIT License."));
 
+        SettingsToggleRow loginToggle = new SettingsToggleRow("Open Valdemex when I sign in to Windows", App.Settings.LaunchAtLogin);
+        loginToggle.Toggled += (bool v) => App.Settings.LaunchAtLogin = v;
+        StackPanel startSection = ValdemexSection.Create("Launch at login", null, loginToggle);
+
         TextBlock removeText = SettingsLayoutKit.LabelText(
             "Stops Valdemex starting at login, deletes its settings, calendars, reminders and sign-in from this PC, then quits. The app itself is removed in Windows Settings ▸ Apps.");
         IndigoButton remove = SettingsLayoutKit.Pill("Remove Valdemex", RemoveValdemex, IndigoButtonKind.DestructiveTinted);
         remove.HorizontalAlignment = HorizontalAlignment.Left;
         StackPanel removeSection = ValdemexSection.Create("Remove Valdemex", null, removeText, remove);
 
-        StackPanel page = SettingsLayoutKit.VStack(SettingsLayoutKit.SectionGap, head, credits, removeSection);
+        StackPanel page = SettingsLayoutKit.VStack(SettingsLayoutKit.SectionGap, head, credits, startSection, removeSection);
         Content = SettingsLayoutKit.ScrollPage(page);
     }
 
