@@ -43,7 +43,8 @@ namespace Valdemex.Controls
             FocusVisualStyle = null;
             Cursor = Cursors.Hand;
             SnapsToDevicePixels = true;
-            Apply();
+            // The brushes are set after construction, so the look is applied once loaded.
+            Loaded += (_, _) => Apply();
         }
 
         /// <summary>The name automation tools read for the tile.</summary>

@@ -7,6 +7,7 @@ using System.Windows.Controls;
 using Valdemex.Models;
 using Valdemex.Services;
 using Valdemex.Theme;
+using Valdemex.Views;
 
 namespace Valdemex.Countdown;
 
@@ -48,12 +49,6 @@ internal static class OverlayScreens
         return panel;
     }
 
-    public static void OpenLink(Uri? url)
-    {
-        if (url is null) return;
-        try { Process.Start(new ProcessStartInfo(url.ToString()) { UseShellExecute = true }); }
-        catch (Exception ex) { AppLog.Write("Opening the meeting link failed", ex); }
-    }
 }
 
 /// <summary>
@@ -70,11 +65,11 @@ internal sealed class MeetingCountdown
     {
         _settings = settings;
         _vm = new CountdownViewModel(meeting, secondsLeft);
-        _vm.OnJoinNow = () => { OverlayScreens.OpenLink(meeting.MeetingUrl); settings.Dismiss(meeting); ClosePanels(); closed(); };
+        _vm.OnJoinNow = () => { OpenLink(meeting.MeetingUrl); settings.Dismiss(meeting); ClosePanels(); closed(); };
         _vm.OnCancel = () => { settings.Dismiss(meeting); ClosePanels(); closed(); };
         _vm.OnComplete = () =>
         {
-            if (settings.AutoOpenMeetingUrl) OverlayScreens.OpenLink(meeting.MeetingUrl);
+            if (settings.AutoOpenMeetingUrl) OpenLink(meeting.MeetingUrl);
             ClosePanels();
             closed();
         };
@@ -83,6 +78,11 @@ internal sealed class MeetingCountdown
         if (compact) ShowCorner(); else ShowFullScreen();
         _vm.Start();
         AlertSounds.Play(settings.AlertSound);
+    }
+
+    private static void OpenLink(Uri? url)
+    {
+        if (url is not null) LicenseUi.OpenUrl(url.ToString());
     }
 
     private void ShowFullScreen()

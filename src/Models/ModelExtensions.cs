@@ -30,8 +30,9 @@ public static class AppearanceModeExtensions
 /// <summary>How a countdown's seconds read on screen and in the dropdown.</summary>
 public static class CountdownFormat
 {
-    /// <summary>A countdown of a minute or more shows m:ss; a shorter one shows bare seconds.</summary>
-    public static bool UsesMinutes(int seconds) => seconds >= 60;
+    /// <summary>A countdown longer than a minute shows m:ss; one of a minute or less shows bare
+    /// seconds, as the layouts size their clock.</summary>
+    public static bool UsesMinutes(int seconds) => seconds > 60;
 
     public static string Clock(int remaining, bool usesMinutes) =>
         usesMinutes ? $"{remaining / 60}:{remaining % 60:00}" : remaining.ToString();

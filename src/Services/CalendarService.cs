@@ -89,10 +89,10 @@ public sealed class CalendarService
         }
 
         var now = DateTime.Now;
-        // The window runs from one day back to 36 hours ahead. For example, at 10:00 it covers
-        // 10:00 yesterday to 22:00 the day after tomorrow.
+        // The window runs from one day back to the end of the dropdown's 7-day pager. For example,
+        // at 10:00 on the 1st it covers 10:00 on the 31st to midnight ending the 7th.
         var from = now.AddDays(-1);
-        var to = now.AddHours(36);
+        var to = now.Date.AddDays(7);
 
         var merged = new List<Meeting>();
         var seen = new HashSet<string>(StringComparer.Ordinal);

@@ -37,7 +37,12 @@ public sealed class MeetingScheduler
         {
             if (e.PropertyName == nameof(SettingsStore.CalendarUrls)) RefreshNow();
         };
-        _refresh.Tick += (_, _) => RefreshNow();
+        _refresh.Tick += (_, _) =>
+        {
+            RefreshNow();
+            // A licence past its check-in, or one waiting on a plan, checks in again.
+            if (LicenseService.Shared.IsSignedIn && LicenseService.Shared.Gate != null) _ = LicenseService.Shared.RefreshAsync();
+        };
         _clock.Tick += (_, _) => Tick();
         RefreshNow();
         _refresh.Start();

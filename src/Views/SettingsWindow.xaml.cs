@@ -42,6 +42,8 @@ public sealed partial class SettingsWindow : Window
         var state = old.WindowState;
         var left = old.Left;
         var top = old.Top;
+        // A switch made elsewhere (the dropdown's toggle) leaves the focus where it is.
+        var wasActive = old.IsActive;
         // Clearing _instance before Close matters: the old window's Closed handler only nulls
         // _instance while it still points at itself, so the new window registered next is never
         // wiped by the old one closing.
@@ -57,11 +59,12 @@ public sealed partial class SettingsWindow : Window
             _instance.Left = left;
             _instance.Top = top;
         }
+        _instance.ShowActivated = wasActive;
         _instance.Show();
         // A minimized window comes back as Normal; otherwise the rebuilt window would open
         // straight to the taskbar after an appearance change.
         _instance.WindowState = state == WindowState.Minimized ? WindowState.Normal : state;
-        _instance.Activate();
+        if (wasActive) _instance.Activate();
     }
 
     [DllImport("dwmapi.dll", PreserveSig = true)]

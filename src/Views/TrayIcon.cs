@@ -1,4 +1,5 @@
 using System.Windows;
+using Valdemex.Services;
 using Forms = System.Windows.Forms;
 
 namespace Valdemex.Views;
@@ -14,8 +15,8 @@ public sealed class TrayIcon : IDisposable
     public TrayIcon()
     {
         var menu = new Forms.ContextMenuStrip();
-        menu.Items.Add("Settings", null, (_, _) => OpenSettings(null));
-        menu.Items.Add("Quit Valdemex", null, (_, _) => Application.Current.Shutdown());
+        menu.Items.Add(Loc.T("Settings"), null, (_, _) => OpenSettings(null));
+        menu.Items.Add(Loc.T("Quit Valdemex"), null, (_, _) => Application.Current.Shutdown());
         _icon = new Forms.NotifyIcon
         {
             Icon = System.Drawing.SystemIcons.Application,
