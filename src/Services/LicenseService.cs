@@ -66,21 +66,25 @@ public sealed class LicenseService
     /// Read from the verified payload each time, so a trial ends and a missed check-in turns into
     /// NeedsOnline while the app runs.
     /// </summary>
-    public LicenseState State
+    public LicenseState State => _token is null ? LicenseState.SignedOut
+        : StateOf(_payload, DateTimeOffset.UtcNow.ToUnixTimeSeconds());
+
+    /// <summary>
+    /// A verified payload at <paramref name="now"/> (Unix seconds): past CheckBy, or a clock set
+    /// back before the licence was issued, it needs a check-in.
+    /// </summary>
+    internal static LicenseState StateOf(LicensePayload? p, long now)
     {
-        get
+        if (p is null || now > p.CheckBy || now < p.IssuedAt) return LicenseState.NeedsOnline;
+        var trialEnds = Time(p.TrialEndsAt);
+        var nowLocal = DateTimeOffset.FromUnixTimeSeconds(now).LocalDateTime;
+        return p.State switch
         {
-            if (_token is null) return LicenseState.SignedOut;
-            if (_payload is not { } p || DateTimeOffset.UtcNow.ToUnixTimeSeconds() > p.CheckBy) return LicenseState.NeedsOnline;
-            var trialEnds = Time(p.TrialEndsAt);
-            return p.State switch
-            {
-                "trial" when trialEnds > DateTime.Now => new LicenseState(LicenseKind.Trial, trialEnds),
-                "trial" or "expired" => new LicenseState(LicenseKind.Expired, trialEnds),
-                "active" => new LicenseState(LicenseKind.Active, trialEnds, p.Plan, Time(p.PeriodEnd)),
-                _ => LicenseState.NoTrial,
-            };
-        }
+            "trial" when trialEnds > nowLocal => new LicenseState(LicenseKind.Trial, trialEnds),
+            "trial" or "expired" => new LicenseState(LicenseKind.Expired, trialEnds),
+            "active" => new LicenseState(LicenseKind.Active, trialEnds, p.Plan, Time(p.PeriodEnd)),
+            _ => LicenseState.NoTrial,
+        };
     }
 
     /// <summary>The account has had its trial: its licence names when the trial ends or ended.</summary>

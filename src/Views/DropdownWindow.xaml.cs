@@ -35,6 +35,7 @@ namespace Valdemex.Views
         private readonly StackPanel _scheduleHost = new();
         private readonly Border _planChip = new();
         private string _bannerKey = "";
+        private UpdateInfo? _shownUpdate;
         private readonly Border _reminderTileHost = new();
         private readonly Border _composerHost = new();
         private TextBlock _statusText = new();
@@ -159,6 +160,7 @@ namespace Valdemex.Views
                     // brushes.
                     _signature = "";
                     _bannerKey = "";
+                    _shownUpdate = null;
                     // The gate mask is reset here; the Rebuild call below sets the current gate
                     // again through UpdateLicense.
                     _gateMask?.SetGate(null);
@@ -1202,6 +1204,10 @@ namespace Valdemex.Views
         private void UpdateUpdateBanner()
         {
             var found = UpdateService.Shared.Available;
+            // The banner is rebuilt only when the update changes, so a click is never lost to a
+            // rebuild on the one-second tick.
+            if (found != null && found == _shownUpdate && _updateBannerHost.Child != null) return;
+            _shownUpdate = found;
             if (found == null)
             {
                 _updateBannerHost.Child = null;

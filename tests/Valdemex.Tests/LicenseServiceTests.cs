@@ -30,6 +30,20 @@ public class LicenseServiceTests
     }
 
     [Fact]
+    public void OnlyARunningTrialOrPlanWithinItsCheckInCounts()
+    {
+        const long now = 1_800_000_000;
+        LicensePayload Payload(string state, double trialEndsAt) =>
+            new() { State = state, TrialEndsAt = trialEndsAt, IssuedAt = now - 100, CheckBy = now + 100 };
+
+        Assert.Equal(LicenseKind.Trial, LicenseService.StateOf(Payload("trial", now + 50), now).Kind);
+        Assert.Equal(LicenseKind.Expired, LicenseService.StateOf(Payload("trial", now - 50), now).Kind);
+        Assert.Equal(LicenseKind.Active, LicenseService.StateOf(Payload("active", now - 50), now).Kind);
+        Assert.Equal(LicenseKind.NeedsOnline, LicenseService.StateOf(Payload("active", now - 50), now + 101).Kind);
+        Assert.Equal(LicenseKind.NeedsOnline, LicenseService.StateOf(Payload("active", now - 50), now - 101).Kind);
+    }
+
+    [Fact]
     public async Task EmptyEmailIsRefusedWithoutARequest()
     {
         var asked = false;

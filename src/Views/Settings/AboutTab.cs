@@ -47,7 +47,7 @@ public sealed class AboutTab : UserControl
         Content = SettingsLayoutKit.ScrollPage(page);
     }
 
-    private static void RemoveValdemex()
+    private static async void RemoveValdemex()
     {
         var answer = MessageBox.Show(
             "Delete Valdemex's settings, calendars, reminders and sign-in from this PC and quit?",
@@ -55,6 +55,8 @@ public sealed class AboutTab : UserControl
         if (answer != MessageBoxResult.OK) return;
 
         LoginItemService.Sync(false);
+        // Signing out frees this PC's place on the account; it is forgotten here even offline.
+        await LicenseService.Shared.SignOutAsync();
         // settings.json's folder also holds the licence and the log. The app saves its settings on
         // the way out, so the folder is deleted in Exit, which runs after that save.
         var folder = Path.GetDirectoryName(SettingsStore.FilePath)!;
