@@ -100,3 +100,14 @@ public class SleepTests
         Assert.Equal(SleepValidation.Overlap, SleepEngine.Validate(s));
     }
 }
+
+public class CountdownFormatTests
+{
+    [Fact]
+    public void AMinuteOrLessReadsInSecondsLongerInMinutes()
+    {
+        Assert.Equal("60", CountdownFormat.Clock(60, CountdownFormat.UsesMinutes(60)));
+        Assert.Equal("1:30", CountdownFormat.Clock(90, CountdownFormat.UsesMinutes(90)));
+        Assert.Equal("5 min", CountdownFormat.ShortLabel(300));
+    }
+}
