@@ -1,3 +1,5 @@
+// A stand-in for the licence server, not the server: it always refuses (no account, no code,
+// no licence).
 using System.Net;
 using System.Text.Json;
 
