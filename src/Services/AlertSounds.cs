@@ -12,12 +12,17 @@ public static class AlertSounds
     // Kept so the player isn't collected while it plays; a new sound replaces the one playing.
     private static System.Media.SoundPlayer? _player;
 
+    public const string Off = "Off";
+
+    /// <summary>Where Windows keeps its sounds.</summary>
+    public static string MediaFolder =>
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "Media");
+
     public static void Play(string name)
     {
-        if (string.IsNullOrWhiteSpace(name) || name == "Off") return;
+        if (string.IsNullOrWhiteSpace(name) || name == Off) return;
         var path = Path.IsPathRooted(name) ? name
-            : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "Media",
-                Path.HasExtension(name) ? name : name + ".wav");
+            : Path.Combine(MediaFolder, Path.HasExtension(name) ? name : name + ".wav");
         try
         {
             _player = new System.Media.SoundPlayer(path);

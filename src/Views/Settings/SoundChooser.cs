@@ -12,12 +12,10 @@ namespace Valdemex.Views.Settings;
 /// </summary>
 public sealed class SoundChooser : ComboBox
 {
-    public const string Off = "Off";
-
     public SoundChooser(Func<string> current, Action<string> pick)
     {
         MinWidth = 200;
-        Items.Add(Off);
+        Items.Add(AlertSounds.Off);
         foreach (var name in WindowsSounds()) Items.Add(name);
         // The saved choice is selected before the handler is attached, so opening the tab plays
         // nothing and stores nothing.
@@ -31,14 +29,11 @@ public sealed class SoundChooser : ComboBox
         };
     }
 
-    private static string MediaFolder =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "Media");
-
     private static string[] WindowsSounds()
     {
         try
         {
-            return Directory.GetFiles(MediaFolder, "*.wav")
+            return Directory.GetFiles(AlertSounds.MediaFolder, "*.wav")
                 .Select(Path.GetFileNameWithoutExtension)
                 .OfType<string>()
                 .OrderBy(n => n, StringComparer.CurrentCultureIgnoreCase)
@@ -46,7 +41,7 @@ public sealed class SoundChooser : ComboBox
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            AppLog.Write("sounds: could not list " + MediaFolder, ex);
+            AppLog.Write("sounds: could not list " + AlertSounds.MediaFolder, ex);
             return Array.Empty<string>();
         }
     }
