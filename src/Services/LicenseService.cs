@@ -70,12 +70,12 @@ public sealed class LicenseService
         : StateOf(_payload, DateTimeOffset.UtcNow.ToUnixTimeSeconds());
 
     /// <summary>
-    /// A verified payload at <paramref name="now"/> (Unix seconds): past CheckBy, or a clock set
-    /// back before the licence was issued, it needs a check-in.
+    /// A verified payload at <paramref name="now"/> (Unix seconds): past CheckBy, it needs a
+    /// check-in.
     /// </summary>
     internal static LicenseState StateOf(LicensePayload? p, long now)
     {
-        if (p is null || now > p.CheckBy || now < p.IssuedAt) return LicenseState.NeedsOnline;
+        if (p is null || now > p.CheckBy) return LicenseState.NeedsOnline;
         var trialEnds = Time(p.TrialEndsAt);
         var nowLocal = DateTimeOffset.FromUnixTimeSeconds(now).LocalDateTime;
         return p.State switch

@@ -40,8 +40,8 @@ public sealed class MeetingScheduler
         _refresh.Tick += (_, _) =>
         {
             RefreshNow();
-            // A licence past its check-in, or one waiting on a plan, checks in again.
-            if (LicenseService.Shared.IsSignedIn && LicenseService.Shared.Gate != null) _ = LicenseService.Shared.RefreshAsync();
+            // A signed-in licence checks in on each refresh, so it is renewed before its CheckBy.
+            if (LicenseService.Shared.IsSignedIn) _ = LicenseService.Shared.RefreshAsync();
         };
         _clock.Tick += (_, _) => Tick();
         RefreshNow();

@@ -23,7 +23,7 @@ public class LicenseServiceTests
 
         await lic.RequestCodeAsync("someone@example.com");
 
-        Assert.NotNull(lic.ErrorMessage);
+        Assert.Equal("No account uses this email.", lic.ErrorMessage);
         Assert.False(lic.CodeSent);
         Assert.False(lic.IsSignedIn);
         Assert.Equal(LicenseGate.NeedsEmail, lic.Gate);
@@ -40,7 +40,6 @@ public class LicenseServiceTests
         Assert.Equal(LicenseKind.Expired, LicenseService.StateOf(Payload("trial", now - 50), now).Kind);
         Assert.Equal(LicenseKind.Active, LicenseService.StateOf(Payload("active", now - 50), now).Kind);
         Assert.Equal(LicenseKind.NeedsOnline, LicenseService.StateOf(Payload("active", now - 50), now + 101).Kind);
-        Assert.Equal(LicenseKind.NeedsOnline, LicenseService.StateOf(Payload("active", now - 50), now - 101).Kind);
     }
 
     [Fact]
