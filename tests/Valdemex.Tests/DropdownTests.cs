@@ -1,4 +1,5 @@
 using Valdemex.Services;
+using Valdemex.Stubs;
 using Valdemex.Views.Dropdown;
 using Xunit;
 
@@ -21,13 +22,27 @@ public class DropdownTests
         Assert.Equal(web, DropdownFormat.WebCalendarUrl(uri, IcsParser.ExtractEmailFromCalendarUrl(uri)).AbsoluteUri);
     }
 
+    // The stand-in publishes a newer version: it is offered until dismissed. Publishing nothing offers nothing.
     [Fact]
-    public void OffersOnlyANewerUndismissedVersion()
+    public async Task StandInsPublishedUpdateIsOfferedUntilDismissed()
     {
-        var running = new Version(1, 2, 0, 0);
-        var newer = new UpdateInfo("1.3.0", new Uri("https://vendor.example/download"));
-        Assert.Same(newer, UpdateService.Offer(newer, running, ""));
-        Assert.Null(UpdateService.Offer(newer with { Version = "1.2.0.0" }, running, ""));
-        Assert.Null(UpdateService.Offer(newer, running, "1.3.0"));
+        var dismissed = "";
+        var port = LicenseServiceTests.FreePort();
+        using (LicenseStandIn.Start(port, "9.4.0", "https://downloads.example.org/valdemex-9.4.0.exe"))
+        {
+            var updates = new UpdateService(() => dismissed, v => dismissed = v, $"http://127.0.0.1:{port}");
+            await updates.CheckAsync();
+            Assert.Equal(new UpdateInfo("9.4.0", new Uri("https://downloads.example.org/valdemex-9.4.0.exe")), updates.Available);
+            updates.Dismiss();
+            Assert.Null(updates.Available);
+            Assert.Equal("9.4.0", dismissed);
+        }
+        port = LicenseServiceTests.FreePort();
+        using (LicenseStandIn.Start(port))
+        {
+            var updates = new UpdateService(() => "", _ => { }, $"http://127.0.0.1:{port}");
+            await updates.CheckAsync();
+            Assert.Null(updates.Available);
+        }
     }
 }

@@ -119,7 +119,7 @@ public class LicenseServiceTests
         return listener;
     }
 
-    private static int FreePort()
+    internal static int FreePort()
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();

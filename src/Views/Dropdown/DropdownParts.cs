@@ -11,7 +11,8 @@ public static class DropdownParts
     /// <summary>
     /// A flat button. Content stretches to the button's width unless <paramref name="center"/>
     /// centres it (a bare glyph in a wide cell); a hover brush replaces the fill while the pointer
-    /// is over the button.
+    /// is over the button. Its Click is handled there, so a flat button inside another one does
+    /// only its own job.
     /// </summary>
     public static Button Flat(UIElement content, string accessibleName, string? tooltip = null, double cornerRadius = 0,
         Brush? background = null, Brush? hoverBackground = null, Action? onClick = null, Brush? border = null,
@@ -26,7 +27,7 @@ public static class DropdownParts
             b.MouseEnter += (_, _) => b.Background = hoverBackground;
             b.MouseLeave += (_, _) => b.Background = rest;
         }
-        if (onClick != null) b.Click += (_, _) => onClick();
+        if (onClick != null) b.Click += (_, e) => { e.Handled = true; onClick(); };
         return b;
     }
 
