@@ -395,10 +395,11 @@ public static class CountdownPreviewController
             Margin = new Thickness(0, 18, 0, 0),
         };
         content.Children.Add(footer);
-        // Transparent catch-all on top so a click anywhere closes the preview.
+        // Transparent catch-all on top so a click anywhere closes the preview, on the release so it
+        // does not land on the window beneath.
         var closeLayer = new Border { Background = System.Windows.Media.Brushes.Transparent, Cursor = System.Windows.Input.Cursors.Arrow };
-        closeLayer.MouseLeftButtonDown += (_, e) => { e.Handled = true; Close(); };
-        closeLayer.MouseRightButtonDown += (_, e) => { e.Handled = true; Close(); };
+        closeLayer.MouseLeftButtonUp += (_, e) => { e.Handled = true; Close(); };
+        closeLayer.MouseRightButtonUp += (_, e) => { e.Handled = true; Close(); };
         content.Children.Add(closeLayer);
         window.Content = content;
 

@@ -35,7 +35,7 @@ public sealed class MeetingScheduler
         Calendar.MeetingsChanged += (_, _) => CheckNextMeeting(DateTime.Now);
         settings.PropertyChanged += (_, e) =>
         {
-            if (e.PropertyName == nameof(SettingsStore.CalendarUrls)) RefreshNow();
+            if (e.PropertyName is nameof(SettingsStore.CalendarUrls) or nameof(SettingsStore.CalendarNames)) RefreshNow();
         };
         _refresh.Tick += (_, _) =>
         {
@@ -89,8 +89,9 @@ public sealed class MeetingScheduler
             var calls = CallDetector.OpenCalls();
             // Already joined: a call is open on the service this meeting's link opens.
             var joined = CallDetector.ServiceOf(m.MeetingUrl) is { } service && calls.Contains(service);
+            // Another meeting: an open call other than the one this meeting's link opens.
             if ((_settings.SkipCountdownIfAlreadyJoined && joined)
-                || (_settings.SkipCountdownIfInAnotherMeeting && calls.Count > 0)) continue;
+                || (_settings.SkipCountdownIfInAnotherMeeting && calls.Count > (joined ? 1 : 0))) continue;
             _countdown = new MeetingCountdown(m, secondsLeft, _settings,
                 _settings.CountdownCompactInMeeting && calls.Count > 0, () => _countdown = null);
             return;

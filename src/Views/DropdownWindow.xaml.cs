@@ -443,8 +443,9 @@ namespace Valdemex.Views
             // The signature lists every input that changes the tree. When it matches the last
             // build, the 1Hz tick only updates the countdown text. DateTime.Today is included so
             // the first tick after midnight rebuilds with the new day's lists even if no meeting
-            // data changed.
-            return $"{string.Join(";", todays.Select(x => $"{x.Id}|{x.Start.Ticks}|{x.Title}|{x.MeetingUrl}|{x.CalendarName}|{x.IsRecurring}"))}##" +
+            // data changed. On another day of the pager, that day's meetings are listed too.
+            var shown = _dayOffset == 0 ? todays : todays.Concat(MeetingsForDay(_dayOffset));
+            return $"{string.Join(";", shown.Select(x => $"{x.Id}|{x.Start.Ticks}|{x.Title}|{x.MeetingUrl}|{x.CalendarName}|{x.IsRecurring}"))}##" +
                    $"{string.Join(";", reminders.Select(x => $"{x.Id}|{x.Title}|{x.FireDate.Ticks}|{x.RepeatRule}|{x.LaterTimes.Count}|{string.Join(",", x.RepeatDays)}"))}##" +
                    $"{_showAll}|{_dayOffset}|{settings.IsPaused}|{settings.IsSleeping()}|{SleepSignature(settings.SleepSchedule)}|{settings.SleepAllowReminderAlarms}|{settings.CountdownSeconds}|{settings.CalendarUrls.Count}|{DateTime.Today.Ticks}";
         }
