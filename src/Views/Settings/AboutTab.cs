@@ -50,8 +50,8 @@ public sealed class AboutTab : UserControl
     private static async void RemoveValdemex()
     {
         var answer = MessageBox.Show(
-            "Delete Valdemex's settings, calendars, reminders and sign-in from this PC and quit?",
-            "Remove Valdemex", MessageBoxButton.OKCancel, MessageBoxImage.Warning, MessageBoxResult.Cancel);
+            Loc.T("Delete Valdemex's settings, calendars, reminders and sign-in from this PC and quit?"),
+            Loc.T("Remove Valdemex"), MessageBoxButton.OKCancel, MessageBoxImage.Warning, MessageBoxResult.Cancel);
         if (answer != MessageBoxResult.OK) return;
 
         LoginItemService.Sync(false);
