@@ -68,7 +68,7 @@ public sealed class UpdateService
 
     /// <summary>The published update when it is newer than the running version and not the
     /// dismissed one; otherwise null.</summary>
-    public static UpdateInfo? Offer(UpdateInfo? published, Version running, string dismissed) =>
+    private static UpdateInfo? Offer(UpdateInfo? published, Version running, string dismissed) =>
         published != null && Version.TryParse(published.Version, out var version) && version > running
         && published.Version != dismissed ? published : null;
 }

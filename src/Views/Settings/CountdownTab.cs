@@ -68,47 +68,7 @@ public sealed class CountdownTab : UserControl
         Content = SettingsLayoutKit.ScrollPage(page);
     }
 
-    /// <summary>The heads-up slider, 3 seconds to 5 minutes, with its value beside the title.</summary>
-    private UIElement BuildSeconds()
-    {
-        StackPanel sp = new StackPanel();
-
-        Grid titleRow = new Grid();
-        titleRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        titleRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-        titleRow.Children.Add(SettingsLayoutKit.LabelText("Countdown length"));
-        TextBlock value = SettingsLayoutKit.LabelText(CountdownFormat.ShortLabel(_store.CountdownSeconds));
-        value.Foreground = IndigoTheme.MutedBrush;
-        Grid.SetColumn(value, 1);
-        titleRow.Children.Add(value);
-        sp.Children.Add(titleRow);
-
-        // The range 3–300 is the one the store clamps to; the captions below name its ends.
-        Slider slider = new Slider
-        {
-            Minimum = 3, Maximum = 300, SmallChange = 1, LargeChange = 10,
-            TickFrequency = 1, IsSnapToTickEnabled = true,
-            Value = _store.CountdownSeconds,
-            Margin = new Thickness(0, 6, 0, 0),
-            VerticalAlignment = VerticalAlignment.Center
-        };
-        System.Windows.Automation.AutomationProperties.SetName(slider, "Countdown length");
-        slider.ValueChanged += (_, e) =>
-        {
-            _store.CountdownSeconds = (int)Math.Round(e.NewValue);
-            value.Text = CountdownFormat.ShortLabel(_store.CountdownSeconds);
-        };
-        sp.Children.Add(slider);
-
-        Grid rangeRow = new Grid { Margin = new Thickness(0, 6, 0, 0) };
-        rangeRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        rangeRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-        rangeRow.Children.Add(SettingsLayoutKit.Caption("3 sec"));
-        TextBlock maxLabel = SettingsLayoutKit.Caption("5 min");
-        Grid.SetColumn(maxLabel, 1);
-        rangeRow.Children.Add(maxLabel);
-        sp.Children.Add(rangeRow);
-
-        return sp;
-    }
+    /// <summary>The heads-up slider, 3 seconds to 5 minutes: the range the store clamps to.</summary>
+    private UIElement BuildSeconds() => SettingsLayoutKit.SliderSetting("Countdown length", 3, 300, 10, "3 sec", "5 min",
+        () => _store.CountdownSeconds, v => _store.CountdownSeconds = v, CountdownFormat.ShortLabel);
 }

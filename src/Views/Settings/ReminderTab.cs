@@ -100,52 +100,9 @@ public sealed class ReminderTab : UserControl
 
     #region Snooze
 
-    private UIElement BuildSnooze()
-    {
-        StackPanel sp = new StackPanel();
-
-        Grid titleRow = new Grid();
-        titleRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        titleRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-        titleRow.Children.Add(SettingsLayoutKit.LabelText("Snooze time"));
-        TextBlock value = SettingsLayoutKit.LabelText(_store.ReminderSnoozeMinutes + " min");
-        value.Foreground = IndigoTheme.MutedBrush;
-        Grid.SetColumn(value, 1);
-        titleRow.Children.Add(value);
-        sp.Children.Add(titleRow);
-
-        // The range 1–30 must stay in step with the "1 min" and "30 min" captions below.
-        Slider slider = new Slider
-        {
-            Minimum = 1, Maximum = 30, SmallChange = 1, LargeChange = 1,
-            TickFrequency = 1, IsSnapToTickEnabled = true,
-            Value = _store.ReminderSnoozeMinutes,
-            Margin = new Thickness(0, 6, 0, 0),
-            VerticalAlignment = VerticalAlignment.Center
-        };
-        System.Windows.Automation.AutomationProperties.SetName(slider, "Snooze time");
-        slider.ValueChanged += (_, e) =>
-        {
-            // Because snapping is on, the value is already whole; rounding only guards the int
-            // conversion. The label reads the value back from the store, so any limit the store
-            // applies is what the user sees.
-            int v = (int)Math.Round(e.NewValue);
-            _store.ReminderSnoozeMinutes = v;
-            value.Text = _store.ReminderSnoozeMinutes + " min";
-        };
-        sp.Children.Add(slider);
-
-        Grid rangeRow = new Grid { Margin = new Thickness(0, 6, 0, 0) };
-        rangeRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        rangeRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-        rangeRow.Children.Add(SettingsLayoutKit.Caption("1 min"));
-        TextBlock maxLabel = SettingsLayoutKit.Caption("30 min");
-        Grid.SetColumn(maxLabel, 1);
-        rangeRow.Children.Add(maxLabel);
-        sp.Children.Add(rangeRow);
-
-        return sp;
-    }
+    // The range 1–30 must stay in step with the "1 min" and "30 min" captions.
+    private UIElement BuildSnooze() => SettingsLayoutKit.SliderSetting("Snooze time", 1, 30, 1, "1 min", "30 min",
+        () => _store.ReminderSnoozeMinutes, v => _store.ReminderSnoozeMinutes = v, v => v + " min");
 
     #endregion
 

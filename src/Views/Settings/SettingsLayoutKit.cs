@@ -134,6 +134,56 @@ internal static class SettingsLayoutKit
         return grid;
     }
 
+    /// <summary>
+    /// A titled slider over whole numbers: the value beside the title, the range's ends as
+    /// captions below. The label reads the value back after each change, so any limit the store
+    /// applies is what the user sees.
+    /// </summary>
+    public static StackPanel SliderSetting(string title, int min, int max, int largeChange, string minCaption,
+        string maxCaption, Func<int> read, Action<int> write, Func<int, string> label)
+    {
+        StackPanel sp = new StackPanel();
+
+        Grid titleRow = new Grid();
+        titleRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        titleRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        titleRow.Children.Add(LabelText(title));
+        TextBlock value = LabelText(label(read()));
+        value.Foreground = IndigoTheme.MutedBrush;
+        Grid.SetColumn(value, 1);
+        titleRow.Children.Add(value);
+        sp.Children.Add(titleRow);
+
+        Slider slider = new Slider
+        {
+            Minimum = min, Maximum = max, SmallChange = 1, LargeChange = largeChange,
+            TickFrequency = 1, IsSnapToTickEnabled = true,
+            Value = read(),
+            Margin = new Thickness(0, 6, 0, 0),
+            VerticalAlignment = VerticalAlignment.Center
+        };
+        System.Windows.Automation.AutomationProperties.SetName(slider, title);
+        slider.ValueChanged += (_, e) =>
+        {
+            // Because snapping is on, the value is already whole; rounding only guards the int
+            // conversion.
+            write((int)Math.Round(e.NewValue));
+            value.Text = label(read());
+        };
+        sp.Children.Add(slider);
+
+        Grid rangeRow = new Grid { Margin = new Thickness(0, 6, 0, 0) };
+        rangeRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        rangeRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        rangeRow.Children.Add(Caption(minCaption));
+        TextBlock maxLabel = Caption(maxCaption);
+        Grid.SetColumn(maxLabel, 1);
+        rangeRow.Children.Add(maxLabel);
+        sp.Children.Add(rangeRow);
+
+        return sp;
+    }
+
     /// <summary>Wraps page content in a padded, vertically scrollable <see cref="ScrollViewer"/>.</summary>
     public static ScrollViewer ScrollPage(UIElement content, double maxWidth = double.PositiveInfinity)
     {
