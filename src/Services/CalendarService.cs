@@ -69,6 +69,10 @@ public sealed class CalendarService
             // a fetch in progress.
             Interlocked.Exchange(ref _fetching, 0);
         }
+
+        // A request that arrived after the last check of the flag, but before the reset above,
+        // still gets its pass.
+        if (_rerunRequested) await RefreshAsync();
     }
 
     // Tolerant: one dead feed must not blank the calendar. Each feed is

@@ -151,13 +151,16 @@ public static class IcsParser
     {
         var events = new List<List<string>>();
         List<string>? current = null;
+        int nested = 0;
         foreach (var line in lines)
         {
             // Exact, case-sensitive match. Any nested BEGIN:VEVENT restarts the current event, and
-            // lines outside an event are ignored.
+            // lines outside an event are ignored, as are the lines of a component inside it (a
+            // VALARM's own SUMMARY and DESCRIPTION are not the event's).
             if (line == "BEGIN:VEVENT")
             {
                 current = new List<string>();
+                nested = 0;
             }
             else if (line == "END:VEVENT")
             {
@@ -167,6 +170,14 @@ public static class IcsParser
                 }
 
                 current = null;
+            }
+            else if (current is not null && line.StartsWith("BEGIN:", StringComparison.Ordinal))
+            {
+                nested++;
+            }
+            else if (nested > 0)
+            {
+                if (line.StartsWith("END:", StringComparison.Ordinal)) nested--;
             }
             else
             {
@@ -243,9 +254,13 @@ public static class IcsParser
                     raw.RRule = ParseRRule(value);
                     break;
                 case "EXDATE":
-                    if (ParseDate(value, prms).Date is DateTime exDate)
+                    // One EXDATE may list several dates, separated by commas.
+                    foreach (var part in value.Split(','))
                     {
-                        raw.ExDates.Add(exDate);
+                        if (ParseDate(part, prms).Date is DateTime exDate)
+                        {
+                            raw.ExDates.Add(exDate);
+                        }
                     }
 
                     break;
@@ -463,8 +478,8 @@ public static class IcsParser
                 return (null, true);
             }
 
-            // A date with no TZID is taken as midnight UTC, not local midnight.
-            var zone = tzid is not null ? FindZone(tzid) ?? TimeZoneInfo.Local : TimeZoneInfo.Utc;
+            // A date with no TZID is taken as local midnight.
+            var zone = (tzid is null ? null : FindZone(tzid)) ?? TimeZoneInfo.Local;
             return (WallToUtc(ymd, zone), true);
         }
 
@@ -803,11 +818,11 @@ public static class IcsParser
         DateTime? until = null;
         if (raw.RRule.TryGetValue("UNTIL", out var untilValue))
         {
-            // UNTIL is read as UTC whether or not it carries a time part. A TZID-style local UNTIL
-            // without "Z" fails to parse and is ignored.
+            // A timed UNTIL is read as UTC, and a date alone as local midnight, like an all-day
+            // start. A TZID-style local UNTIL without "Z" fails to parse and is ignored.
             var fmt = untilValue.Contains('T') ? "yyyyMMdd'T'HHmmss'Z'" : "yyyyMMdd";
             if (DateTime.TryParseExact(untilValue, fmt, CultureInfo.InvariantCulture,
-                    DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out var u))
+                    (fmt == "yyyyMMdd" ? DateTimeStyles.AssumeLocal : DateTimeStyles.AssumeUniversal) | DateTimeStyles.AdjustToUniversal, out var u))
             {
                 until = DateTime.SpecifyKind(u, DateTimeKind.Utc);
             }
@@ -831,6 +846,10 @@ public static class IcsParser
             // steps back 3 days.
             cursor = AddLocalDays(start, -offset);
         }
+
+        // Each step is counted from the first cursor, so a monthly series on the 31st that passes
+        // a shorter month comes back to the 31st instead of keeping the shorter month's day.
+        var origin = cursor;
 
         int produced = 0;
         int iterations = 0;
@@ -893,7 +912,7 @@ public static class IcsParser
                 break;
             }
 
-            var next = Step(cursor, freq, interval);
+            var next = Step(origin, freq, interval * iterations);
             // A missing or non-advancing step, such as an unknown FREQ or a date past the DateTime
             // range, ends the series.
             if (next is not DateTime n || n <= cursor)

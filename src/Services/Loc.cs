@@ -105,7 +105,7 @@ public static class Loc
                 _exact[key] = value;
                 // Only keys with placeholders become patterns; all other keys match by exact text
                 // alone.
-                if (key.Contains("%@") || key.Contains("%lld"))
+                if (Placeholder.IsMatch(key))
                 {
                     var p = MakePattern(key, value);
                     if (p is not null) _patterns.Add(p);
@@ -123,10 +123,10 @@ public static class Loc
     }
 
     /// <summary>
-    /// Order matters: "\\\\" is replaced last, after "\\n" and "\\\"", so it is applied to the text
-    /// the first two replacements leave.
+    /// One pass from left to right: "\\n" becomes a newline, "\\\"" a quote and "\\\\" a backslash,
+    /// so an escaped backslash followed by n stays a backslash and an n.
     /// </summary>
-    private static string Unescape(string s) => s.Replace("\\n", "\n").Replace("\\\"", "\"").Replace("\\\\", "\\");
+    private static string Unescape(string s) => Regex.Replace(s, @"\\([n""\\])", m => m.Groups[1].Value == "n" ? "\n" : m.Groups[1].Value);
 
     /// Format strings become a regex: literal parts escaped, %@ -> (.+?), %lld/%d -> (-?\d+).
     /// Captures fill the template's placeholders in key order.

@@ -731,7 +731,9 @@ public sealed partial class SettingsStore : INotifyPropertyChanged
         }
         catch
         {
-            // Corrupt settings — fall back to defaults rather than failing to start.
+            // Corrupt settings — fall back to defaults rather than failing to start. The unreadable
+            // file is copied aside first, so the save below does not destroy the user's settings.
+            try { File.Copy(FilePath, FilePath + ".bad", overwrite: true); } catch { }
         }
 
         // A missing, unreadable or undecryptable file yields a fresh store with field defaults;

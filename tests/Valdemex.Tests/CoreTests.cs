@@ -15,8 +15,13 @@ public class FeedTests
         DTSTART:20261207T090000Z
         DTEND:20261207T091500Z
         RRULE:FREQ=WEEKLY
-        EXDATE:20261214T090000Z
+        EXDATE:20261214T090000Z,20261221T090000Z
         DESCRIPTION:Join: https://meet.google.com/abc-defg-hij
+        BEGIN:VALARM
+        ACTION:DISPLAY
+        SUMMARY:Alarm
+        DESCRIPTION:Reminder
+        END:VALARM
         END:VEVENT
         BEGIN:VEVENT
         UID:review
@@ -35,7 +40,7 @@ public class FeedTests
             new DateTime(2026, 12, 6, 0, 0, 0, DateTimeKind.Utc), new DateTime(2026, 12, 31, 0, 0, 0, DateTimeKind.Utc), "me@example.com");
 
         var standups = meetings.Where(m => m.Uid == "standup").Select(m => m.Start.ToUniversalTime().Day).ToList();
-        Assert.Equal(new[] { 7, 21, 28 }, standups);
+        Assert.Equal(new[] { 7, 28 }, standups);
         Assert.All(meetings.Where(m => m.Uid == "standup"), m =>
         {
             Assert.True(m.IsRecurring);
@@ -43,6 +48,32 @@ public class FeedTests
             Assert.Equal("Standup", m.Title);
         });
         Assert.Equal(ParticipationStatus.Declined, Assert.Single(meetings, m => m.Uid == "review").Participation);
+    }
+
+    // The tests run in New York time (test.runsettings), where a date read as UTC midnight is the evening before.
+    [Fact]
+    public void AllDayEventsKeepTheirLocalDateAndMonthlyKeepsItsDay()
+    {
+        const string feed = """
+            BEGIN:VCALENDAR
+            BEGIN:VEVENT
+            UID:holiday
+            DTSTART;VALUE=DATE:20261215
+            RRULE:FREQ=DAILY;UNTIL=20261216
+            END:VEVENT
+            BEGIN:VEVENT
+            UID:rent
+            DTSTART:20260130T090000Z
+            RRULE:FREQ=MONTHLY
+            END:VEVENT
+            END:VCALENDAR
+            """;
+        var meetings = IcsParser.Parse(Encoding.UTF8.GetBytes(feed),
+            new DateTime(2026, 12, 6, 0, 0, 0, DateTimeKind.Utc), new DateTime(2026, 12, 31, 0, 0, 0, DateTimeKind.Utc));
+
+        Assert.Equal(new[] { new DateTime(2026, 12, 15), new DateTime(2026, 12, 16) },
+            meetings.Where(m => m.Uid == "holiday").Select(m => m.Start));
+        Assert.Equal(30, Assert.Single(meetings, m => m.Uid == "rent").Start.Day);
     }
 
     [Fact]
