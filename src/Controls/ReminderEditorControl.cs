@@ -401,7 +401,9 @@ public sealed class ReminderEditorControl : UserControl
     {
         // A new time is one hour after the latest existing time, or after the main time if there
         // are none. Main time 10:00 and extras 11:00 and 12:00 give 13:00.
-        DateTime latest = _extras.Count > 0 ? _extras.Max(e => e.Date) : _date;
+        // Extras are compared by their time on the chosen day, since they keep the day they were
+        // added on.
+        DateTime latest = _extras.Count > 0 ? _extras.Max(e => OnDay(e.Date)) : _date;
         DateTime next = latest.AddHours(1);
         // If an hour later crosses midnight, the new time is clamped to 23:59 on the chosen day.
         // For example, 23:30 gives 23:59, not 00:30 the next day.

@@ -384,7 +384,7 @@ public sealed partial class SettingsWindow : Window
             // This runs on SourceInitialized, the first point at which the window has a native
             // handle.
             var hwnd = new System.Windows.Interop.WindowInteropHelper(this).Handle;
-            var on = 1; // BOOL TRUE
+            var on = IndigoTheme.Mode == Models.AppearanceMode.Dark ? 1 : 0; // BOOL: dark in Dark mode alone
             // 20 is the value on Windows 10 20H1+/11; 19 the older builds.
             if (DwmSetWindowAttribute(hwnd, 20, ref on, sizeof(int)) != 0)
                 DwmSetWindowAttribute(hwnd, 19, ref on, sizeof(int));

@@ -708,6 +708,10 @@ public sealed class CalendarTab : UserControl
 
         _selected = null;
         _providerPanel.Visibility = Visibility.Collapsed;
+        // The message moves out of the closed panel to show under it; the next panel build takes
+        // it back.
+        ((Panel)_validateMessage.Parent).Children.Remove(_validateMessage);
+        ((Panel)_providerPanel.Parent).Children.Add(_validateMessage);
         UpdateTiles();
         _validateMessage.Text = keepMessage;
 
