@@ -54,10 +54,10 @@ public sealed partial class SettingsStore : INotifyPropertyChanged
 
     public event EventHandler<AppearanceMode>? AppearanceModeChanged;
 
-    /// <summary>Toggle between Light and Dark (step 26). Used by the tray menu and the settings' appearance toggle.</summary>
+    /// <summary>Toggle between Light and Dark. Used by the tray menu and the settings' appearance toggle.</summary>
     public void ToggleAppearanceMode() => AppearanceMode = _appearanceMode.Toggled();
 
-    /// <summary>Each countdown look remembers its own colour theme (step 26.58). App-wide — not synced.</summary>
+    /// <summary>Each countdown look remembers its own colour theme. App-wide — not synced.</summary>
     private ColorThemeID _defaultColorTheme = ColorThemeID.Valdemex;
     private ColorThemeID _traceColorTheme = ColorThemeID.Valdemex;
     private ColorThemeID _leaderColorTheme = ColorThemeID.Valdemex;
@@ -83,7 +83,7 @@ public sealed partial class SettingsStore : INotifyPropertyChanged
     /// </summary>
     [JsonIgnore] public EventHandler<Guid>? ReminderEdited;
 
-    // ---- meeting compact pill + countdown scope (step 26.47 / 26.46) ----
+    // ---- meeting compact pill + countdown scope ----
     private bool _reminderCompactInMeeting = true;
     private bool _countdownCompactInMeeting = true;
     private bool _countdownAllScreens = true;
@@ -171,7 +171,7 @@ public sealed partial class SettingsStore : INotifyPropertyChanged
         {
             // Only a real change re-applies the theme and raises AppearanceModeChanged.
             if (!Set(ref _appearanceMode, value)) return;
-            // Push ONTO the same dictionary — every open window re-resolves live (step 26.9).
+            // Push ONTO the same dictionary — every open window re-resolves live.
             IndigoTheme.ApplyMode(value);
             AppearanceModeChanged?.Invoke(this, value);
         }
@@ -208,7 +208,7 @@ public sealed partial class SettingsStore : INotifyPropertyChanged
         set => Set(ref _unloadingColorTheme, NoColors(value));
     }
 
-    /// <summary>Decorative look — a palette choice makes no sense for it (step 26.61/26.68).</summary>
+    /// <summary>Decorative look — a palette choice makes no sense for it.</summary>
     private static ColorThemeID NoColors(ColorThemeID t) => t == ColorThemeID.Colors ? ColorThemeID.Valdemex : t;
 
     /// <summary>The colour theme for a countdown look.</summary>
@@ -234,7 +234,7 @@ public sealed partial class SettingsStore : INotifyPropertyChanged
         }
     }
 
-    /// <summary>Restore every countdown look to its built-in defaults (step 26.61).</summary>
+    /// <summary>Restore every countdown look to its built-in defaults.</summary>
     public void ResetAppearance()
     {
         CountdownLayout = CountdownLayout.Ring;
@@ -265,7 +265,7 @@ public sealed partial class SettingsStore : INotifyPropertyChanged
         set => Set(ref _reminderAlertSound, value ?? "");
     }
 
-    /// <summary>What a new reminder inherits — its own sound, else 致汐's (step 26.51).</summary>
+    /// <summary>What a new reminder inherits — its own sound, else 致汐's.</summary>
     [JsonIgnore]
     public string EffectiveReminderSound =>
         !string.IsNullOrWhiteSpace(_reminderAlertSound) ? _reminderAlertSound : _alertSound;
@@ -441,7 +441,7 @@ public sealed partial class SettingsStore : INotifyPropertyChanged
         if (_calendarNames.Remove(url)) Touch(nameof(CalendarNames));
     }
 
-    /// <summary>A calendar's custom name, if any (step 26.81).</summary>
+    /// <summary>A calendar's custom name, if any.</summary>
     public string? CalendarName(string url) =>
         _calendarNames.TryGetValue(url, out var n) && !string.IsNullOrWhiteSpace(n) ? n.Trim() : null;
 
@@ -502,7 +502,7 @@ public sealed partial class SettingsStore : INotifyPropertyChanged
         set { _reminders = value ?? new List<Reminder>(); Touch(); }
     }
 
-    /// <summary>Truncate a reminder's time to whole minutes — consistent across new/edited/recorded (27.30 scope).</summary>
+    /// <summary>Truncate a reminder's time to whole minutes — consistent across new/edited/recorded.</summary>
     private static DateTime WholeMinute(DateTime d) => new DateTime(d.Year, d.Month, d.Day, d.Hour, d.Minute, 0, d.Kind);
 
     public Reminder? AddReminder(string title, DateTime fireDate,
@@ -531,7 +531,7 @@ public sealed partial class SettingsStore : INotifyPropertyChanged
         _reminders[idx] = reminder;
         _reminders = _reminders.OrderBy(x => x.FireDate).ToList();
         Touch(nameof(Reminders));
-        // P2: tell an open editor this reminder was saved (by id), so its delete path can't remove a different one.
+        // Tell an open editor this reminder was saved (by id), so its delete path can't remove a different one.
         ReminderEdited?.Invoke(this, id);
         return true;
     }
@@ -543,10 +543,10 @@ public sealed partial class SettingsStore : INotifyPropertyChanged
         if (title.Length == 0) return null;
         if (title.Length > 200) title = title[..200];
 
-        fireDate = WholeMinute(fireDate);                       // same shape as custom extras (27.30 scope)
+        fireDate = WholeMinute(fireDate);                       // same shape as custom extras
         extraTimes = extraTimes.Select(WholeMinute).ToList();
 
-        // Custom weekly rule: chosen weekdays + the shared times of day (step 26.52, ISO/1-7, Mon=1).
+        // Custom weekly rule: chosen weekdays + the shared times of day (1-7, Sunday=1).
         var custom = new HashSet<int>(repeatDays.Where(d => d >= 1 && d <= 7));
         // A Custom rule with no weekday in 1..7 falls through to the date-based path below, where
         // the extras become one-off LaterTimes.
@@ -584,14 +584,14 @@ public sealed partial class SettingsStore : INotifyPropertyChanged
         if (repeatRule == ReminderRepeat.Custom)
         {
             var now = DateTime.Now;
-            // Future, distinct, stored in FULL-date order — a later date than today no longer sinks (step 26.69).
+            // Future, distinct, stored in FULL-date order — a later date than today no longer sinks.
             var all = new[] { fireDate }.Concat(extraTimes)
                                 .Where(t => t > now)
                                 .Distinct().OrderBy(t => t)
                                 .ToList();
             // Can only be empty if now moved past fireDate since the check above; then the primary
             // is kept and no later times are stored.
-            if (all.Count > 0)                                  // else every time's passed — "no future remind" (step 26.50)
+            if (all.Count > 0)                                  // else every time's passed — "no future remind"
             {
                 primary = all[0];
                 more = all.Skip(1).ToList();
@@ -654,7 +654,7 @@ public sealed partial class SettingsStore : INotifyPropertyChanged
     // ---------------------------------------------------------------------
 
     private readonly object _saveLock = new();
-    private readonly object _ioLock = new();   // serializes the atomic tmp-write+move — fixes the shared-.tmp race (step 26.68)
+    private readonly object _ioLock = new();   // serializes the atomic tmp-write+move
     private System.Threading.Timer? _saveTimer;
 
     private void ScheduleSave()
@@ -674,7 +674,7 @@ public sealed partial class SettingsStore : INotifyPropertyChanged
     /// dictionaries (<see cref="DismissedMeetings"/>, <see cref="CalendarUrls"/>, …)
     /// that the UI thread mutates. The 400 ms debounce timer fires on a pool thread,
     /// so the save is marshalled onto the UI dispatcher to keep enumeration and
-    /// mutation on a single thread (step 26.64/26.68).
+    /// mutation on a single thread.
     /// </remarks>
     private void FlushOnUiThread()
     {
@@ -711,7 +711,7 @@ public sealed partial class SettingsStore : INotifyPropertyChanged
                 // old file means a crash mid-write leaves the previous settings intact rather than
                 // a half-written file.
                 var temp = FilePath + ".tmp";
-                File.WriteAllBytes(temp, Protect(json));    // sealed (step 26.65)
+                File.WriteAllBytes(temp, Protect(json));    // sealed
                 File.Move(temp, FilePath, overwrite: true);
             }
         }
@@ -757,7 +757,7 @@ public sealed partial class SettingsStore : INotifyPropertyChanged
     }
 
     // ---------------------------------------------------------------------
-    // Sealing (step 26.65) — WINDOWS-ONLY at rest. DPAPI (user-scope) encrypts settings.json so the
+    // Sealing — WINDOWS-ONLY at rest. DPAPI (user-scope) encrypts settings.json so the
     // calendar SAS tokens and dismissed meetings stop sitting in plaintext on disk.
     // ---------------------------------------------------------------------
     private static byte[] Protect(string json)

@@ -6,7 +6,7 @@ using Valdemex.Theme;
 
 namespace Valdemex.Countdown.Layouts;
 
-internal static class A2Util
+internal static class ClockDigitsUtil
 {
     /// <summary>
     /// Returns the tallest ActualHeight found on the way up, or 900 when nothing has been laid out
@@ -69,11 +69,11 @@ public sealed class CoinLayoutControl : UserControl
     {
         _vm = vm;
         IsHitTestVisible = false;
-        _text = A2Util.MakeDigits(380 * 0.55);
+        _text = ClockDigitsUtil.MakeDigits(380 * 0.55);
         _text.RenderTransform = _scale;
         var glow = new System.Windows.Media.Effects.DropShadowEffect { Color = palette.Accent, Opacity = 0.35,
             BlurRadius = 36, ShadowDepth = 12, Direction = 270 };
-        Content = new Border { Child = A2Util.Guard(_text), Effect = glow,
+        Content = new Border { Child = ClockDigitsUtil.Guard(_text), Effect = glow,
             HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
         HorizontalAlignment = HorizontalAlignment.Center;
         Height = 480;
@@ -95,7 +95,7 @@ public sealed class CoinLayoutControl : UserControl
     {
         // The screen height minus 440, held between 380 and 560; a 1080px screen gives 560, a
         // 700px screen gives 380.
-        var height = A2Util.Clamp(A2Util.ScreenHeight(this) - 440, 380, 560);
+        var height = ClockDigitsUtil.Clamp(ClockDigitsUtil.ScreenHeight(this) - 440, 380, 560);
         // Changes under half a pixel are ignored, so FontSize is not reset on every frame.
         if (Math.Abs(height - _size) > 0.5)
         {

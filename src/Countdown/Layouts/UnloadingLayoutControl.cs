@@ -21,10 +21,10 @@ public sealed class UnloadingLayoutControl : UserControl
     {
         _vm = vm;
         IsHitTestVisible = false;
-        _text = A2Util.MakeDigits(235.6);
+        _text = ClockDigitsUtil.MakeDigits(235.6);
         _text.Text = vm.ClockText;
         var inner = new Border { HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
-        inner.Child = A2Util.Guard(_text);
+        inner.Child = ClockDigitsUtil.Guard(_text);
         inner.Effect = new DropShadowEffect
         {
             Color = Colors.Black,
@@ -68,7 +68,7 @@ public sealed class UnloadingLayoutControl : UserControl
     private void UpdateSize()
     {
         // Example: a 1080-high screen gives 640, clamped to 560, and digits at 347.2.
-        double s = A2Util.Clamp(A2Util.ScreenHeight(this) - 440, 380, 560);
+        double s = ClockDigitsUtil.Clamp(ClockDigitsUtil.ScreenHeight(this) - 440, 380, 560);
         // Writing Height triggers another layout pass, so the 0.5 tolerance stops LayoutUpdated
         // from feeding itself.
         if (Math.Abs(s - _size) < 0.5) return;
