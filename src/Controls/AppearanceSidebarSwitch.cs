@@ -7,8 +7,8 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using Valdemex.Models;
 using Valdemex.Services;
+using Valdemex.Theme;
 using Border = System.Windows.Controls.Border;
-using CursorTheme = Valdemex.Theme;
 using Ellipse = System.Windows.Shapes.Ellipse;
 using Line = System.Windows.Shapes.Line;
 using Path = System.Windows.Shapes.Path;
@@ -63,7 +63,7 @@ namespace Valdemex.Controls
 
             // --- The sun ---
             var sun = new Canvas { Width = 18, Height = 18, VerticalAlignment = VerticalAlignment.Center };
-            var core = new Ellipse { Width = 8.4, Height = 8.4, Fill = CursorTheme.IndigoTheme.MutedBrush };
+            var core = new Ellipse { Width = 8.4, Height = 8.4, Fill = IndigoTheme.MutedBrush };
             // 4.8 + 8.4 / 2 = 9, the centre of the 18px canvas that the rays use.
             Canvas.SetLeft(core, 4.8);
             Canvas.SetTop(core, 4.8);
@@ -77,7 +77,7 @@ namespace Valdemex.Controls
                     Y1 = 9 + Math.Sin(angle) * 6.6,
                     X2 = 9 + Math.Cos(angle) * 9,
                     Y2 = 9 + Math.Sin(angle) * 9,
-                    Stroke = CursorTheme.IndigoTheme.MutedBrush,
+                    Stroke = IndigoTheme.MutedBrush,
                     StrokeThickness = 1.7,
                     StrokeStartLineCap = PenLineCap.Round,
                     StrokeEndLineCap = PenLineCap.Round,
@@ -98,10 +98,10 @@ namespace Valdemex.Controls
             track.Children.Add(new Border
             {
                 CornerRadius = new CornerRadius(TrackH / 2),
-                Background = dark ? CursorTheme.IndigoTheme.IndigoBrush : CursorTheme.IndigoTheme.LineBrush,
+                Background = dark ? IndigoTheme.IndigoBrush : IndigoTheme.LineBrush,
                 BorderBrush = dark
                     ? System.Windows.Media.Brushes.Transparent
-                    : CursorTheme.IndigoTheme.Brush(CursorTheme.IndigoTheme.Muted, 0.55),
+                    : IndigoTheme.Brush(IndigoTheme.Muted, 0.55),
                 BorderThickness = new Thickness(dark ? 0 : 1.5),
             });
             // The knob is the track grid's second child, so it draws over the pill border.
@@ -110,8 +110,8 @@ namespace Valdemex.Controls
                 Width = Knob,
                 Height = Knob,
                 Fill = dark
-                    ? CursorTheme.IndigoTheme.OnIndigoBrush
-                    : CursorTheme.IndigoTheme.MutedBrush,
+                    ? IndigoTheme.OnIndigoBrush
+                    : IndigoTheme.MutedBrush,
                 HorizontalAlignment = dark ? HorizontalAlignment.Right : HorizontalAlignment.Left,
                 VerticalAlignment = VerticalAlignment.Center,
                 Margin = new Thickness(3, 0, 3, 0),
@@ -120,7 +120,7 @@ namespace Valdemex.Controls
 
             // --- The moon: the title-bar button's mark ---
             var moon = AppearanceToggleButton.MoonGlyph(
-                dark ? CursorTheme.IndigoTheme.LavenderBrush : CursorTheme.IndigoTheme.MutedBrush, 13);
+                dark ? IndigoTheme.LavenderBrush : IndigoTheme.MutedBrush, 13);
             moon.VerticalAlignment = VerticalAlignment.Center;
             _row.Children.Add(moon);
 

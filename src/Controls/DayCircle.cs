@@ -26,7 +26,7 @@ public sealed class DayCircle : Button
     /// The template is parsed only once and shared by every circle; CornerRadius 16 is half of
     /// Diameter, so a change to Diameter must be matched here.
     /// </summary>
-    private static ControlTemplate Template_() => _template ??= (ControlTemplate)XamlReader.Parse(
+    private static ControlTemplate CircleTemplate() => _template ??= (ControlTemplate)XamlReader.Parse(
         "<ControlTemplate xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation' TargetType='Button'>" +
         "<Border Background='{TemplateBinding Background}' BorderBrush='{TemplateBinding BorderBrush}' BorderThickness='{TemplateBinding BorderThickness}' CornerRadius='16'>" +
         "<ContentPresenter HorizontalAlignment='Center' VerticalAlignment='Center'/>" +
@@ -65,7 +65,7 @@ public sealed class DayCircle : Button
         // The right and bottom margins give the gap between circles when they wrap inside a
         // WrapPanel.
         Margin = new Thickness(0, 0, Gap, Gap);
-        Template = Template_();
+        Template = CircleTemplate();
         ToolTip = name;
 
         MouseEnter += (_, _) => { _hover = true; Update(); };

@@ -33,7 +33,7 @@ public sealed class ReminderEditorControl : UserControl
     private readonly StackPanel _extrasPanel = new();
     private readonly CheckBox _repeatSwitch = new();
     private readonly WrapPanel _dayRow = DayCircle.NewRow();
-    private readonly Dictionary<int, DayCircle> _dayChecks = new();
+    private readonly Dictionary<int, DayCircle> _dayCircles = new();
     private readonly TextBlock _error = new();
     private readonly IndigoButton _save = new();
 
@@ -73,9 +73,9 @@ public sealed class ReminderEditorControl : UserControl
             // For a weekly seed, TimesOfDay holds minutes after midnight. The entry equal to the
             // main fire time (e.g. 9:30 is 570) is skipped so it does not also appear as an extra
             // row.
-            int first = seed.FireDate.Hour * 60 + seed.FireDate.Minute;
+            int mainMinute = seed.FireDate.Hour * 60 + seed.FireDate.Minute;
             foreach (int minute in seed.TimesOfDay)
-                if (minute != first)
+                if (minute != mainMinute)
                     _extras.Add(new ExtraTime { Date = seed.FireDate.Date.AddMinutes(minute) });
         }
         else if (seed.RepeatRule == ReminderRepeat.Custom)
@@ -284,7 +284,7 @@ public sealed class ReminderEditorControl : UserControl
                 circle.IsOn = !circle.IsOn;
                 if (circle.IsOn) _days.Add(captured); else _days.Remove(captured);
             };
-            _dayChecks[captured] = circle;
+            _dayCircles[captured] = circle;
             _dayRow.Children.Add(circle);
         }
         _dayRow.Margin = new Thickness(0, 0, 0, 2);
@@ -305,7 +305,7 @@ public sealed class ReminderEditorControl : UserControl
             _timePicker.Value = _date;
             _repeatBox.SelectedIndex = (int)_rule;
             _repeatSwitch.IsChecked = _repeatWeekly;
-            foreach (var (number, circle) in _dayChecks) circle.IsOn = _days.Contains(number);
+            foreach (var (number, circle) in _dayCircles) circle.IsOn = _days.Contains(number);
         }
         finally
         {
@@ -350,7 +350,7 @@ public sealed class ReminderEditorControl : UserControl
             _loading = true;
             try
             {
-                foreach (var (number, c) in _dayChecks) c.IsOn = _days.Contains(number);
+                foreach (var (number, c) in _dayCircles) c.IsOn = _days.Contains(number);
             }
             finally
             {

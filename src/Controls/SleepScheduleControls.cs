@@ -179,8 +179,8 @@ public sealed class ScreenPickerSection : UserControl
         };
         // Falls back to the default checkbox look when the app resource is absent, e.g. with no
         // running Application.
-        if (Application.Current?.TryFindResource("ValdemexCheck") is Style check18)
-            check.Style = check18;
+        if (Application.Current?.TryFindResource("ValdemexCheck") is Style checkStyle)
+            check.Style = checkStyle;
         AutomationProperties.SetName(check, caption);
         // Click fires only on user interaction, so rebuilding tiles with a preset IsChecked never
         // writes back to the store.
@@ -262,8 +262,8 @@ public sealed class SettingsToggleRow : DockPanel
 
         // Switch first so it docks to the right edge; the label fills the rest.
         var sw = new CheckBox { VerticalAlignment = VerticalAlignment.Center, Focusable = true };
-        if (Application.Current?.TryFindResource("ValdemexSwitch") is Style sw18)
-            sw.Style = sw18;
+        if (Application.Current?.TryFindResource("ValdemexSwitch") is Style switchStyle)
+            sw.Style = switchStyle;
         AutomationProperties.SetName(sw, title);
         sw.SetBinding(ToggleButton.IsCheckedProperty, new Binding(nameof(IsOn)) { Source = this, Mode = BindingMode.TwoWay });
         // Click, not the binding, raises Toggled, so values set from code through IsOn never fire

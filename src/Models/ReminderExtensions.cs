@@ -9,16 +9,16 @@ public static class ReminderExtensions
         // Labels compare calendar dates against local today, so a FireDate near midnight reads as
         // Today or Tomorrow by date, not by hours left.
         var today = DateTime.Now.Date;
-        string nextDate;
+        string dayLabel;
         if (nextFireDate.Date == today)
-            nextDate = "Today";
+            dayLabel = "Today";
         else if (nextFireDate.Date == today.AddDays(1))
-            nextDate = "Tomorrow";
+            dayLabel = "Tomorrow";
         else if (nextFireDate.Date == today.AddDays(-1))
-            nextDate = "Yesterday";
+            dayLabel = "Yesterday";
         else
-            nextDate = nextFireDate.ToString("d", culture);
-        var detail = nextDate + ", " + nextFireDate.ToString("t", culture);
+            dayLabel = nextFireDate.ToString("d", culture);
+        var detail = dayLabel + ", " + nextFireDate.ToString("t", culture);
         switch (r.RepeatRule)
         {
             case ReminderRepeat.Daily:

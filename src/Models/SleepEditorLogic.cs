@@ -52,8 +52,8 @@ public static class SleepEditorLogic
             var prev = list[^1];
             // The new slot starts an hour after the last slot's end and lasts an hour, wrapping
             // past midnight, e.g. last end 23:30 gives 00:30–01:30.
-            var fromEnd = (SleepEngine.ParseMinutes(prev.End) + 60) % 1440;
-            next = new SleepSlot(SleepEngine.FormatMinutes(fromEnd), SleepEngine.FormatMinutes(fromEnd + 60));
+            var newStart = (SleepEngine.ParseMinutes(prev.End) + 60) % 1440;
+            next = new SleepSlot(SleepEngine.FormatMinutes(newStart), SleepEngine.FormatMinutes(newStart + 60));
         }
         list.Add(next);
         return next;

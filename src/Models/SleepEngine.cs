@@ -80,30 +80,30 @@ public static class SleepEngine
     /// <summary>Every window whose start falls on <paramref name="day"/> under <paramref name="schedule"/>.</summary>
     public static List<(DateTime Start, DateTime End)> WindowsStartingOn(SleepSchedule schedule, DateTime day, DateTime fallbackFirstDay)
     {
-        var out_ = new List<(DateTime, DateTime)>();
+        var windows = new List<(DateTime, DateTime)>();
         var queryDay = day.Date;
         // A missing or bad schedule Date falls back to the caller's day, and no window starts
         // before that anchor.
         var anchor = TryParseDate(schedule.Date, out var a) ? a.Date : fallbackFirstDay.Date;
-        if (queryDay < anchor) return out_;
+        if (queryDay < anchor) return windows;
 
         switch (schedule.Repeat)
         {
             case SleepRepeat.Once:
-                if (queryDay == anchor) out_.Add(Instance(queryDay, schedule.Start, schedule.End));
+                if (queryDay == anchor) windows.Add(Instance(queryDay, schedule.Start, schedule.End));
                 break;
             case SleepRepeat.Daily:
-                out_.Add(Instance(queryDay, schedule.Start, schedule.End));
+                windows.Add(Instance(queryDay, schedule.Start, schedule.End));
                 break;
             case SleepRepeat.Weekly:
-                if (queryDay.DayOfWeek == anchor.DayOfWeek) out_.Add(Instance(queryDay, schedule.Start, schedule.End));
+                if (queryDay.DayOfWeek == anchor.DayOfWeek) windows.Add(Instance(queryDay, schedule.Start, schedule.End));
                 break;
             case SleepRepeat.Custom:
                 foreach (var slot in DaySlots(schedule, DayIndex(queryDay)))
-                    out_.Add(Instance(queryDay, slot.Start, slot.End));
+                    windows.Add(Instance(queryDay, slot.Start, slot.End));
                 break;
         }
-        return out_;
+        return windows;
     }
 
     /// <summary>Latest end of the current window for an instant inside a sleep window, else null.</summary>
@@ -127,7 +127,7 @@ public static class SleepEngine
     /// <summary>The soonest window that starts strictly after <paramref name="after"/>, or null when there's none.</summary>
     public static (DateTime Start, DateTime End)? NextRun(SleepSchedule schedule, DateTime after)
     {
-        (DateTime, DateTime)? best = null;
+        (DateTime Start, DateTime End)? best = null;
         // Nine days always reach the next weekly window even when this week's has already started.
         for (int offset = 0; offset <= 8; offset++)
         {
@@ -136,7 +136,7 @@ public static class SleepEngine
                 // Only windows starting strictly after the given instant count, so one already
                 // running is never reported as next.
                 if (w.Start <= after) continue;
-                if (best is null || w.Start < best.Value.Item1) best = w;
+                if (best is null || w.Start < best.Value.Start) best = w;
             }
         }
         return best;
@@ -199,7 +199,7 @@ public static class SleepEngine
     public static bool ShouldPlayReminderSound(bool sleeping, bool allowReminderAlarms) =>
         !sleeping || allowReminderAlarms;
 
-    private static CultureInfo Cu(CultureInfo? culture) => culture ?? CultureInfo.CurrentCulture;
+    private static CultureInfo CultureOrCurrent(CultureInfo? culture) => culture ?? CultureInfo.CurrentCulture;
 
     public static string StatusLine(bool sleepingNow, bool scheduleEnabled) =>
         !sleepingNow ? (scheduleEnabled ? StatusOffScheduled : StatusOff) : StatusOn;
@@ -218,7 +218,7 @@ public static class SleepEngine
         EndsNextDay(start, end) ? HintNextMorning : HintSameDay;
 
     public static string DateText(DateTime date, CultureInfo? culture = null) =>
-        date.ToString("ddd, d MMM", Cu(culture));
+        date.ToString("ddd, d MMM", CultureOrCurrent(culture));
 
     public static string DateText(string iso, CultureInfo? culture = null)
     {
@@ -232,28 +232,28 @@ public static class SleepEngine
         // A fixed base date just carries the clock time so culture "t" formatting can be applied;
         // only the time part is shown.
         var time = new DateTime(2000, 1, 1).AddMinutes(ParseMinutes(hhmm));
-        return time.ToString("t", Cu(culture));
+        return time.ToString("t", CultureOrCurrent(culture));
     }
 
     public static string RangeText(string start, string end, CultureInfo? culture = null) =>
         TimeText(start, culture) + " – " + TimeText(end, culture) + (EndsNextDay(start, end) ? " (next day)" : "");
 
     public static string WeekdayName(DateTime date, CultureInfo? culture = null) =>
-        Cu(culture).DateTimeFormat.GetDayName(date.DayOfWeek);
+        CultureOrCurrent(culture).DateTimeFormat.GetDayName(date.DayOfWeek);
 
     /// <summary>Index 0=Mon … 6=Sun.</summary>
     public static string DayName(int dayIndex, CultureInfo? culture = null) =>
-        Cu(culture).DateTimeFormat.GetDayName(IndexToDayOfWeek(dayIndex));
+        CultureOrCurrent(culture).DateTimeFormat.GetDayName(IndexToDayOfWeek(dayIndex));
 
     public static string DayShortName(int dayIndex, CultureInfo? culture = null) =>
-        Cu(culture).DateTimeFormat.GetAbbreviatedDayName(IndexToDayOfWeek(dayIndex));
+        CultureOrCurrent(culture).DateTimeFormat.GetAbbreviatedDayName(IndexToDayOfWeek(dayIndex));
 
     public static string DayLetter(int dayIndex, CultureInfo? culture = null)
     {
         var shortName = DayShortName(dayIndex, culture);
         // Falls back to "?" when the culture gives an empty abbreviation, so indexing the first
         // character cannot fail.
-        return shortName.Length == 0 ? "?" : shortName[..1].ToUpper(Cu(culture));
+        return shortName.Length == 0 ? "?" : shortName[..1].ToUpper(CultureOrCurrent(culture));
     }
 
     private static IList<SleepSlot> DaySlots(SleepSchedule schedule, int dayIndex)

@@ -139,7 +139,7 @@ public sealed class CalendarService
                 var data = await response.Content.ReadAsByteArrayAsync();
                 var userEmail = IcsParser.ExtractEmailFromCalendarUrl(url);
                 var parsed = await Task.Run(() => IcsParser.Parse(data, from, to, userEmail));
-                var hostName = _settings.CalendarName(raw);
+                var calendarName = _settings.CalendarName(raw);
                 foreach (var m in parsed)
                 {
                     // The first feed to yield an id wins. Later feeds, and their cached copies,
@@ -150,7 +150,7 @@ public sealed class CalendarService
                     // earlier feed also hides an accepted copy of the same id in a later feed.
                     if (m.Participation == ParticipationStatus.Declined)
                         continue;
-                    perFeed.Add(hostName is null ? m : m with { CalendarName = hostName });
+                    perFeed.Add(calendarName is null ? m : m with { CalendarName = calendarName });
                 }
 
                 // Replaced only after a full successful parse. A feed that throws keeps its older

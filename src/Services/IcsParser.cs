@@ -736,7 +736,7 @@ public static class IcsParser
 
     // MARK: - Expansion
 
-    private static List<Meeting> Expand(RawEvent raw, DateTime window, DateTime windowEnd,
+    private static List<Meeting> Expand(RawEvent raw, DateTime windowStart, DateTime windowEnd,
         List<DateTime> suppressing)
     {
         if (raw.Start is not DateTime start || raw.End is not DateTime end)
@@ -750,7 +750,7 @@ public static class IcsParser
         {
             // Both ends are inclusive, so an event that ends exactly at the window start is still
             // kept.
-            if (start > windowEnd || end < window)
+            if (start > windowEnd || end < windowStart)
             {
                 return new List<Meeting>();
             }
@@ -758,7 +758,7 @@ public static class IcsParser
             return new List<Meeting> { MakeMeeting(raw, start, duration, isRecurring: false) };
         }
 
-        return ExpandRecurrence(raw, start, duration, window, windowEnd, suppressing);
+        return ExpandRecurrence(raw, start, duration, windowStart, windowEnd, suppressing);
     }
 
     private static Meeting MakeMeeting(RawEvent raw, DateTime startUtc, TimeSpan duration, bool isRecurring)
@@ -789,7 +789,7 @@ public static class IcsParser
     }
 
     private static List<Meeting> ExpandRecurrence(RawEvent raw, DateTime start, TimeSpan duration,
-        DateTime window, DateTime windowEnd, List<DateTime> suppressing)
+        DateTime windowStart, DateTime windowEnd, List<DateTime> suppressing)
     {
         var meetings = new List<Meeting>();
 
@@ -831,14 +831,14 @@ public static class IcsParser
         var byDay = ByDayWeekdays(raw.RRule);
         // BYDAY is used only with WEEKLY. For other frequencies it is ignored and each step emits
         // the cursor alone.
-        bool isPeriodicRule = freq.ToUpperInvariant() == "WEEKLY" && byDay.Count > 0;
+        bool isWeeklyByDay = freq.ToUpperInvariant() == "WEEKLY" && byDay.Count > 0;
 
         // A weekly rule with a BYDAY list means "a weekly pattern on these weekdays", not "one
         // meeting a week on the original weekday". For FREQ=WEEKLY we therefore walk the week of
         // the original occurrence and emit an instance for each matching weekday, honouring
         // INTERVAL by skipping whole off weeks. Week boundaries follow local time.
         var cursor = start;
-        if (isPeriodicRule)
+        if (isWeeklyByDay)
         {
             var startLocal = start.ToLocalTime();
             int offset = (int)startLocal.DayOfWeek; // Sunday == 0, matching RFC 5545 SU..SA
@@ -861,7 +861,7 @@ public static class IcsParser
         {
             iterations++;
 
-            var occurrences = isPeriodicRule
+            var occurrences = isWeeklyByDay
                 ? byDay.Select(d => AddLocalDays(cursor, d))
                     .Where(d => d >= start)
                     .OrderBy(d => d)
@@ -896,7 +896,7 @@ public static class IcsParser
                     || suppressing.Any(s => IsSameDay(s, occurrence));
 
                 // Occurrences that end before the window are still counted but produce no meeting.
-                if (!skipped && occurrence + duration >= window)
+                if (!skipped && occurrence + duration >= windowStart)
                 {
                     meetings.Add(MakeMeeting(raw, occurrence, duration, isRecurring: true));
                     if (meetings.Count >= MaxRecurrenceInstances)

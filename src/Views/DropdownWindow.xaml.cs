@@ -450,9 +450,9 @@ namespace Valdemex.Views
                    $"{_showAll}|{_dayOffset}|{settings.IsPaused}|{settings.IsSleeping()}|{SleepSignature(settings.SleepSchedule)}|{settings.SleepAllowReminderAlarms}|{settings.CountdownSeconds}|{settings.CalendarUrls.Count}|{DateTime.Today.Ticks}";
         }
 
-        private static string SleepSignature(SleepSchedule z)
-            => $"{z.Enabled}{z.Repeat}{z.Date}{z.Start}{z.End}{z.SuppressedUntil}" +
-               string.Join(";", z.CustomSlots.Select(day => string.Join(",", day.Select(slot => slot.Start + slot.End))));
+        private static string SleepSignature(SleepSchedule schedule)
+            => $"{schedule.Enabled}{schedule.Repeat}{schedule.Date}{schedule.Start}{schedule.End}{schedule.SuppressedUntil}" +
+               string.Join(";", schedule.CustomSlots.Select(day => string.Join(",", day.Select(slot => slot.Start + slot.End))));
 
         private void Rebuild(bool force)
         {
@@ -1070,11 +1070,11 @@ namespace Valdemex.Views
             bell.HorizontalAlignment = HorizontalAlignment.Left;
             grid.Children.Add(bell);
             var textStack = new StackPanel { VerticalAlignment = VerticalAlignment.Bottom, HorizontalAlignment = HorizontalAlignment.Left };
-            var recent = IndigoTheme.UiText(next?.Title ?? "No reminders", 13, FontWeights.Bold, IndigoTheme.InkBrush);
-            recent.TextWrapping = TextWrapping.Wrap;          // design: two lines
-            recent.MaxHeight = 36;
-            recent.TextTrimming = TextTrimming.CharacterEllipsis;
-            textStack.Children.Add(recent);
+            var title = IndigoTheme.UiText(next?.Title ?? "No reminders", 13, FontWeights.Bold, IndigoTheme.InkBrush);
+            title.TextWrapping = TextWrapping.Wrap;          // design: two lines
+            title.MaxHeight = 36;
+            title.TextTrimming = TextTrimming.CharacterEllipsis;
+            textStack.Children.Add(title);
             var detail = "";
             if (next != null)
             {
@@ -1173,14 +1173,14 @@ namespace Valdemex.Views
             row.Children.Add(content);
             var id = reminder.Id;
             // The remove X matches the skip control on meeting rows (26px).
-            var cancel = DropdownParts.Flat(CrossIcon(9, IndigoTheme.MutedBrush, 1.8), "Remove reminder " + reminder.Title, "Remove this reminder", 13,
+            var remove = DropdownParts.Flat(CrossIcon(9, IndigoTheme.MutedBrush, 1.8), "Remove reminder " + reminder.Title, "Remove this reminder", 13,
                 IndigoTheme.LineBrush, IndigoTheme.LineBrush, () => App.Settings.RemoveReminder(id), null, 0, null, true);
-            cancel.Width = 26;
-            cancel.Height = 26;
-            cancel.Margin = new Thickness(8, 0, 0, 0);
-            cancel.VerticalAlignment = VerticalAlignment.Center;
-            Grid.SetColumn(cancel, 1);
-            row.Children.Add(cancel);
+            remove.Width = 26;
+            remove.Height = 26;
+            remove.Margin = new Thickness(8, 0, 0, 0);
+            remove.VerticalAlignment = VerticalAlignment.Center;
+            Grid.SetColumn(remove, 1);
+            row.Children.Add(remove);
             return row;
         }
 
@@ -1225,7 +1225,7 @@ namespace Valdemex.Views
             labels.Children.Add(version);
             // Dismissing redraws straight away. The banner then collapses if the service no longer
             // reports an available update.
-            var x = DropdownParts.Flat(IndigoTheme.UiText("✕", 12, FontWeights.Bold, IndigoTheme.InkBrush),
+            var dismiss = DropdownParts.Flat(IndigoTheme.UiText("✕", 12, FontWeights.Bold, IndigoTheme.InkBrush),
                 "Dismiss", cornerRadius: 12, background: System.Windows.Media.Brushes.Transparent,
                 onClick: () => { UpdateService.Shared.Dismiss(); UpdateUpdateBanner(); },
                 padding: new Thickness(8, 4, 8, 4));
@@ -1233,8 +1233,8 @@ namespace Valdemex.Views
             inner.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             inner.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             inner.Children.Add(labels);
-            Grid.SetColumn(x, 1);
-            inner.Children.Add(x);
+            Grid.SetColumn(dismiss, 1);
+            inner.Children.Add(dismiss);
             // The click opens the URL of the update found at build time, captured in "found".
             var banner = DropdownParts.Flat(inner, "Update available", cornerRadius: 14,
                 background: IndigoTheme.Brush(IndigoTheme.Lavender, 1.0), hoverBackground: null,

@@ -110,9 +110,9 @@ public sealed class CalendarTab : UserControl
         _countText = SettingsLayoutKit.Caption("");
         _fetchText = SettingsLayoutKit.Caption("");
 
-        var statusTiles = new Grid();
-        statusTiles.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        statusTiles.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        var statusRow = new Grid();
+        statusRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        statusRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         var countStack = new StackPanel
         {
             VerticalAlignment = VerticalAlignment.Center,
@@ -122,14 +122,14 @@ public sealed class CalendarTab : UserControl
         Grid.SetColumn(countStack, 0);
         var refreshButton = SettingsLayoutKit.Pill("Refresh now", RefreshNow, IndigoButtonKind.Primary);
         Grid.SetColumn(refreshButton, 1);
-        statusTiles.Children.Add(countStack);
-        statusTiles.Children.Add(refreshButton);
+        statusRow.Children.Add(countStack);
+        statusRow.Children.Add(refreshButton);
 
         var statusSection = SettingsLayoutKit.Section("Status", new UIElement[]
         {
             _fetchText,
             _errorText,
-            statusTiles,
+            statusRow,
         });
 
         // Clicking in the calendar list or the Status section closes the
@@ -279,13 +279,13 @@ public sealed class CalendarTab : UserControl
     // The brand logos, approximated.
     private static FrameworkElement Logo(Provider p)
     {
-        var ic = new Grid();
+        var logo = new Grid();
         switch (p)
         {
             // Google Calendar: white card, spectrum "G".
             case Provider.Google:
             {
-                ic.Children.Add(new Border
+                logo.Children.Add(new Border
                 {
                     CornerRadius = new CornerRadius(10),
                     Background = Brushes.White,
@@ -301,7 +301,7 @@ public sealed class CalendarTab : UserControl
                 grad.GradientStops.Add(new GradientStop(Color.FromRgb(51, 168, 82), 0.38));
                 grad.GradientStops.Add(new GradientStop(Color.FromRgb(252, 189, 5), 0.68));
                 grad.GradientStops.Add(new GradientStop(Color.FromRgb(235, 66, 54), 1.0));
-                ic.Children.Add(new TextBlock
+                logo.Children.Add(new TextBlock
                 {
                     Text = "G",
                     FontFamily = new FontFamily("Segoe UI"),
@@ -316,7 +316,7 @@ public sealed class CalendarTab : UserControl
             // Outlook Calendar: white card, four coloured squares with a gap.
             case Provider.Microsoft:
             {
-                ic.Children.Add(new Border
+                logo.Children.Add(new Border
                 {
                     CornerRadius = new CornerRadius(10),
                     Background = Brushes.White,
@@ -324,15 +324,15 @@ public sealed class CalendarTab : UserControl
                     BorderThickness = new Thickness(0.5),
                 });
 
-                var m = new Grid { Margin = new Thickness(13) };
-                m.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-                m.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(3) });
-                m.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-                m.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
-                m.RowDefinitions.Add(new RowDefinition { Height = new GridLength(3) });
-                m.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
+                var squares = new Grid { Margin = new Thickness(13) };
+                squares.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+                squares.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(3) });
+                squares.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+                squares.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
+                squares.RowDefinitions.Add(new RowDefinition { Height = new GridLength(3) });
+                squares.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
 
-                void sq(int col, int row, byte r, byte g, byte b)
+                void AddSquare(int col, int row, byte r, byte g, byte b)
                 {
                     var c = new Rectangle
                     {
@@ -340,26 +340,26 @@ public sealed class CalendarTab : UserControl
                     };
                     Grid.SetColumn(c, col);
                     Grid.SetRow(c, row);
-                    m.Children.Add(c);
+                    squares.Children.Add(c);
                 }
 
-                sq(0, 0, 242, 92, 51);
-                sq(2, 0, 125, 199, 69);
-                sq(0, 2, 0, 166, 237);
-                sq(2, 2, 255, 181, 26);
+                AddSquare(0, 0, 242, 92, 51);
+                AddSquare(2, 0, 125, 199, 69);
+                AddSquare(0, 2, 0, 166, 237);
+                AddSquare(2, 2, 255, 181, 26);
 
-                ic.Children.Add(m);
+                logo.Children.Add(squares);
                 break;
             }
             // Yahoo Calendar: purple rounded square, white "Y!".
             case Provider.Yahoo:
             {
-                ic.Children.Add(new Border
+                logo.Children.Add(new Border
                 {
                     CornerRadius = new CornerRadius(10),
                     Background = new SolidColorBrush(Color.FromRgb(92, 0, 158)),
                 });
-                ic.Children.Add(new TextBlock
+                logo.Children.Add(new TextBlock
                 {
                     Text = "Y!",
                     FontFamily = new FontFamily("Segoe UI"),
@@ -374,7 +374,7 @@ public sealed class CalendarTab : UserControl
             // Apple (iCloud) Calendar: black squircle, white apple with a leaf.
             default:
             {
-                ic.Children.Add(new Border
+                logo.Children.Add(new Border
                 {
                     CornerRadius = new CornerRadius(10),
                     Background = new SolidColorBrush(Color.FromRgb(26, 26, 26)),
@@ -405,13 +405,13 @@ public sealed class CalendarTab : UserControl
                     Margin = new Thickness(4, 0, 0, 24),
                 };
 
-                ic.Children.Add(body);
-                ic.Children.Add(leaf);
+                logo.Children.Add(body);
+                logo.Children.Add(leaf);
                 break;
             }
         }
 
-        return ic;
+        return logo;
     }
 
     /// <summary>

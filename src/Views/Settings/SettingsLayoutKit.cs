@@ -271,11 +271,11 @@ internal static class SettingsLayoutKit
     }
 
     public static Button IconButton(string pathData, string tooltip, Action onClick,
-        double glyph = 15, Brush? fill = null)
+        double iconSize = 15, Brush? fill = null)
     {
         Button btn = new Button
         {
-            Content = Icon(pathData, glyph, Mint, fill, 1.6),
+            Content = Icon(pathData, iconSize, Mint, fill, 1.6),
             ToolTip = tooltip,
             VerticalAlignment = VerticalAlignment.Center
         };
