@@ -87,8 +87,8 @@ namespace Valdemex.Countdown
     public CountdownScreenControl(CountdownViewModel vm, SettingsStore settings, CountdownLayout layout, ColorThemeID theme, bool embedded)
     {
       Grid screen;
-      Grid grid3;
-      StackPanel softButtons;
+      Grid contentGrid;
+      StackPanel buttonRow;
       StackPanel panel;
       Button decline;
       this._vm = vm;
@@ -104,13 +104,13 @@ namespace Valdemex.Countdown
       screen.ClipToBounds = true;
       // Background layers go in first, so the content grid added last draws on top. Only the
       // plain-background layouts keep _bg, and only Default adds a vignette.
-      if ((layout == CountdownLayout.Coin))
+      if (layout == CountdownLayout.Coin)
       {
         screen.Children.Add(new CoinBackgroundControl(palette));
       }
       else
       {
-        if ((layout == CountdownLayout.Unloading))
+        if (layout == CountdownLayout.Unloading)
         {
           screen.Children.Add(new UnloadingBackgroundControl(vm, palette, embedded));
         }
@@ -120,7 +120,7 @@ namespace Valdemex.Countdown
           this._bg.Fill = palette.BackgroundGradient;
           this._bg.IsHitTestVisible = false;
           screen.Children.Add(this._bg);
-          if ((layout == CountdownLayout.Ring))
+          if (layout == CountdownLayout.Ring)
           {
             this._vignette = new DefaultVignetteElement(palette.Accent);
             screen.Children.Add(this._vignette);
@@ -128,37 +128,36 @@ namespace Valdemex.Countdown
         }
       }
       // The Trace and Leader screens each carry an ambient layer. They ride above the background, below the content.
-      if ((layout == CountdownLayout.Trace))
+      if (layout == CountdownLayout.Trace)
       {
         this._orbits = new TraceOrbitElement(palette.Deep, palette.Deeper);
         screen.Children.Add(this._orbits);
       }
-      if ((layout == CountdownLayout.Leader))
+      if (layout == CountdownLayout.Leader)
       {
         this._sweep = new LeaderSweepElement(vm, palette.Accent);
         screen.Children.Add(this._sweep);
       }
       // The content column — padded 60 on each side, the title 90 under the top edge, with flexible gaps around the clock.
-      bool leaderLayout = layout == CountdownLayout.Leader;
-      grid3 = new Grid();
-      grid3.Margin = new Thickness(60d, 0d, 60d, 0d);
+      contentGrid = new Grid();
+      contentGrid.Margin = new Thickness(60d, 0d, 60d, 0d);
       // Leader shrinks the minimum height of the two flexible rows from 30 to 8, leaving more of
       // the height to its taller visual.
-      double flex = (leaderLayout ? 8 : 30);
+      double flex = layout == CountdownLayout.Leader ? 8 : 30;
       // Row map: 1 eyebrow, 3 title, 5 clock, 7 buttons and decline, 9 footer. The even rows are
       // spacers (90 top, 24 and 28 fixed, two star rows around the clock, 36 bottom). Changing the
       // count shifts every Place index.
-      grid3.RowDefinitions.Add(Fixed(90d));
-      grid3.RowDefinitions.Add(Auto());
-      grid3.RowDefinitions.Add(Fixed(24d));
-      grid3.RowDefinitions.Add(Auto());
-      grid3.RowDefinitions.Add(Flex(flex));
-      grid3.RowDefinitions.Add(Auto());
-      grid3.RowDefinitions.Add(Flex(flex));
-      grid3.RowDefinitions.Add(Auto());
-      grid3.RowDefinitions.Add(Fixed(28d));
-      grid3.RowDefinitions.Add(Auto());
-      grid3.RowDefinitions.Add(Fixed(36d));
+      contentGrid.RowDefinitions.Add(Fixed(90d));
+      contentGrid.RowDefinitions.Add(Auto());
+      contentGrid.RowDefinitions.Add(Fixed(24d));
+      contentGrid.RowDefinitions.Add(Auto());
+      contentGrid.RowDefinitions.Add(Flex(flex));
+      contentGrid.RowDefinitions.Add(Auto());
+      contentGrid.RowDefinitions.Add(Flex(flex));
+      contentGrid.RowDefinitions.Add(Auto());
+      contentGrid.RowDefinitions.Add(Fixed(28d));
+      contentGrid.RowDefinitions.Add(Auto());
+      contentGrid.RowDefinitions.Add(Fixed(36d));
       // Pre-start.
       this._dotLeft = new DefaultPulsingDot(palette.Mint);
       this._dotRight = new DefaultPulsingDot(palette.Mint);
@@ -187,7 +186,7 @@ namespace Valdemex.Countdown
       this._eyebrowCapsule.HorizontalAlignment = HorizontalAlignment.Center;
       this._eyebrowCapsule.Child = panel;
       Pill.SetIsPill(this._eyebrowCapsule, true);
-      Place(grid3, this._eyebrowCapsule, 1);
+      Place(contentGrid, this._eyebrowCapsule, 1);
       DefaultTrackedText title = new DefaultTrackedText();
       title.FontFamily = IndigoTheme.Display(FontWeights.Bold);
       title.FontWeight = IndigoTheme.DisplayWeight(FontWeights.Bold);
@@ -201,7 +200,7 @@ namespace Valdemex.Countdown
       title.Margin = new Thickness(40d, 0d, 40d, 0d);
       title.HorizontalAlignment = HorizontalAlignment.Center;
       title.Text = vm.Meeting.Title;
-      Place(grid3, title, 3);
+      Place(contentGrid, title, 3);
       FrameworkElement clockVisual;
       if (layout == CountdownLayout.Trace)
       {
@@ -227,12 +226,12 @@ namespace Valdemex.Countdown
       }
       clockVisual.HorizontalAlignment = HorizontalAlignment.Center;
       clockVisual.VerticalAlignment = VerticalAlignment.Center;
-      Place(grid3, clockVisual, 5);
+      Place(contentGrid, clockVisual, 5);
       // Hide / Join / Decline / attribution.
       this._hide = new IndigoScreenButton("Hide screen", IndigoScreenButtonKind.Secondary, palette, false, 150d);
-      this._hide.Margin = new System.Windows.Thickness(14d, 0d, 0d, 0d);
+      this._hide.Margin = new Thickness(14d, 0d, 0d, 0d);
       this._hide.ToolTip = "Shrink the countdown to a small widget in the corner — it keeps running.";
-      this._hide.Click += delegate(Object _, RoutedEventArgs _)
+      this._hide.Click += delegate(object _, RoutedEventArgs _)
       {
         this._vm.Minimize();
       };
@@ -241,7 +240,7 @@ namespace Valdemex.Countdown
       // Join is disabled when the meeting has no URL; the state is set once and is not
       // re-evaluated.
       this._join.IsEnabled = vm.Meeting.MeetingUrl != null;
-      this._join.Click += delegate(Object _, RoutedEventArgs _)
+      this._join.Click += delegate(object _, RoutedEventArgs _)
       {
         this._vm.JoinNow();
       };
@@ -252,16 +251,16 @@ namespace Valdemex.Countdown
       this._footer.Foreground = palette.MutedBrush;
       this._footer.Text = "© 2026 Valdemex. All rights reserved.";
       this._footer.HorizontalAlignment = HorizontalAlignment.Center;
-      softButtons = new StackPanel();
-      softButtons.Orientation = Orientation.Horizontal;
-      softButtons.HorizontalAlignment = HorizontalAlignment.Center;
+      buttonRow = new StackPanel();
+      buttonRow.Orientation = Orientation.Horizontal;
+      buttonRow.HorizontalAlignment = HorizontalAlignment.Center;
       // Join comes first so the primary action sits left of Hide. Hide's 14 left margin provides
       // the gap between them.
-      softButtons.Children.Add(this._join);
-      softButtons.Children.Add(this._hide);
+      buttonRow.Children.Add(this._join);
+      buttonRow.Children.Add(this._hide);
       decline = this.MakeDeclineLink();
       decline.Margin = new Thickness(0d, 16d, 0d, 0d);
-      decline.Click += delegate(Object _, RoutedEventArgs _)
+      decline.Click += delegate(object _, RoutedEventArgs _)
       {
         // For a reminder the view model turns this into a snooze.
         this._vm.Cancel();
@@ -269,14 +268,14 @@ namespace Valdemex.Countdown
       panel = new StackPanel();
       panel.Orientation = Orientation.Vertical;
       panel.HorizontalAlignment = HorizontalAlignment.Center;
-      panel.Children.Add(softButtons);
+      panel.Children.Add(buttonRow);
       panel.Children.Add(decline);
-      Place(grid3, panel, 7);
-      Place(grid3, this._footer, 9);
+      Place(contentGrid, panel, 7);
+      Place(contentGrid, this._footer, 9);
       // Added last so the text and buttons draw above the background and ambient layers.
-      screen.Children.Add(grid3);
+      screen.Children.Add(contentGrid);
       this.Content = screen;
-      this.SizeChanged += delegate(Object _, SizeChangedEventArgs _)
+      this.SizeChanged += delegate(object _, SizeChangedEventArgs _)
       {
         if (this._leader != null)
         {
@@ -287,15 +286,15 @@ namespace Valdemex.Countdown
       // LayoutUpdated fires after every layout pass anywhere in the tree. This keeps the sweep
       // centred as the leader moves, at the cost of running often; UpdateLeaderCenter returns
       // early on other layouts.
-      this.LayoutUpdated += delegate(Object _, EventArgs _)
+      this.LayoutUpdated += delegate(object _, EventArgs _)
       {
         this.UpdateLeaderCenter();
       };
-      this.Loaded += delegate(Object _, RoutedEventArgs _)
+      this.Loaded += delegate(object _, RoutedEventArgs _)
       {
         this._vm.PropertyChanged += this.OnVm;
       };
-      this.Unloaded += delegate(Object _, RoutedEventArgs _)
+      this.Unloaded += delegate(object _, RoutedEventArgs _)
       {
         this._vm.PropertyChanged -= this.OnVm;
       };
@@ -308,27 +307,27 @@ namespace Valdemex.Countdown
     private void ApplyPalette(BrandPalette p)
     {
       this._palette = p;
-      if ((this._bg != null))
+      if (this._bg != null)
       {
         this._bg.Fill = p.BackgroundGradient;
       }
-      if ((this._vignette != null))
+      if (this._vignette != null)
       {
         this._vignette.Accent = p.Accent;
       }
-      if ((this._orbits != null))
+      if (this._orbits != null)
       {
         this._orbits.SetColors(p.Deep, p.Deeper);
       }
-      if ((this._sweep != null))
+      if (this._sweep != null)
       {
         this._sweep.Accent = p.Accent;
       }
-      if ((this._leader != null))
+      if (this._leader != null)
       {
         this._leader.ApplyPalette(p);
       }
-      if ((this._ring != null))
+      if (this._ring != null)
       {
         this._ring.ApplyPalette(p);
       }
@@ -341,11 +340,11 @@ namespace Valdemex.Countdown
       this._footer.Foreground = p.MutedBrush;
     }
 
-    private void OnVm(Object sender, System.ComponentModel.PropertyChangedEventArgs e)
+    private void OnVm(object sender, System.ComponentModel.PropertyChangedEventArgs e)
     {
       // Only the Colors theme changes palette with time; other themes keep their construction
       // palette.
-      if ((e.PropertyName == "Remaining" && _theme == ColorThemeID.Colors))
+      if (e.PropertyName == nameof(CountdownViewModel.Remaining) && _theme == ColorThemeID.Colors)
       {
         this.ApplyPalette(_theme.Palette(this._vm.Remaining));
       }
@@ -354,7 +353,7 @@ namespace Valdemex.Countdown
     /// <summary>Centres the sweep on the leader. No-op when either part is missing or not loaded yet.</summary>
     private void UpdateLeaderCenter()
     {
-      if ((this._sweep == null || this._leader == null || !this._leader.IsLoaded || !this._sweep.IsLoaded))
+      if (this._sweep == null || this._leader == null || !this._leader.IsLoaded || !this._sweep.IsLoaded)
       {
         return;
       }
@@ -364,8 +363,7 @@ namespace Valdemex.Countdown
         // TranslatePoint throws InvalidOperationException when the two elements share no common
         // visual ancestor. That can happen briefly during loading or unloading, so the update is
         // skipped rather than surfaced.
-        Point local = this._leader.TranslatePoint(centre, this._sweep);
-        this._sweep.Center = local;
+        this._sweep.Center = this._leader.TranslatePoint(centre, this._sweep);
       }
       catch (InvalidOperationException)
       {

@@ -16,9 +16,9 @@ namespace Valdemex.Countdown
 
     public event PropertyChangedEventHandler PropertyChanged;
 
-    private void Raise([System.Runtime.CompilerServices.CallerMemberName] String n = null)
+    private void Raise([System.Runtime.CompilerServices.CallerMemberName] string propertyName = null)
     {
-      PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(n));
+      PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
     }
 
     public int Remaining { get; private set; }
@@ -29,13 +29,13 @@ namespace Valdemex.Countdown
     /// Seconds, possibly fractional. Zero or less is meaningful only for a reminder, which is due
     /// at once.
     /// </summary>
-    public Double Duration { get; }
+    public double Duration { get; }
 
     public CountdownKind Kind { get; }
 
-    public Boolean IsDue { get; private set; }
+    public bool IsDue { get; private set; }
 
-    public Boolean UsesMinutes
+    public bool UsesMinutes
     {
       get
       {
@@ -45,7 +45,7 @@ namespace Valdemex.Countdown
       }
     }
     
-    public String ClockText
+    public string ClockText
     {
       get
       {
@@ -53,7 +53,7 @@ namespace Valdemex.Countdown
       }
     }
     
-    public String Title
+    public string Title
     {
       get
       {
@@ -76,7 +76,7 @@ namespace Valdemex.Countdown
     public Action OnAcknowledge { get; set; }
 
     /// <summary>0→1 share of the countdown still left.</summary>
-    public Double Fractional { get; private set; } = 1.0;
+    public double Fractional { get; private set; } = 1.0;
     
     /// <summary>
     /// Roughly 60 ticks per second so Fractional animates smoothly. Remaining and ClockText are
@@ -87,7 +87,7 @@ namespace Valdemex.Countdown
       Interval = TimeSpan.FromMilliseconds(16d)
     };
 
-    public CountdownViewModel(Meeting meeting, Double duration, CountdownKind kind = CountdownKind.Meeting)
+    public CountdownViewModel(Meeting meeting, double duration, CountdownKind kind = CountdownKind.Meeting)
     {
       this.Meeting = meeting;
       this.Duration = duration;
@@ -95,7 +95,7 @@ namespace Valdemex.Countdown
       // A meeting countdown shows at least 1 second, so it never opens at zero. A reminder may
       // start at 0 (due). Example: duration 4.2 gives Remaining 5.
       this.Remaining = kind == CountdownKind.Reminder ? Math.Max(0, (int)Math.Ceiling(duration)) : Math.Max(1, (int)Math.Ceiling(duration));
-      _timer.Tick += delegate(Object _, EventArgs _) { Tick(); };
+      _timer.Tick += delegate(object _, EventArgs _) { Tick(); };
     }
     
     // The reminder screen reuses the meeting layouts and labels by borrowing a Meeting object.
@@ -126,7 +126,7 @@ namespace Valdemex.Countdown
     /// <summary>Cancels: closes without starting the meeting, and hands the cancellation to the owner. A reminder declines by snoozing instead.</summary>
     public void Cancel()
     {
-      if ((Kind == CountdownKind.Reminder))
+      if (Kind == CountdownKind.Reminder)
       {
         this.Snooze();
         return;
@@ -138,7 +138,7 @@ namespace Valdemex.Countdown
       OnCancel = null;
       OnComplete = null;
       OnJoinNow = null;
-      if ((cancel == null))
+      if (cancel == null)
       {
         return;
       }
@@ -170,7 +170,7 @@ namespace Valdemex.Countdown
       OnAcknowledge = null;
       OnCancel = null;
       OnComplete = null;
-      if ((snooze == null))
+      if (snooze == null)
       {
         return;
       }
@@ -186,7 +186,7 @@ namespace Valdemex.Countdown
       this.OnAcknowledge = null;
       OnCancel = null;
       OnComplete = null;
-      if ((ack == null))
+      if (ack == null)
       {
         return;
       }
@@ -201,7 +201,7 @@ namespace Valdemex.Countdown
       OnCancel = null;
       OnComplete = null;
       OnJoinNow = null;
-      if ((join == null))
+      if (join == null)
       {
         return;
       }
@@ -230,22 +230,22 @@ namespace Valdemex.Countdown
       int remaining = Math.Max(0, (int)Math.Ceiling(d - elapsed));
       double fractional = d <= 0d ? 0d : Math.Max(0d, Math.Min(1d, 1d - elapsed / d));
       // Changes below 0.001 are ignored to spare bindings the redundant updates.
-      if ((Math.Abs(fractional - Fractional) > 0.001))
+      if (Math.Abs(fractional - Fractional) > 0.001)
       {
         Fractional = fractional;
         Raise(nameof(this.Fractional));
       }
-      if ((remaining != Remaining))
+      if (remaining != Remaining)
       {
         Remaining = remaining;
         Raise(nameof(this.Remaining));
         Raise(nameof(this.ClockText));
       }
-      if ((elapsed >= d))
+      if (elapsed >= d)
       {
         _timer.Stop();
         // A reminder that ran out doesn't close — it turns due and waits to be acknowledged.
-        if ((this.Kind == CountdownKind.Reminder))
+        if (this.Kind == CountdownKind.Reminder)
         {
           // Set explicitly, since the last tick may have left Remaining above zero or Fractional
           // at a small leftover value.
@@ -261,7 +261,7 @@ namespace Valdemex.Countdown
         Action complete = this.OnComplete;
         this.OnComplete = null;
         OnCancel = null;
-        if ((complete == null))
+        if (complete == null)
         {
           return;
         }
