@@ -43,8 +43,8 @@ public static class BrandTheme
     /// <c>BrandPalette</c> compiles unchanged while the app exposes a single palette.
     /// </summary>
     public static readonly BrandPalette Ui = new BrandPalette(
-        fillHi: 0x16171F, fillBase: 0x16171F, wash: 0x4549E0, accent: 0x4549E0,
-        light: 0xA9ABFF, deep: 0x4549E0, tint: 0x2E31A6, muted: 0xA8A8B8, mint: 0xFFFFFF);
+        lift: 0x16171F, ink: 0x16171F, wash: 0x4549E0, accent: 0x4549E0,
+        light: 0xA9ABFF, deep: 0x4549E0, deeper: 0x2E31A6, muted: 0xA8A8B8, mint: 0xFFFFFF);
 
     /// <summary>App background (the shared <see cref="IndigoTheme.BgBrush"/>). Kept non-frozen so the global colour switch can re-tint it in place.</summary>
     public static readonly SolidColorBrush AppBackground = IndigoTheme.BgBrush;

@@ -65,7 +65,7 @@ internal sealed class DefaultTrackedText : FrameworkElement
         InvalidateVisual();
     }
 
-    private double Ppd
+    private double PixelsPerDip
     {
         get
         {
@@ -77,7 +77,7 @@ internal sealed class DefaultTrackedText : FrameworkElement
     private Typeface Face => new(_fontFamily, FontStyles.Normal, _fontWeight, FontStretches.Normal);
 
     private FormattedText Make(string s, Brush brush) =>
-        new(s, CultureInfo.InvariantCulture, FlowDirection.LeftToRight, Face, _fontSize, brush, Ppd);
+        new(s, CultureInfo.InvariantCulture, FlowDirection.LeftToRight, Face, _fontSize, brush, PixelsPerDip);
 
     private double CharAdv(char c)
     {
@@ -166,18 +166,18 @@ internal sealed class DefaultTrackedText : FrameworkElement
             }
         }
 
-        foreach (var l in built)
+        foreach (var text in built)
         {
-            var L = new Line();
+            var row = new Line();
             double x = 0;
-            foreach (char c in l)
+            foreach (char c in text)
             {
                 double advance = Adv(c);
-                L.Glyphs.Add((c.ToString(), x, c >= '0' && c <= '9', advance));
+                row.Glyphs.Add((c.ToString(), x, c >= '0' && c <= '9', advance));
                 x += advance + _tracking;
             }
-            L.Width = Math.Max(0, x - (l.Length > 0 ? _tracking : 0));
-            _lines.Add(L);
+            row.Width = Math.Max(0, x - (text.Length > 0 ? _tracking : 0));
+            _lines.Add(row);
         }
     }
 

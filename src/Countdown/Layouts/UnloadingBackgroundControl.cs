@@ -88,11 +88,11 @@ public sealed class UnloadingBackgroundControl : UserControl
     /// </summary>
     private sealed class FillElement : FrameworkElement
     {
-        private static readonly (double Offset, double Amp, double Wave, double Drift, double Opacity, bool ArcUp)[] Layers =
+        private static readonly (double Offset, double Amp, double Wave, double Drift, double Opacity, bool HasSwell)[] Layers =
         {
-            (Offset: -26, Amp: 26, Wave: 0.8, Drift: 0.55, Opacity: 0.4,  ArcUp: false),
-            (Offset: -12, Amp: 20, Wave: 0.55, Drift: -0.8, Opacity: 0.65, ArcUp: false),
-            (Offset: 0,   Amp: 14, Wave: 0.38, Drift: 1.1, Opacity: 1.0,  ArcUp: true),
+            (Offset: -26, Amp: 26, Wave: 0.8, Drift: 0.55, Opacity: 0.4,  HasSwell: false),
+            (Offset: -12, Amp: 20, Wave: 0.55, Drift: -0.8, Opacity: 0.65, HasSwell: false),
+            (Offset: 0,   Amp: 14, Wave: 0.38, Drift: 1.1, Opacity: 1.0,  HasSwell: true),
         };
 
         private readonly BrandPalette _palette;
@@ -137,7 +137,7 @@ public sealed class UnloadingBackgroundControl : UserControl
                                               + layerIndex * 1.7);
                     y += layer.Amp * 0.45
                          * Math.Sin(u * 2 * Math.PI / (layer.Wave * 0.43) - _t * layer.Drift * 1.3);
-                    if (layer.ArcUp) y += Swell(u, _t);
+                    if (layer.HasSwell) y += Swell(u, _t);
                     pts.Add(new Point(x, y));
                 }
 
@@ -156,22 +156,22 @@ public sealed class UnloadingBackgroundControl : UserControl
                 // The gradient is laid out in absolute pixels, starting just above the band's
                 // surface, so its colour follows the liquid level rather than the path's bounds.
                 double bandTop = centreLine + layer.Offset - layer.Amp * 1.5;
-                var plainData = new LinearGradientBrush
+                var bandFill = new LinearGradientBrush
                 {
                     MappingMode = BrushMappingMode.Absolute,
                     StartPoint = new Point(0, bandTop),
                     EndPoint = new Point(0, Math.Max(bandTop + 200, h)),
                     SpreadMethod = System.Windows.Media.GradientSpreadMethod.Pad
                 };
-                plainData.GradientStops.Add(
+                bandFill.GradientStops.Add(
                     new GradientStop(BrandPalette.WithOpacity(_palette.Deep, layer.Opacity), 0));
-                plainData.GradientStops.Add(
+                bandFill.GradientStops.Add(
                     new GradientStop(BrandPalette.WithOpacity(_palette.Deep, layer.Opacity), 0.45));
-                plainData.GradientStops.Add(
+                bandFill.GradientStops.Add(
                     new GradientStop(BrandPalette.WithOpacity(_palette.Deeper, layer.Opacity), 1.0));
-                plainData.Freeze();
+                bandFill.Freeze();
 
-                dc.DrawGeometry(plainData, null, fillPath);
+                dc.DrawGeometry(bandFill, null, fillPath);
                 layerIndex++;
             }
         }
