@@ -37,7 +37,7 @@ public sealed class InfoPopoverButton : Button
         Content = new TextBlock
         {
             Text = "\uE946",
-            FontFamily = new FontFamily("Segoe Fluent Icons, Segoe MDL2 Assets"),
+            FontFamily = SleepUi.GlyphFont,
             FontSize = 14,
             Foreground = IndigoTheme.LavenderBrush,
             HorizontalAlignment = HorizontalAlignment.Center,

@@ -28,7 +28,7 @@ public sealed class SleepModeCard : UserControl
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
-        var badge = SleepUi.GlyphBadge("\uE708", compact ? 36 : 40); // Sleep
+        var badge = SleepUi.GlyphBadge(SleepUi.GlyphMoon, compact ? 36 : 40); // Sleep
         grid.Children.Add(badge);
 
         var mid = new StackPanel

@@ -188,7 +188,7 @@ public sealed class SleepModeEditor : UserControl
         alarm.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         alarm.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
-        alarm.Children.Add(SleepUi.GlyphBadge("\uE7ED", compact ? 36 : 40));
+        alarm.Children.Add(SleepUi.GlyphBadge(SleepUi.GlyphBell, compact ? 36 : 40));
 
         var alarmTitles = new StackPanel { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(12, 0, 12, 0) };
         alarmTitles.Children.Add(SleepUi.Text("Allow Reminder alarms", 14, SleepUi.White, true));
@@ -372,7 +372,7 @@ public sealed class SleepModeEditor : UserControl
         whenText.Margin = new Thickness(0, 1, 0, 0);
         labels.Children.Add(whenText);
         row.Children.Add(labels);
-        var chevron = SleepUi.Icon("M1,2 L7,8 L13,2", 12, SleepUi.Muted, 1.8);
+        var chevron = SleepUi.Icon(SleepUi.ChevronData, 12, SleepUi.Muted, 1.8);
         chevron.RenderTransformOrigin = new Point(0.5, 0.5);
         chevron.RenderTransform = new RotateTransform(_repeatOpen ? 180 : 0);
         chevron.Margin = new Thickness(10, 0, 2, 0);
@@ -416,7 +416,7 @@ public sealed class SleepModeEditor : UserControl
                 optionRow.Children.Add(labelColumn);
                 if (chosen)
                 {
-                    var check = SleepUi.Icon("M1,6 L5,10 L13,2", 14, SleepUi.Accent, 2);
+                    var check = SleepUi.Icon(SleepUi.CheckData, 14, SleepUi.Accent, 2);
                     check.Margin = new Thickness(10, 0, 4, 0);
                     Grid.SetColumn(check, 1);
                     optionRow.Children.Add(check);
@@ -588,13 +588,13 @@ public sealed class SleepModeEditor : UserControl
 
             var pickers = new WrapPanel { VerticalAlignment = VerticalAlignment.Center };
             pickers.Children.Add(start);
-            var arrow = SleepUi.Icon("M1,6 L13,6 M8,1 L13,6 L8,11", 14, SleepUi.Muted, 1.6);
+            var arrow = SleepUi.Icon(SleepUi.ArrowData, 14, SleepUi.Muted, 1.6);
             arrow.Margin = new Thickness(8, 0, 8, 0);
             pickers.Children.Add(arrow);
             pickers.Children.Add(end);
 
             var remove = SleepUi.FlatButton(
-                SleepUi.Icon("M1,1 L11,11 M11,1 L1,11", 11, SleepUi.Muted, 1.8),
+                SleepUi.Icon(SleepUi.CrossData, 11, SleepUi.Muted, 1.8),
                 "Remove time " + (i + 1) + " on " + name,
                 corner: 16,
                 hover: true);
@@ -645,7 +645,7 @@ public sealed class SleepModeEditor : UserControl
             Height = 24,
             CornerRadius = new CornerRadius(12),
             Background = SleepUi.Accent,
-            Child = SleepUi.Icon("M6,1 L6,11 M1,6 L11,6", 11, SleepUi.OnAccent, 2),
+            Child = SleepUi.Icon(SleepUi.PlusData, 11, SleepUi.OnAccent, 2),
             VerticalAlignment = VerticalAlignment.Center,
         };
         addContent.Children.Add(badge);

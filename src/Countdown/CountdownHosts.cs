@@ -122,7 +122,7 @@ internal sealed class ReminderAlert
         var vm = new CountdownViewModel(CountdownViewModel.StandInFor(reminder), 0, CountdownKind.Reminder);
         vm.OnSnooze = () => { ClosePanels(); closed(true); };
         vm.OnAcknowledge = () => { ClosePanels(); settings.CompleteReminder(reminder.Id); closed(false); };
-        if (compact) _panels.Add(OverlayScreens.Corner(Card(vm), 292, 130));
+        if (compact) _panels.Add(OverlayScreens.Corner(Card(vm), CountdownMiniControl.WindowWidth, 130));
         else _panels.AddRange(OverlayScreens.FullScreen(settings.ReminderAllScreens, settings.ReminderScreenIds, false,
             () => new ReminderScreenControl(vm, settings)));
         vm.Start();

@@ -146,7 +146,7 @@ public sealed class CountdownMiniControl : UserControl
         _vm = vm;
         // Over a minute the clock text is longer, so a smaller font (13 instead of 16) is used;
         // the Viewbox below also shrinks it to fit 32 pixels.
-        _useMinutes = vm.Duration > 60;
+        _useMinutes = vm.UsesMinutes;
         // The theme is resolved once here; only the Colors theme is recolored as time passes.
         _theme = settings.ColorThemeFor(settings.CountdownLayout);
         var palette = _theme.Palette(vm.Remaining);

@@ -354,8 +354,8 @@ public static class SleepEngine
 /// <summary>One sleep interval for a day (drag-select block). UI copy calls it "time".</summary>
 public sealed class SleepSlot
 {
-    public string Start { get; set; } = "22:00";
-    public string End { get; set; } = "07:00";
+    public string Start { get; set; } = SleepSchedule.DefaultStart;
+    public string End { get; set; } = SleepSchedule.DefaultEnd;
 
     public SleepSlot() { }
     public SleepSlot(string start, string end) { Start = start; End = end; }

@@ -46,7 +46,7 @@ public sealed partial class SettingsStore : INotifyPropertyChanged
 
     // ---- countdown ----
     private int _countdownSeconds = 10;
-    private string _alertSound = "Off";
+    private string _alertSound = AlertSounds.Off;
     private CountdownLayout _countdownLayout = CountdownLayout.Ring;
 
     // ---- appearance ----
@@ -73,7 +73,7 @@ public sealed partial class SettingsStore : INotifyPropertyChanged
     private string _reminderAlertSound = "";
     private bool _reminderSoundEnabled = true;
     private bool _reminderSkipIfInMeeting;
-    private int _reminderSnoozeMinutes = 5;
+    private int _reminderSnoozeMinutes = ReminderSnoozeDefault;
     public const int ReminderSnoozeMin = 1, ReminderSnoozeMax = 30, ReminderSnoozeDefault = 5;
     private List<Reminder> _reminders = new();
 
@@ -155,7 +155,7 @@ public sealed partial class SettingsStore : INotifyPropertyChanged
     {
         get => _alertSound;
         // Blank or null stores the literal "Off".
-        set => Set(ref _alertSound, string.IsNullOrWhiteSpace(value) ? "Off" : value);
+        set => Set(ref _alertSound, string.IsNullOrWhiteSpace(value) ? AlertSounds.Off : value);
     }
 
     public CountdownLayout CountdownLayout

@@ -292,7 +292,7 @@ namespace Valdemex.Views
             top.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             top.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             top.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-            var moon = DropdownParts.Glyph("\uE708", 20, IndigoTheme.InkBrush);
+            var moon = DropdownParts.Glyph(SleepUi.GlyphMoon, 20, IndigoTheme.InkBrush);
             moon.HorizontalAlignment = HorizontalAlignment.Left;
             top.Children.Add(moon);
             _sleepSwitch = new CheckBox { VerticalAlignment = VerticalAlignment.Center, Focusable = true, Cursor = Cursors.Hand, ToolTip = "Sleep mode now" };
@@ -755,7 +755,7 @@ namespace Valdemex.Views
 
         // Small sketched X used by the skip and remove buttons.
         private static UIElement CrossIcon(double size, System.Windows.Media.Brush stroke, double thickness)
-            => Controls.SleepUi.Icon("M1,1 L11,11 M11,1 L1,11", size, stroke, thickness);
+            => SleepUi.Icon(SleepUi.CrossData, size, stroke, thickness);
 
         private Button SkipCardButton(Meeting meeting)
         {
@@ -883,7 +883,7 @@ namespace Valdemex.Views
             border.IsHitTestVisible = false;
 
             var content = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
-            content.Children.Add(Controls.SleepUi.Icon("M6,1 L6,11 M1,6 L11,6", 12, IndigoTheme.LavenderBrush, 2.2));
+            content.Children.Add(SleepUi.Icon(SleepUi.PlusData, 12, IndigoTheme.LavenderBrush, 2.2));
             var hint = IndigoTheme.UiText("Schedule a meeting", 14, FontWeights.Bold, IndigoTheme.LavenderBrush);
             hint.Margin = new Thickness(8, 0, 0, 0);
             content.Children.Add(hint);
@@ -1066,7 +1066,7 @@ namespace Valdemex.Views
             grid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(22) });
             grid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
             grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-            var bell = DropdownParts.Glyph("\uE7ED", 20, IndigoTheme.InkBrush);
+            var bell = DropdownParts.Glyph(SleepUi.GlyphBell, 20, IndigoTheme.InkBrush);
             bell.HorizontalAlignment = HorizontalAlignment.Left;
             grid.Children.Add(bell);
             var textStack = new StackPanel { VerticalAlignment = VerticalAlignment.Bottom, HorizontalAlignment = HorizontalAlignment.Left };
@@ -1356,7 +1356,7 @@ namespace Valdemex.Views
             border.Fill = System.Windows.Media.Brushes.Transparent;
             border.IsHitTestVisible = false;
             var text = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
-            text.Children.Add(Controls.SleepUi.Icon("M6,1 L6,11 M1,6 L11,6", 12, IndigoTheme.LavenderBrush, 2.2));
+            text.Children.Add(SleepUi.Icon(SleepUi.PlusData, 12, IndigoTheme.LavenderBrush, 2.2));
             var label = IndigoTheme.UiText("Add a reminder", 14, FontWeights.Bold, IndigoTheme.LavenderBrush);
             label.Margin = new Thickness(8, 0, 0, 0);
             text.Children.Add(label);

@@ -147,14 +147,14 @@ internal sealed class DefaultRingLayout : Canvas
         _vm = vm;
         // Chosen once at construction: durations over 60 show a MINUTES caption with smaller
         // digits. A later change to Duration does not switch it.
-        _useMinutes = vm.Duration > 60;
+        _useMinutes = vm.UsesMinutes;
         Width = Height = RingSize;
 
         _track = new DefaultRingArc(RingSize, LineWidth,
             BrandPalette.WithOpacity(palette.Light, 0.12), isTrack: true, glow: 0);
-        _outer = new DefaultRingArc(RingSize, 15, palette.Accent, isTrack: false, glow: 90);
-        _mid = new DefaultRingArc(RingSize, 15, palette.Accent, isTrack: false, glow: 34);
-        _crisp = new DefaultRingArc(RingSize, 15, palette.Accent, isTrack: false, glow: 0);
+        _outer = new DefaultRingArc(RingSize, LineWidth, palette.Accent, isTrack: false, glow: 90);
+        _mid = new DefaultRingArc(RingSize, LineWidth, palette.Accent, isTrack: false, glow: 34);
+        _crisp = new DefaultRingArc(RingSize, LineWidth, palette.Accent, isTrack: false, glow: 0);
 
         foreach (var arc in new[] { _track, _outer, _mid, _crisp })
         {

@@ -30,7 +30,7 @@ internal sealed class LeaderLayoutControl : Grid
     {
         _vm = vm;
         // This is fixed at construction, as in the ring layout; over 60 shrinks the number to 62%.
-        _useMinutes = vm.Duration > 60;
+        _useMinutes = vm.UsesMinutes;
 
         HorizontalAlignment = HorizontalAlignment.Center;
         VerticalAlignment = VerticalAlignment.Center;

@@ -190,7 +190,7 @@ public sealed class AppearanceTab : UserControl
         var reset = new IndigoButton
         {
             Content = SettingsLayoutKit.IconLabel(
-                "M9,14 L4,9 L9,4 M4,9 H15 A5,5 0 0 1 15,19 H11", "Reset background", IndigoTheme.TextBrush, 14, 8),
+                SettingsLayoutKit.UndoPath, "Reset background", IndigoTheme.TextBrush, 14, 8),
             Kind = IndigoButtonKind.Secondary,
             Compact = true,
             HorizontalAlignment = HorizontalAlignment.Left,
@@ -225,7 +225,7 @@ public sealed class AppearanceTab : UserControl
     {
         var label = new StackPanel { Orientation = Orientation.Horizontal };
         var arrows = SettingsLayoutKit.Icon(
-            "M4,10 V4 H10 M4,4 L10,10 M20,14 V20 H14 M20,20 L14,14", 11, IndigoTheme.TextBrush, thickness: 1.8);
+            SettingsLayoutKit.ExpandPath, 11, IndigoTheme.TextBrush, thickness: 1.8);
         arrows.Margin = new Thickness(0, 0, 6, 0);
         label.Children.Add(arrows);
         var text = new TextBlock { Text = "Preview", Foreground = IndigoTheme.TextBrush, VerticalAlignment = VerticalAlignment.Center };
@@ -298,7 +298,7 @@ public sealed class AppearanceTab : UserControl
             if (index > 0) row.Margin = new Thickness(0, 10, 0, 0);
             rows.Children.Add(row);
         }
-        _colorHost.Children.Add(ValdemexPanel.Create(rows, 14, 22));
+        _colorHost.Children.Add(ValdemexPanel.Create(rows, 14, ValdemexPanel.DefaultRadius));
 
         // The preview is only assigned when a value actually differs, so a refresh does not
         // restart its animation for an unchanged layout or theme.

@@ -137,7 +137,7 @@ public sealed class CalendarTab : UserControl
         calendarsSection.PreviewMouseLeftButtonDown += (_, _) => CloseProvider();
         statusSection.PreviewMouseLeftButtonDown += (_, _) => CloseProvider();
 
-        var stack = SettingsLayoutKit.VStack(20, new UIElement[]
+        var stack = SettingsLayoutKit.VStack(SettingsLayoutKit.SectionGap, new UIElement[]
         {
             connectSection,
             calendarsSection,
@@ -828,7 +828,7 @@ public sealed class CalendarTab : UserControl
             IndigoTheme.ApplyUi(hostText, 14, FontWeights.SemiBold);
 
             var renameBtn = SettingsLayoutKit.IconButton(
-                "M4,20 L4,16 L16,4 L20,8 L8,20 Z M13,7 L17,11",
+                SettingsLayoutKit.PencilPath,
                 "Rename this calendar",
                 () =>
                 {

@@ -69,7 +69,7 @@ public sealed class ReminderTab : UserControl
         showOnSection.SetBinding(VisibilityProperty,
             new System.Windows.Data.Binding(nameof(ScreenPickerSection.Visibility)) { Source = reminderScreenPicker });
 
-        StackPanel page = SettingsLayoutKit.VStack(20,
+        StackPanel page = SettingsLayoutKit.VStack(SettingsLayoutKit.SectionGap,
             remindersSection, alertsSection, snoozeSection, showOnSection);
 
         Content = SettingsLayoutKit.ScrollPage(page, double.PositiveInfinity);
@@ -211,7 +211,7 @@ public sealed class ReminderTab : UserControl
         TextBlock icon = new TextBlock
         {
             Text = glyph,
-            FontFamily = new FontFamily("Segoe Fluent Icons, Segoe MDL2 Assets"),
+            FontFamily = SleepUi.GlyphFont,
             FontSize = 14,
             Foreground = tint,
             HorizontalAlignment = HorizontalAlignment.Center,

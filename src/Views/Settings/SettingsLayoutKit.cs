@@ -99,7 +99,7 @@ internal static class SettingsLayoutKit
         }
     }
 
-    public static Border Card(UIElement content) => ValdemexPanel.Create(content, 18, 22, null);
+    public static Border Card(UIElement content) => ValdemexPanel.Create(content, 18, ValdemexPanel.DefaultRadius, null);
 
     /// <summary>A heading above rows stacked inside one card.</summary>
     public static StackPanel Section(string header, params UIElement[] rows) => InfoSection(header, null, rows);
@@ -109,7 +109,7 @@ internal static class SettingsLayoutKit
     {
         StackPanel sp = new StackPanel();
         sp.Children.Add(Headline(header, info));
-        sp.Children.Add(Card(VStack(14, rows)));
+        sp.Children.Add(Card(VStack(ValdemexSection.RowGap, rows)));
         return sp;
     }
 
