@@ -36,7 +36,7 @@ public sealed class DayCircle : Button
     {
         if (_focusStyle != null) return _focusStyle;
         var style = new Style();
-        style.Setters.Add(new Setter(TemplateProperty, (ControlTemplate)XamlReader.Parse(
+        style.Setters.Add(new Setter(TemplateProperty, XamlReader.Parse(
             "<ControlTemplate xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation'>" +
             "<Ellipse Margin='-3' Stroke='#A9ABFF' StrokeThickness='2' SnapsToDevicePixels='True'/>" +
             "</ControlTemplate>")));

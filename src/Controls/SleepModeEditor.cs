@@ -746,7 +746,7 @@ public sealed class SleepModeEditor : UserControl
         if (name != nameof(SettingsStore.SleepSchedule)
             && name != nameof(SettingsStore.SleepAllowReminderAlarms)
             && name != nameof(SettingsStore.IsPaused)
-            && !string.IsNullOrEmpty(e.PropertyName))
+            && !string.IsNullOrEmpty(name))
         {
             return;
         }

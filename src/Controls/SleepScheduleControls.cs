@@ -297,7 +297,7 @@ public sealed class SettingsToggleRow : DockPanel
         // both count as user flips.
         label.MouseLeftButtonUp += (_, _) => { IsOn = !IsOn; Toggled?.Invoke(IsOn); };
         labelHost.Children.Add(label);
-        if (!string.IsNullOrEmpty(info))
+        if (hasInfo)
         {
             var infoButton = new InfoPopoverButton(title, info!, 28) { Margin = new Thickness(2, 0, 0, 0) };
             labelHost.Children.Add(infoButton);

@@ -347,8 +347,6 @@ public static class IcsParser
             return ParticipationStatus.Accepted;
         }
 
-        string? s = status?.ToUpperInvariant();
-
         // Exchange's own busy/intended status wins over whatever is written in the attendees'
         // PARTSTAT values.
         if (msBusyStatus == "TENTATIVE")
@@ -361,7 +359,7 @@ public static class IcsParser
             return ParticipationStatus.Tentative;
         }
 
-        if (s == "TENTATIVE")
+        if (status?.ToUpperInvariant() == "TENTATIVE")
         {
             return ParticipationStatus.Tentative;
         }
@@ -772,7 +770,7 @@ public static class IcsParser
 
         var meetingUrl = MeetingLinkExtractor.FirstMeetingUrl(
             string.Join("\n", new[] { raw.Url?.AbsoluteUri, raw.Location, raw.Description }
-                .Where(s => s is not null))!);
+                .Where(s => s is not null)));
 
         return new Meeting(
             Id: id,

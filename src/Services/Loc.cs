@@ -67,8 +67,7 @@ public static class Loc
         _patterns = new List<Pattern>();
         try
         {
-            var culture = System.Globalization.CultureInfo.GetCultureInfo(
-                Code == "zh-Hant" ? "zh-Hant" : Code == "sr-Latn" ? "sr-Latn" : Code);
+            var culture = System.Globalization.CultureInfo.GetCultureInfo(Code);
             System.Globalization.CultureInfo.CurrentUICulture = culture;
             System.Globalization.CultureInfo.DefaultThreadCurrentUICulture = culture;
         }

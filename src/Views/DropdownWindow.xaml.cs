@@ -328,8 +328,7 @@ namespace Valdemex.Views
             Grid.SetRow(_sleepTextButton, 2);
             grid.Children.Add(_sleepTextButton);
 
-            var card = new Border { Background = IndigoTheme.SageBrush, CornerRadius = new CornerRadius(20), Padding = new Thickness(14), MinHeight = 96, Child = grid };
-            return card;
+            return new Border { Background = IndigoTheme.SageBrush, CornerRadius = new CornerRadius(20), Padding = new Thickness(14), MinHeight = 96, Child = grid };
         }
 
         private UIElement BuildActionBar()
@@ -505,8 +504,7 @@ namespace Valdemex.Views
         // Sand band shown while sleep mode is on, with a "Turn off" button.
         private void UpdateSleepBanner()
         {
-            var settings = App.Settings;
-            if (!settings.IsSleeping())
+            if (!App.Settings.IsSleeping())
             {
                 _sleepBannerHost.Child = null;
                 _sleepBannerHost.Visibility = Visibility.Collapsed;
@@ -860,7 +858,7 @@ namespace Valdemex.Views
                 var provider = DropdownFormat.ProviderName(uri);
                 // Title falls back from the saved calendar name, to the email, to the provider
                 // name.
-                var title = name.Length > 0 ? name : (email ?? provider!);
+                var title = name.Length > 0 ? name : (email ?? provider);
                 string? subtitle = null;
                 // The subtitle adds the email when it isn't already the title, otherwise the
                 // provider. When both are already the title, there is no subtitle.
@@ -1042,7 +1040,7 @@ namespace Valdemex.Views
             skip.Width = 26;
             skip.Height = 26;
             skip.VerticalAlignment = VerticalAlignment.Center;
-            skip.Margin = new Thickness(url != null ? 9 : 9, 0, 3, 0);
+            skip.Margin = new Thickness(9, 0, 3, 0);
             Grid.SetColumn(skip, 2);
             row.Children.Add(skip);
             return row;

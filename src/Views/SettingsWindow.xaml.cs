@@ -91,9 +91,8 @@ public sealed partial class SettingsWindow : Window
 
         StyleChrome();
 
-        var indigo = IndigoTheme.IndigoBrush;
         AddTab(new TabDef("Calendar", "Connect the calendars Valdemex should watch.",
-            "M4,6 H20 V20 H4 Z M4,10 H20 M8,3 V7 M16,3 V7", indigo, IndigoTheme.OnIndigoBrush), new CalendarTab(store, scheduler));
+            "M4,6 H20 V20 H4 Z M4,10 H20 M8,3 V7 M16,3 V7", IndigoTheme.IndigoBrush, IndigoTheme.OnIndigoBrush), new CalendarTab(store, scheduler));
         AddTab(new TabDef("Countdown", "How many seconds of heads-up do you want?",
             "M12,3 A9,9 0 1 0 12,21 A9,9 0 1 0 12,3 Z M12,7 V12 L15.5,14", IndigoTheme.PaperBrush, IndigoTheme.OnPaperBrush), new CountdownTab(store));
         AddTab(new TabDef("Reminder", "Your own alarms, with snooze and alerts.",
@@ -173,10 +172,9 @@ public sealed partial class SettingsWindow : Window
         SidebarTitle.Foreground = IndigoTheme.TextBrush;
         IndigoTheme.ApplyDisplay(SidebarTitle, 22, FontWeights.ExtraBold);
         AppearanceDivider.Background = IndigoTheme.LineBrush;
-        var host = AppearanceSwitchHost;
         // The switch is created only when the host is still empty, so running this method again
         // never builds a second switch.
-        host.Content ??= new AppearanceSidebarSwitch(_store);
+        AppearanceSwitchHost.Content ??= new AppearanceSidebarSwitch(_store);
     }
 
     private void AddTab(TabDef def, FrameworkElement page)
@@ -255,8 +253,7 @@ public sealed partial class SettingsWindow : Window
         }
 
         row.Child = grid;
-        var name = def.Name;
-        row.Clicked += () => Select(name);
+        row.Clicked += () => Select(def.Name);
         _rows[def.Name] = row;
         TabList.Children.Add(row);
     }

@@ -183,8 +183,8 @@ internal sealed class DefaultTrackedText : FrameworkElement
 
     protected override Size MeasureOverride(Size availableSize)
     {
-        // Unconstrained width builds single lines. The check only forwards the value as it stands.
-        Build(double.IsInfinity(availableSize.Width) ? double.PositiveInfinity : availableSize.Width);
+        // Unconstrained width builds single lines.
+        Build(availableSize.Width);
         double w = _lines.Count == 0 ? 0 : _lines.Max(l => l.Width);
         double h = _lines.Count * LineHeight() + Math.Max(0, _lines.Count - 1) * _lineSpacing;
         return new Size(Math.Ceiling(w), Math.Ceiling(h));

@@ -194,18 +194,16 @@ internal static class SettingsLayoutKit
         };
         page.Child = content;
 
-        Border inner = page;
         // Horizontal scrolling is disabled so content is measured to the viewport width and wraps
         // instead of growing sideways.
-        ScrollViewer sv = new ScrollViewer
+        return new ScrollViewer
         {
             HorizontalAlignment = HorizontalAlignment.Stretch,
             VerticalAlignment = VerticalAlignment.Stretch,
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
             HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled,
-            Content = inner
+            Content = page
         };
-        return sv;
     }
 
     public static IndigoButton Pill(string text, Action onClick, IndigoButtonKind kind = IndigoButtonKind.Primary)
@@ -240,7 +238,7 @@ internal static class SettingsLayoutKit
     /// <summary>A crisp vector icon drawn from <see cref="Path"/> data in the given brush.</summary>
     public static Path Icon(string data, double size, Brush stroke, Brush? fill = null, double thickness = 1.6)
     {
-        Path p = new Path
+        return new Path
         {
             Data = Geometry.Parse(data),
             Stroke = stroke,
@@ -255,7 +253,6 @@ internal static class SettingsLayoutKit
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center
         };
-        return p;
     }
 
     /// <summary>A small icon followed by a text label.</summary>

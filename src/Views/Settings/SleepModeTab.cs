@@ -18,7 +18,6 @@ public sealed class SleepModeTab : UserControl
             HorizontalAlignment = HorizontalAlignment.Stretch
         };
         page.Child = new SleepModeEditor(store, showSleepCard: true, compact: false);
-        Border inner = page;
 
         // This mirrors the ScrollPage frame (padding 28,10,28,28, vertical scroll only) so this
         // tab lines up with the other tabs.
@@ -26,7 +25,7 @@ public sealed class SleepModeTab : UserControl
         {
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
             HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled,
-            Content = inner
+            Content = page
         };
 
         Content = scroller;
