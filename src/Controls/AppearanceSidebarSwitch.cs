@@ -100,7 +100,7 @@ namespace Valdemex.Controls
                 CornerRadius = new CornerRadius(TrackH / 2),
                 Background = dark ? IndigoTheme.IndigoBrush : IndigoTheme.LineBrush,
                 BorderBrush = dark
-                    ? System.Windows.Media.Brushes.Transparent
+                    ? Brushes.Transparent
                     : IndigoTheme.Brush(IndigoTheme.Muted, 0.55),
                 BorderThickness = new Thickness(dark ? 0 : 1.5),
             });

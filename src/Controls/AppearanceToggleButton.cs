@@ -147,7 +147,7 @@ namespace Valdemex.Controls
             var shape = new CombinedGeometry(GeometryCombineMode.Exclude, ring, cut);
             // Frozen geometry cannot change and can be shared across threads.
             shape.Freeze();
-            return new System.Windows.Shapes.Path
+            return new Path
             {
                 Data = shape,
                 Fill = fill,

@@ -108,7 +108,7 @@ public sealed class ColorThemeRow : ChipTile
         return box;
     }
 
-    private static System.Windows.Media.Geometry Wedge(double cx, double cy, double r, double a0Deg, double a1Deg)
+    private static Geometry Wedge(double cx, double cy, double r, double a0Deg, double a1Deg)
     {
         Point P(double deg) => new(
             cx + r * Math.Cos(deg * Math.PI / 180.0),

@@ -150,7 +150,7 @@ public sealed class ReminderEditorControl : UserControl
 
         _datePicker.SelectedDate = _date.Date;
         _datePicker.Margin = new Thickness(0, 0, 8, 6);
-        _datePicker.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
+        _datePicker.HorizontalAlignment = HorizontalAlignment.Left;
         _datePicker.SelectedDateChanged += (_, _) =>
         {
             if (_loading || _datePicker.SelectedDate is not { } pickedDate) return;
@@ -172,7 +172,7 @@ public sealed class ReminderEditorControl : UserControl
         panes.Children.Add(_timePicker);
 
         // Repeat.
-        var repeatRow = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal,
+        var repeatRow = new StackPanel { Orientation = Orientation.Horizontal,
                                          Margin = new Thickness(0, 0, 0, 6) };
         var repeatLabel = Caption("Repeat");
         repeatLabel.Margin = new Thickness(0, 0, 6, 0);
@@ -211,8 +211,8 @@ public sealed class ReminderEditorControl : UserControl
         root.Children.Add(_error);
 
         // Buttons.
-        var buttons = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal,
-                                       HorizontalAlignment = System.Windows.HorizontalAlignment.Left,
+        var buttons = new StackPanel { Orientation = Orientation.Horizontal,
+                                       HorizontalAlignment = HorizontalAlignment.Left,
                                        Margin = new Thickness(0, 12, 0, 0) };
         var cancel = new IndigoButton { Content = "Cancel", Kind = IndigoButtonKind.Secondary, Compact = true };
         cancel.Click += (_, _) => Closed?.Invoke();
@@ -253,7 +253,7 @@ public sealed class ReminderEditorControl : UserControl
             Text = "＋ Add time", FontFamily = IndigoTheme.UiFamily, FontWeight = FontWeights.Bold,
             FontSize = 12, Foreground = IndigoTheme.LavenderBrush,
         });
-        addTime.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
+        addTime.HorizontalAlignment = HorizontalAlignment.Left;
         addTime.ToolTip = "Also remind me at another time on this day.";
         addTime.Margin = new Thickness(0, 0, 0, 8);
         addTime.Click += (_, _) => AddTime();
@@ -262,7 +262,7 @@ public sealed class ReminderEditorControl : UserControl
         // Repeat it.
         if (TryFindResource("ValdemexSwitch") is Style toggleStyle) _repeatSwitch.Style = toggleStyle;
         _repeatSwitch.Content = "Repeat it";
-        _repeatSwitch.HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch;
+        _repeatSwitch.HorizontalAlignment = HorizontalAlignment.Stretch;
         _repeatSwitch.Margin = new Thickness(0, 0, 0, 10);
         _repeatSwitch.Focusable = true;
         _repeatSwitch.Checked += (_, _) => OnRepeatToggled(true);
@@ -383,7 +383,7 @@ public sealed class ReminderEditorControl : UserControl
             {
                 Text = "✕", FontSize = 10, FontWeight = FontWeights.SemiBold,
                 Foreground = IndigoTheme.MutedBrush,
-                HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
+                HorizontalAlignment = HorizontalAlignment.Center,
                 VerticalAlignment = VerticalAlignment.Center,
             }, IndigoTheme.LineBrush, cornerRadius: 11);
             remove.Width = 22; remove.Height = 22;

@@ -335,7 +335,7 @@ public sealed class SleepModeEditor : UserControl
         _summaryText.Text = summary.Text;
         _summaryText.Foreground = summary.IsWarning ? SleepUi.Orange : SleepUi.Muted;
         _summaryIcon.Visibility = summary.IsWarning ? Visibility.Visible : Visibility.Collapsed;
-        _summaryBox.Background = summary.IsWarning ? SleepUi.OrangeSoft : System.Windows.Media.Brushes.Transparent;
+        _summaryBox.Background = summary.IsWarning ? SleepUi.OrangeSoft : Brushes.Transparent;
         _summaryBox.Padding = summary.IsWarning ? new Thickness(10) : new Thickness(0);
 
         // The finished note is shown only while the schedule is enabled, and it is checked against

@@ -57,13 +57,13 @@ public sealed class ScreenPickerSection : UserControl
         Loaded += (_, _) =>
         {
             _store.PropertyChanged += OnStoreChanged;
-            Microsoft.Win32.SystemEvents.DisplaySettingsChanged += OnDisplaysChanged;
+            SystemEvents.DisplaySettingsChanged += OnDisplaysChanged;
             Rebuild();
         };
         Unloaded += (_, _) =>
         {
             _store.PropertyChanged -= OnStoreChanged;
-            Microsoft.Win32.SystemEvents.DisplaySettingsChanged -= OnDisplaysChanged;
+            SystemEvents.DisplaySettingsChanged -= OnDisplaysChanged;
         };
         // The constructor build sets visibility before first layout, so a single-display machine
         // never flashes the section.
@@ -142,7 +142,7 @@ public sealed class ScreenPickerSection : UserControl
         // The stroke turns lavender when the tile is on.
         var stroke = isOn ? IndigoTheme.LavenderBrush : IndigoTheme.LineBrush;
         var glyph = new Grid { Width = 58, Height = 46 };
-        glyph.Children.Add(new System.Windows.Shapes.Path
+        glyph.Children.Add(new Path
         {
             Data = Geometry.Parse(iconPath), Stroke = stroke, StrokeThickness = 1.8,
             StrokeLineJoin = PenLineJoin.Round, StrokeStartLineCap = PenLineCap.Round,
@@ -162,7 +162,7 @@ public sealed class ScreenPickerSection : UserControl
             glyph.Children.Add(new Border
             {
                 MinWidth = 22, Height = 22, CornerRadius = new CornerRadius(11),
-                Background = isOn ? IndigoTheme.LavenderFillBrush : System.Windows.Media.Brushes.Transparent,
+                Background = isOn ? IndigoTheme.LavenderFillBrush : Brushes.Transparent,
                 HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center,
                 Margin = new Thickness(0, 0, 0, 8),
                 Child = numberText
@@ -314,12 +314,12 @@ internal static class SleepUi
 {
     /// <summary>Segoe Fluent Icons with MDL2 Assets as the fallback — both are
     /// default Windows 11 fonts, so nothing is bundled.</summary>
-    public static readonly System.Windows.Media.FontFamily GlyphFont = new("Segoe Fluent Icons, Segoe MDL2 Assets");
+    public static readonly FontFamily GlyphFont = new("Segoe Fluent Icons, Segoe MDL2 Assets");
     public const string GlyphMoon = "\uE708";
     public const string GlyphBell = "\uE7ED";
 
     public static readonly Brush CardFill = IndigoTheme.SurfaceBrush;
-    public static readonly Brush CardBorder = System.Windows.Media.Brushes.Transparent;
+    public static readonly Brush CardBorder = Brushes.Transparent;
     public static readonly Brush InputFill = IndigoTheme.LineBrush;
     public static readonly Brush InputBorder = IndigoTheme.LineBrush;
     public static readonly Brush NeutralSoft = IndigoTheme.SurfaceBrush;
@@ -367,19 +367,19 @@ internal static class SleepUi
         var b = new Button
         {
             Content = content,
-            Background = fill ?? System.Windows.Media.Brushes.Transparent,
-            BorderBrush = borderBrush ?? System.Windows.Media.Brushes.Transparent,
+            Background = fill ?? Brushes.Transparent,
+            BorderBrush = borderBrush ?? Brushes.Transparent,
             BorderThickness = new Thickness(borderThickness),
             Padding = padding ?? new Thickness(0),
-            Cursor = System.Windows.Input.Cursors.Hand, Focusable = true,
-            HorizontalContentAlignment = System.Windows.HorizontalAlignment.Stretch,
+            Cursor = Cursors.Hand, Focusable = true,
+            HorizontalContentAlignment = HorizontalAlignment.Stretch,
             Tag = new CornerRadius(corner),
             Template = FlatTemplate()
         };
         AutomationProperties.SetName(b, accessibleName);
         // Hover tint is only wired for fully transparent solid backgrounds, so coloured buttons
         // keep their fill; the resting brush is captured to restore on leave.
-        if (hover && b.Background is System.Windows.Media.SolidColorBrush { Color.A: 0 })
+        if (hover && b.Background is SolidColorBrush { Color.A: 0 })
         {
             var rest = b.Background;
             b.MouseEnter += (_, _) => b.Background = Hover;
@@ -395,12 +395,12 @@ internal static class SleepUi
         TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center
     };
 
-    public static System.Windows.Shapes.Path Icon(string data, double size, Brush stroke, double thickness = 1.8) => new()
+    public static Path Icon(string data, double size, Brush stroke, double thickness = 1.8) => new()
     {
         Data = Geometry.Parse(data), Stroke = stroke, StrokeThickness = thickness,
         StrokeLineJoin = PenLineJoin.Round, StrokeStartLineCap = PenLineCap.Round, StrokeEndLineCap = PenLineCap.Round,
-        Stretch = System.Windows.Media.Stretch.Uniform, Width = size, Height = size,
-        HorizontalAlignment = System.Windows.HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center,
+        Stretch = Stretch.Uniform, Width = size, Height = size,
+        HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center,
         IsHitTestVisible = false
     };
 
@@ -411,7 +411,7 @@ internal static class SleepUi
             Width = 26, VerticalAlignment = VerticalAlignment.Center,
             Child = new TextBlock
             {
-                Text = glyph, FontFamily = GlyphFont, FontSize = 18, HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
+                Text = glyph, FontFamily = GlyphFont, FontSize = 18, HorizontalAlignment = HorizontalAlignment.Center,
                 VerticalAlignment = VerticalAlignment.Center,
                 Foreground = glyph == GlyphMoon ? IndigoTheme.SageBrush : IndigoTheme.LavenderBrush
             }
@@ -430,7 +430,7 @@ internal static class SleepUi
             VerticalAlignment = VerticalAlignment.Center,
             Focusable = true,
             IsChecked = isChecked,
-            Cursor = System.Windows.Input.Cursors.Hand
+            Cursor = Cursors.Hand
         };
         if (Application.Current?.TryFindResource("ValdemexSwitch") is Style swStyle)
             sw.Style = swStyle;

@@ -122,7 +122,7 @@ public sealed class ValdemexLogoTile : Grid
 /// Time-of-day picker: 12/24-hour dropdowns (hour + minute [+ AM/PM]).
 /// `ValueChanged` fires when any part changes; set `Value` to reload.
 /// </summary>
-public sealed class TimeOfDayPicker : System.Windows.Controls.UserControl
+public sealed class TimeOfDayPicker : UserControl
 {
     public event EventHandler? ValueChanged;
 
@@ -146,7 +146,7 @@ public sealed class TimeOfDayPicker : System.Windows.Controls.UserControl
         _is12h = fmt.ShortTimePattern.Contains('t') &&
                  !string.IsNullOrEmpty(fmt.AMDesignator) && !string.IsNullOrEmpty(fmt.PMDesignator);
 
-        var panel = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
+        var panel = new StackPanel { Orientation = Orientation.Horizontal };
         if (_is12h)
         {
             for (int h = 1; h <= 12; h++) _hour.Items.Add(h.ToString(System.Globalization.CultureInfo.InvariantCulture));
@@ -157,21 +157,21 @@ public sealed class TimeOfDayPicker : System.Windows.Controls.UserControl
         }
         for (int m = 0; m < 60; m++) _minute.Items.Add(m.ToString("00", System.Globalization.CultureInfo.InvariantCulture));
         _hour.Width = 66; _minute.Width = 66;
-        _hour.Padding = new System.Windows.Thickness(10, 5, 26, 5); _minute.Padding = new System.Windows.Thickness(10, 5, 26, 5);
+        _hour.Padding = new Thickness(10, 5, 26, 5); _minute.Padding = new Thickness(10, 5, 26, 5);
         _hour.MaxDropDownHeight = 220; _minute.MaxDropDownHeight = 220;
         _hour.ToolTip = "Hour"; _minute.ToolTip = "Minute";
 
         panel.Children.Add(_hour);
         panel.Children.Add(new TextBlock
         {
-            Text = ":", Foreground = System.Windows.Media.Brushes.White,
-            VerticalAlignment = VerticalAlignment.Center, Margin = new System.Windows.Thickness(4, 0, 4, 0),
+            Text = ":", Foreground = Brushes.White,
+            VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(4, 0, 4, 0),
         });
         panel.Children.Add(_minute);
 
         if (_is12h)
         {
-            _ampm = new ComboBox { Width = 82, Padding = new System.Windows.Thickness(10, 5, 26, 5), Margin = new System.Windows.Thickness(6, 0, 0, 0), ToolTip = "AM / PM" };
+            _ampm = new ComboBox { Width = 82, Padding = new Thickness(10, 5, 26, 5), Margin = new Thickness(6, 0, 0, 0), ToolTip = "AM / PM" };
             _ampm.Items.Add(fmt.AMDesignator);
             _ampm.Items.Add(fmt.PMDesignator);
             panel.Children.Add(_ampm);
@@ -211,7 +211,7 @@ public sealed class TimeOfDayPicker : System.Windows.Controls.UserControl
         }
     }
 
-    private void OnChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+    private void OnChanged(object sender, SelectionChangedEventArgs e)
     {
         // Ignores the selection changes raised by the Value setter so reloading does not raise
         // ValueChanged.

@@ -22,7 +22,7 @@ public static class ValdemexPanel
             Background              = fill ?? IndigoTheme.SurfaceBrush,
             CornerRadius            = new CornerRadius(radius),
             Padding                 = new Thickness(padding),
-            HorizontalAlignment     = System.Windows.HorizontalAlignment.Stretch,
+            HorizontalAlignment     = HorizontalAlignment.Stretch,
             Child                   = content,
         };
     }

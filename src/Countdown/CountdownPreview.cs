@@ -117,7 +117,7 @@ public sealed class AnimatedCountdownPreview : UserControl
         Content = viewbox;
         // Fade the preview in.
         viewbox.BeginAnimation(UIElement.OpacityProperty,
-            new System.Windows.Media.Animation.DoubleAnimation(0, 1, System.TimeSpan.FromSeconds(0.3))
+            new System.Windows.Media.Animation.DoubleAnimation(0, 1, TimeSpan.FromSeconds(0.3))
                 { EasingFunction = new System.Windows.Media.Animation.QuadraticEase { EasingMode = System.Windows.Media.Animation.EasingMode.EaseOut } });
     }
 }
@@ -209,7 +209,7 @@ public sealed class CountdownMiniControl : UserControl
         textStack.Children.Add(titleText);
         textStack.Children.Add(expand);
 
-        var top = new Grid { Background = System.Windows.Media.Brushes.Transparent, Cursor = System.Windows.Input.Cursors.Hand,
+        var top = new Grid { Background = Brushes.Transparent, Cursor = System.Windows.Input.Cursors.Hand,
                              ToolTip = "Click to bring the full-screen countdown back." };
         top.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         top.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
@@ -250,7 +250,7 @@ public sealed class CountdownMiniControl : UserControl
             Child = card,
             Effect = new System.Windows.Media.Effects.DropShadowEffect
             {
-                Color = System.Windows.Media.Colors.Black, Opacity = 0.55,
+                Color = Colors.Black, Opacity = 0.55,
                 BlurRadius = 14, ShadowDepth = 4, Direction = 270,
             },
         };
@@ -397,7 +397,7 @@ public static class CountdownPreviewController
         content.Children.Add(footer);
         // Transparent catch-all on top so a click anywhere closes the preview, on the release so it
         // does not land on the window beneath.
-        var closeLayer = new Border { Background = System.Windows.Media.Brushes.Transparent, Cursor = System.Windows.Input.Cursors.Arrow };
+        var closeLayer = new Border { Background = Brushes.Transparent, Cursor = System.Windows.Input.Cursors.Arrow };
         closeLayer.MouseLeftButtonUp += (_, e) => { e.Handled = true; Close(); };
         closeLayer.MouseRightButtonUp += (_, e) => { e.Handled = true; Close(); };
         content.Children.Add(closeLayer);

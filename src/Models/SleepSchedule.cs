@@ -16,7 +16,7 @@ public sealed class SleepSchedule
     public SleepRepeat Repeat { get; set; } = SleepRepeat.Daily;
 
     /// <summary>Anchor date (yyyy-MM-dd).</summary>
-    public string Date { get; set; } = System.DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+    public string Date { get; set; } = DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
 
     public string Start { get; set; } = DefaultStart;
     public string End { get; set; } = DefaultEnd;
@@ -34,12 +34,12 @@ public sealed class SleepSchedule
 
     /// <summary>
     /// Per-day sleep windows for <see cref="SleepRepeat.Custom"/> mode — 7 lists of slots indexed by
-    /// weekday (index 0 = Sunday…6 = Saturday). Empty = no slots that day.
+    /// weekday (index 0 = Monday…6 = Sunday). Empty = no slots that day.
     /// </summary>
     public List<List<SleepSlot>> CustomSlots { get; set; } = EmptyWeek();
 
     /// <summary>
-    /// Builds seven fresh, independent lists (Sunday to Saturday) so slots added to one day never
+    /// Builds seven fresh, independent lists (Monday to Sunday) so slots added to one day never
     /// appear on another.
     /// </summary>
     public static List<List<SleepSlot>> EmptyWeek()
@@ -84,10 +84,10 @@ public sealed class SleepSchedule
         // An unparseable anchor date falls back to today, in the same invariant yyyy-MM-dd format
         // the initializer uses.
         if (!SleepEngine.TryParseDate(Date, out _))
-            Date = System.DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+            Date = DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
 
         // An out-of-range enum value, e.g. from a hand-edited settings file, falls back to Daily.
-        if (!System.Enum.IsDefined(typeof(SleepRepeat), Repeat))
+        if (!Enum.IsDefined(typeof(SleepRepeat), Repeat))
             Repeat = SleepRepeat.Daily;
 
         // A malformed snooze deadline is dropped.

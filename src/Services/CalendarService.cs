@@ -111,9 +111,9 @@ public sealed class CalendarService
         {
             var perFeed = new List<Meeting>();
             var feedFailed = false;
-            System.Uri? url = null;
+            Uri? url = null;
             string host;
-            if (!System.Uri.TryCreate((raw ?? "").Trim(), System.UriKind.Absolute, out url)
+            if (!Uri.TryCreate((raw ?? "").Trim(), UriKind.Absolute, out url)
                 || !IsAcceptableScheme(url))
             {
                 errors.Add((string.IsNullOrEmpty(url?.Host) ? raw : url!.Host) + ": rejected (not https)");
@@ -189,7 +189,7 @@ public sealed class CalendarService
     public static async Task<(bool Ok, string? Error, int Count)> TestFeedAsync(string url)
     {
         url = (url ?? "").Trim();
-        if (!System.Uri.TryCreate(url, UriKind.Absolute, out var parsed) || !IsAcceptableScheme(parsed))
+        if (!Uri.TryCreate(url, UriKind.Absolute, out var parsed) || !IsAcceptableScheme(parsed))
             return (false, "Calendar URL must use https://", 0);
         try
         {
@@ -236,7 +236,7 @@ public sealed class CalendarService
         return url;
     }
 
-    private static bool IsAcceptableScheme(System.Uri url) =>
+    private static bool IsAcceptableScheme(Uri url) =>
         url.Scheme.ToLowerInvariant() is "https" or "webcal" or "webcals";
 
     private void RaiseChanged()

@@ -216,7 +216,7 @@ public static class Loc
         timer.Start();
     }
 
-    public static void TranslateTree(System.Windows.DependencyObject? root)
+    public static void TranslateTree(DependencyObject? root)
     {
         if (root is null || Code == "en") return;
         if (root is FrameworkElement fe) Translate(fe);

@@ -35,7 +35,7 @@ public sealed partial class SettingsStore : INotifyPropertyChanged
     // DPAPI sealing: settings.json holds calendar SAS tokens and dismissed-meeting titles that otherwise
     // sit in plaintext. A magic marker distinguishes sealed files from pre-upgrade plaintext ones.
     private static readonly byte[] Marker = { (byte)'S', (byte)'Z', (byte)'P', (byte)'1' };
-    private static readonly byte[] Entropy = System.Text.Encoding.UTF8.GetBytes("Valdemex.settings.v1");
+    private static readonly byte[] Entropy = Encoding.UTF8.GetBytes("Valdemex.settings.v1");
 
     // ---- onboarding ----
     private bool _hasCompletedOnboarding;
@@ -655,7 +655,7 @@ public sealed partial class SettingsStore : INotifyPropertyChanged
 
     private readonly object _saveLock = new();
     private readonly object _ioLock = new();   // serializes the atomic tmp-write+move
-    private System.Threading.Timer? _saveTimer;
+    private Timer? _saveTimer;
 
     private void ScheduleSave()
     {
@@ -663,9 +663,9 @@ public sealed partial class SettingsStore : INotifyPropertyChanged
         {
             // One timer is reused; each call pushes its due time to 400 ms from now, so a burst of
             // changes produces a single save 400 ms after the last one.
-            _saveTimer ??= new System.Threading.Timer(_ => FlushOnUiThread(), null,
-                           System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
-            _saveTimer.Change(400, System.Threading.Timeout.Infinite);
+            _saveTimer ??= new Timer(_ => FlushOnUiThread(), null,
+                           Timeout.Infinite, Timeout.Infinite);
+            _saveTimer.Change(400, Timeout.Infinite);
         }
     }
 
@@ -680,7 +680,7 @@ public sealed partial class SettingsStore : INotifyPropertyChanged
     {
         try
         {
-            var dispatcher = System.Windows.Application.Current?.Dispatcher;
+            var dispatcher = Application.Current?.Dispatcher;
             // With no application or when already on the UI thread, Flush runs inline on the
             // calling thread.
             if (dispatcher == null || dispatcher.CheckAccess()) Flush();

@@ -1,5 +1,6 @@
 using System;
-using System.Windows;using Valdemex.Models;
+using System.Windows;
+using Valdemex.Models;
 using System.Windows.Documents;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
@@ -268,7 +269,7 @@ public static class IndigoTheme
     {
         // Outside a running WPF Application there is no resource dictionary. Only the static
         // brushes are re-tinted then.
-        var app = System.Windows.Application.Current;
+        var app = Application.Current;
         if (app is null) return;
 
         // Assigning a new object to a key is what raises the change that DynamicResource consumers
@@ -277,7 +278,7 @@ public static class IndigoTheme
         {
             // Each entry gets its own brush, so freezing it never touches the mutable statics that
             // ApplyMode re-tints.
-            var b = new System.Windows.Media.SolidColorBrush(c);   // fresh instance, NOT the static we retint - so no frozen-state hazard
+            var b = new SolidColorBrush(c);   // fresh instance, NOT the static we retint - so no frozen-state hazard
             b.Freeze();
             app.Resources[key] = b;                                // replaces the old (possibly frozen) entry
         }
@@ -476,12 +477,12 @@ public static class IndigoTheme
         public static readonly Color Paper = C(0xF1EFE8);
         public static readonly Color OnIndigo = C(0xFFFFFF);
 
-        public static readonly System.Windows.Media.SolidColorBrush TextBrush = BrandPalette.B(Text);
-        public static readonly System.Windows.Media.SolidColorBrush MutedBrush = BrandPalette.B(Muted);
-        public static readonly System.Windows.Media.SolidColorBrush SurfaceBrush = BrandPalette.B(Surface);
-        public static readonly System.Windows.Media.SolidColorBrush LineBrush = BrandPalette.B(Line);
-        public static readonly System.Windows.Media.SolidColorBrush IndigoBrush = BrandPalette.B(Indigo);
-        public static readonly System.Windows.Media.SolidColorBrush PaperBrush = BrandPalette.B(Paper);
-        public static readonly System.Windows.Media.SolidColorBrush OnIndigoBrush = BrandPalette.B(OnIndigo);
+        public static readonly SolidColorBrush TextBrush = BrandPalette.B(Text);
+        public static readonly SolidColorBrush MutedBrush = BrandPalette.B(Muted);
+        public static readonly SolidColorBrush SurfaceBrush = BrandPalette.B(Surface);
+        public static readonly SolidColorBrush LineBrush = BrandPalette.B(Line);
+        public static readonly SolidColorBrush IndigoBrush = BrandPalette.B(Indigo);
+        public static readonly SolidColorBrush PaperBrush = BrandPalette.B(Paper);
+        public static readonly SolidColorBrush OnIndigoBrush = BrandPalette.B(OnIndigo);
     }
 }

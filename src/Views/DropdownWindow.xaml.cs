@@ -270,7 +270,7 @@ namespace Valdemex.Views
             _planChip.VerticalAlignment = VerticalAlignment.Center;
             _planChip.Child = _planChipText;
             controls.Children.Add(_planChip);
-            controls.Children.Add(new Controls.AppearanceToggleButton(App.Settings) { Margin = new Thickness(8, 0, 0, 0) });
+            controls.Children.Add(new AppearanceToggleButton(App.Settings) { Margin = new Thickness(8, 0, 0, 0) });
             Grid.SetColumn(controls, 2);
             g.Children.Add(controls);
             UpdatePlanChip();
@@ -317,7 +317,7 @@ namespace Valdemex.Views
             _sleepSummary.Margin = new Thickness(0, 4, 0, 0);
             text.Children.Add(_sleepSummary);
             _sleepTextButton = DropdownParts.Flat(text, accessibleName: "Schedule sleep mode", tooltip: "Open Settings on the Sleep mode tab",
-                cornerRadius: 8, background: System.Windows.Media.Brushes.Transparent, onClick: () =>
+                cornerRadius: 8, background: Brushes.Transparent, onClick: () =>
             {
                 Close();
                 App.Tray.OpenSleepModeSettings();
@@ -412,7 +412,7 @@ namespace Valdemex.Views
         }
 
         // Action-bar button: a glyph on a flat fill.
-        private static Button ActionButton(string glyph, string label, System.Windows.Media.Brush fill, System.Windows.Media.Brush iconBrush, Action click)
+        private static Button ActionButton(string glyph, string label, Brush fill, Brush iconBrush, Action click)
         {
             var icon = DropdownParts.Glyph(glyph, 16, iconBrush);
             icon.FontWeight = FontWeights.SemiBold;
@@ -520,7 +520,7 @@ namespace Valdemex.Views
             inner.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             inner.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             inner.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-            var moon = Controls.AppearanceToggleButton.MoonGlyph(IndigoTheme.InkBrush, 17, -18);
+            var moon = AppearanceToggleButton.MoonGlyph(IndigoTheme.InkBrush, 17, -18);
             moon.VerticalAlignment = VerticalAlignment.Center;
             moon.Margin = new Thickness(0, 0, 10, 0);
             inner.Children.Add(moon);
@@ -541,13 +541,13 @@ namespace Valdemex.Views
             turnOffLabel.HorizontalAlignment = HorizontalAlignment.Center;
             turnOffLabel.VerticalAlignment = VerticalAlignment.Center;
             var turnOff = DropdownParts.Flat(turnOffLabel, "Turn off Sleep mode", "Turn off Sleep mode so meeting countdowns run again.", 14,
-                new SolidColorBrush(System.Windows.Media.Color.FromArgb(18, ink.R, ink.G, ink.B)),
-                new SolidColorBrush(System.Windows.Media.Color.FromArgb(36, ink.R, ink.G, ink.B)), () =>
+                new SolidColorBrush(Color.FromArgb(18, ink.R, ink.G, ink.B)),
+                new SolidColorBrush(Color.FromArgb(36, ink.R, ink.G, ink.B)), () =>
                 {
                     try { App.Settings.SetSleepSwitch(false, null); }
                     catch (Exception ex) { AppLog.Write("dropdown: turn off sleep failed", ex); }
                 },
-                new SolidColorBrush(System.Windows.Media.Color.FromArgb(89, ink.R, ink.G, ink.B)), 1, new Thickness(12, 0, 12, 0), false);
+                new SolidColorBrush(Color.FromArgb(89, ink.R, ink.G, ink.B)), 1, new Thickness(12, 0, 12, 0), false);
             turnOff.Height = 28;
             turnOff.MinWidth = 66;
             turnOff.VerticalAlignment = VerticalAlignment.Center;
@@ -752,13 +752,13 @@ namespace Valdemex.Views
             => string.IsNullOrEmpty(meeting.CalendarName) ? "Up next" : Loc.T("Up next · %@", meeting.CalendarName);
 
         // Small sketched X used by the skip and remove buttons.
-        private static UIElement CrossIcon(double size, System.Windows.Media.Brush stroke, double thickness)
+        private static UIElement CrossIcon(double size, Brush stroke, double thickness)
             => SleepUi.Icon(SleepUi.CrossData, size, stroke, thickness);
 
         private Button SkipCardButton(Meeting meeting)
         {
             var button = DropdownParts.Flat(CrossIcon(13, IndigoTheme.OnIndigoBrush, 2), "Skip meeting", SkipTip,
-                14, System.Windows.Media.Brushes.Transparent, IndigoTheme.Brush(IndigoTheme.OnIndigo, 0.1), () => App.Settings.Dismiss(meeting),
+                14, Brushes.Transparent, IndigoTheme.Brush(IndigoTheme.OnIndigo, 0.1), () => App.Settings.Dismiss(meeting),
                 IndigoTheme.Brush(IndigoTheme.Grey, 0.45), 2, null, false);
             button.Width = 40;
             button.Height = 40;
@@ -802,7 +802,7 @@ namespace Valdemex.Views
             Button Chevron(string glyph, string name, int delta, bool visible)
             {
                 var b = DropdownParts.Flat(IndigoTheme.UiText(glyph, 18, FontWeights.Bold, IndigoTheme.LavenderBrush),
-                    name, cornerRadius: 10, background: System.Windows.Media.Brushes.Transparent,
+                    name, cornerRadius: 10, background: Brushes.Transparent,
                     onClick: () => { _showAll = false; _dayOffset = Math.Min(Math.Max(_dayOffset + delta, 0), PagerDays - 1); Rebuild(force: true); },
                     padding: new Thickness(10, 0, 10, 2));
                 // Hidden rather than Collapsed, so the Auto column keeps its width and the day
@@ -848,7 +848,7 @@ namespace Valdemex.Views
                 string? email = null;
                 // An unparsable email in a stored URL is treated as "no email" rather than
                 // dropping the feed.
-                try { email = Valdemex.Services.IcsParser.ExtractEmailFromCalendarUrl(uri); }
+                try { email = IcsParser.ExtractEmailFromCalendarUrl(uri); }
                 catch { /* malformed percent-escape in a stored feed path */ }
                 var web = DropdownFormat.WebCalendarUrl(uri, email);
                 // Several feeds of one account map to the same web page, so only the first feed
@@ -877,7 +877,7 @@ namespace Valdemex.Views
             border.Stroke = IndigoTheme.LineBrush;
             border.StrokeThickness = 2;
             border.StrokeDashArray = new DoubleCollection { 3, 2 };
-            border.Fill = System.Windows.Media.Brushes.Transparent;
+            border.Fill = Brushes.Transparent;
             border.IsHitTestVisible = false;
 
             var content = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
@@ -890,7 +890,7 @@ namespace Valdemex.Views
             layer.Children.Add(content);
             // Design: lavender 8% lift on hover.
             Button button = null!;
-            button = DropdownParts.Flat(layer, "Schedule a meeting", null, 14, System.Windows.Media.Brushes.Transparent,
+            button = DropdownParts.Flat(layer, "Schedule a meeting", null, 14, Brushes.Transparent,
                 IndigoTheme.Brush(IndigoTheme.Lavender, 0.08), () =>
             {
                 var calendars = CalendarShortcuts();
@@ -959,7 +959,7 @@ namespace Valdemex.Views
                 var see = IndigoTheme.UiText(_showAll ? "See less" : "See more", 12, FontWeights.Bold, IndigoTheme.LavenderBrush);
                 see.HorizontalAlignment = HorizontalAlignment.Center;
                 stack.Children.Add(DropdownParts.Flat(see, _showAll ? "See less" : "See more",
-                    cornerRadius: 12, background: System.Windows.Media.Brushes.Transparent,
+                    cornerRadius: 12, background: Brushes.Transparent,
                     onClick: () => { _showAll = !_showAll; Rebuild(force: true); },
                     padding: new Thickness(0, 8, 0, 8)));
             }
@@ -1010,7 +1010,7 @@ namespace Valdemex.Views
             content.Children.Add(titleColumn);
             var url = meeting.MeetingUrl;
             var openMeeting = DropdownParts.Flat(content, meeting.Title + ", " + DropdownFormat.ShortTime(meeting.Start),
-                url != null ? "Open the meeting link" : null, 8, System.Windows.Media.Brushes.Transparent, null, () => { OpenUrl(url); Close(); });
+                url != null ? "Open the meeting link" : null, 8, Brushes.Transparent, null, () => { OpenUrl(url); Close(); });
             // Without a link, the row can't be focused or clicked and shows the arrow cursor, so
             // it behaves like plain text.
             if (url == null)
@@ -1224,7 +1224,7 @@ namespace Valdemex.Views
             // Dismissing redraws straight away. The banner then collapses if the service no longer
             // reports an available update.
             var dismiss = DropdownParts.Flat(IndigoTheme.UiText("✕", 12, FontWeights.Bold, IndigoTheme.InkBrush),
-                "Dismiss", cornerRadius: 12, background: System.Windows.Media.Brushes.Transparent,
+                "Dismiss", cornerRadius: 12, background: Brushes.Transparent,
                 onClick: () => { UpdateService.Shared.Dismiss(); UpdateUpdateBanner(); },
                 padding: new Thickness(8, 4, 8, 4));
             var inner = new Grid();
@@ -1351,7 +1351,7 @@ namespace Valdemex.Views
             border.Stroke = IndigoTheme.LineBrush;
             border.StrokeThickness = 2;
             border.StrokeDashArray = new DoubleCollection { 3, 2 };
-            border.Fill = System.Windows.Media.Brushes.Transparent;
+            border.Fill = Brushes.Transparent;
             border.IsHitTestVisible = false;
             var text = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
             text.Children.Add(SleepUi.Icon(SleepUi.PlusData, 12, IndigoTheme.LavenderBrush, 2.2));
@@ -1362,7 +1362,7 @@ namespace Valdemex.Views
             layer.Children.Add(border);
             layer.Children.Add(text);
             // Lavender lift on hover.
-            var button = DropdownParts.Flat(layer, "Add a reminder", null, 14, System.Windows.Media.Brushes.Transparent,
+            var button = DropdownParts.Flat(layer, "Add a reminder", null, 14, Brushes.Transparent,
                 IndigoTheme.Brush(IndigoTheme.Lavender, 0.08), ShowComposer);
             button.Height = 40;
             _composerHost.Child = button;

@@ -39,7 +39,7 @@ internal sealed class DefaultPulsingDot : Grid
     }
 
     private static DoubleAnimation Pulse(double from, double to)
-        => new(from, to, new Duration(System.TimeSpan.FromSeconds(1.1)))
+        => new(from, to, new Duration(TimeSpan.FromSeconds(1.1)))
         {
             // AutoReverse doubles the period: one full pulse out and back takes 2.2s.
             AutoReverse = true,

@@ -161,7 +161,7 @@ public sealed class UnloadingBackgroundControl : UserControl
                     MappingMode = BrushMappingMode.Absolute,
                     StartPoint = new Point(0, bandTop),
                     EndPoint = new Point(0, Math.Max(bandTop + 200, h)),
-                    SpreadMethod = System.Windows.Media.GradientSpreadMethod.Pad
+                    SpreadMethod = GradientSpreadMethod.Pad
                 };
                 bandFill.GradientStops.Add(
                     new GradientStop(BrandPalette.WithOpacity(_palette.Deep, layer.Opacity), 0));

@@ -112,8 +112,8 @@ internal sealed class ThemeRow : ChipTile
     {
         Point Pt(double deg)
         {
-            var v = deg * System.Math.PI / 180;
-            return new Point(cx + r * System.Math.Cos(v), cy + r * System.Math.Sin(v));
+            var v = deg * Math.PI / 180;
+            return new Point(cx + r * Math.Cos(v), cy + r * Math.Sin(v));
         }
 
         var g = new StreamGeometry();

@@ -116,7 +116,7 @@ public sealed class ReminderTab : UserControl
     private void RebuildList()
     {
         _listPanel.Children.Clear();
-        System.Collections.Generic.List<Valdemex.Models.Reminder> reminders = _store.Reminders.ToList();
+        System.Collections.Generic.List<Reminder> reminders = _store.Reminders.ToList();
 
         if (reminders.Count == 0)
         {
@@ -127,7 +127,7 @@ public sealed class ReminderTab : UserControl
         }
         else
         {
-            foreach (Valdemex.Models.Reminder r in reminders)
+            foreach (Reminder r in reminders)
             {
                 if (_editingId == r.Id)
                 {
@@ -165,7 +165,7 @@ public sealed class ReminderTab : UserControl
         }
     }
 
-    private UIElement ReminderRow(Valdemex.Models.Reminder r)
+    private UIElement ReminderRow(Reminder r)
     {
         Grid row = new Grid { Margin = new Thickness(0, 0, 0, 14) };
         row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });

@@ -77,7 +77,7 @@ internal static class SettingsLayoutKit
     /// <summary>A vertical stack whose children are separated by a gap.</summary>
     public static StackPanel VStack(double gap, params UIElement[] children)
     {
-        StackPanel sp = new StackPanel { Orientation = System.Windows.Controls.Orientation.Vertical };
+        StackPanel sp = new StackPanel { Orientation = Orientation.Vertical };
         AddRows(sp, gap, children);
         return sp;
     }
@@ -259,7 +259,7 @@ internal static class SettingsLayoutKit
     public static StackPanel IconLabel(string iconData, string text, Brush iconBrush,
         double iconSize = 14, double gap = 8)
     {
-        StackPanel sp = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
+        StackPanel sp = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
         Path icon = Icon(iconData, iconSize, iconBrush, fill: null, thickness: 1.8);
         icon.Margin = new Thickness(0, 0, gap, 0);
         sp.Children.Add(icon);
