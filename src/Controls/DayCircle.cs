@@ -7,7 +7,7 @@ using Valdemex.Theme;
 
 namespace Valdemex.Controls;
 
-/// <summary>A day toggle circle: 32 px, ink when on, surface when off, optional dot beneath the letter. Borrowed styling only.</summary>
+/// <summary>A day toggle circle: 32 px, ink when on, surface when off, optional dot beneath the letter.</summary>
 public sealed class DayCircle : Button
 {
     public const double Diameter = 32;

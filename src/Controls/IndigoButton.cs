@@ -6,7 +6,7 @@ using Valdemex.Theme;
 
 namespace Valdemex.Controls;
 
-/// <summary>Attached look properties for borrowed styling.</summary>
+/// <summary>Attached look properties for Indigo buttons.</summary>
 public static class IndigoChrome
 {
     public static readonly DependencyProperty CornerRadiusProperty =
@@ -72,7 +72,7 @@ public static class IndigoChrome
     }
 }
 
-/// <summary>A button in borrowed shape and color. Default template; look via Kind.</summary>
+/// <summary>A button in the brand shape and color. Default template; look via Kind.</summary>
 public class IndigoButton : Button
 {
     public static readonly DependencyProperty KindProperty =

@@ -9,7 +9,7 @@ using Valdemex.Theme;
 
 namespace Valdemex.Controls;
 
-/// <summary>A segmented strip of pill chips; the selected chip gets the paper surface and on-paper text. Borrowed styling only.</summary>
+/// <summary>A segmented strip of pill chips; the selected chip gets the paper surface and on-paper text.</summary>
 public sealed class IndigoSegmented : Border
 {
     private readonly bool _fill;

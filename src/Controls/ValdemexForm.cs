@@ -3,7 +3,7 @@ using System.Windows.Controls;
 
 namespace Valdemex.Controls;
 
-/// <summary>Template composition. Scrollable form column, sections stacked at 20px.</summary>
+/// <summary>Scrollable form column, sections stacked at 20px.</summary>
 public static class ValdemexForm
 {
     public static ScrollViewer Create(params UIElement[] sections)

@@ -7,7 +7,7 @@ namespace Valdemex.Services;
 
 /// <summary>
 /// Parses an RFC 5545 calendar payload into <see cref="Meeting"/> objects, expanding
-/// recurrences and resolving attendee participation without any calendar-provider branches.
+/// recurrences and resolving attendee participation.
 /// </summary>
 public static class IcsParser
 {
@@ -120,7 +120,7 @@ public static class IcsParser
             .ToList();
     }
 
-    // MARK: - Unfolding
+    // ---- Unfolding ----
 
     /// <summary>
     /// Undoes RFC 5545 line folding (§3.1): any line that continues an earlier one starts with a
@@ -188,7 +188,7 @@ public static class IcsParser
         return events;
     }
 
-    // MARK: - Property lines
+    // ---- Property lines ----
 
     private static RawEvent ParseEvent(List<string> lines, string? userEmail)
     {
@@ -451,7 +451,7 @@ public static class IcsParser
         return v.Contains('@') ? v : null;
     }
 
-    // MARK: - Dates
+    // ---- Dates ----
 
     /// <summary>
     /// Parses DTSTART/DTEND/EXDATE/RECURRENCE-ID, including VALUE=DATE (all-day), TZIDs given
@@ -658,7 +658,7 @@ public static class IcsParser
     private static bool IsSameDay(DateTime aUtc, DateTime bUtc) =>
         aUtc.ToLocalTime().Date == bUtc.ToLocalTime().Date;
 
-    // MARK: - RRULE
+    // ---- RRULE ----
 
     private static Dictionary<string, string> ParseRRule(string value)
     {
@@ -732,7 +732,7 @@ public static class IcsParser
         return scheme == "https" || scheme == "http" ? url : null;
     }
 
-    // MARK: - Expansion
+    // ---- Expansion ----
 
     private static List<Meeting> Expand(RawEvent raw, DateTime windowStart, DateTime windowEnd,
         List<DateTime> suppressing)

@@ -127,8 +127,6 @@ public static class Loc
     /// </summary>
     private static string Unescape(string s) => Regex.Replace(s, @"\\([n""\\])", m => m.Groups[1].Value == "n" ? "\n" : m.Groups[1].Value);
 
-    /// Format strings become a regex: literal parts escaped, %@ -> (.+?), %lld/%d -> (-?\d+).
-    /// Captures fill the template's placeholders in key order.
     private static readonly Regex Entry = new(
         @"^\s*""((?:[^""\\]|\\.)*)""\s*=\s*""((?:[^""\\]|\\.)*)""\s*;",
         RegexOptions.Multiline | RegexOptions.Compiled);
@@ -140,6 +138,8 @@ public static class Loc
 
     private sealed record Pattern(Regex Rx, string Template, int[] Order);
 
+    /// Format strings become a regex: literal parts escaped, %@ -> (.+?), %lld/%d -> (-?\d+).
+    /// Captures fill the template's placeholders in key order.
     private static Pattern? MakePattern(string key, string value)
     {
         var sb = new StringBuilder("^");

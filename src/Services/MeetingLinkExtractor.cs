@@ -4,8 +4,7 @@ namespace Valdemex.Services;
 
 /// <summary>
 /// Extracts the first meeting join URL from a calendar event's text (notes, location).
-/// Same provider hosts, same "prefer a known provider URL" rule, same locale-independent
-/// behaviour on every platform.
+/// A URL on a known provider host is preferred, and matching is locale-independent.
 /// </summary>
 public static class MeetingLinkExtractor
 {

@@ -409,7 +409,7 @@ public sealed partial class SettingsStore : INotifyPropertyChanged
         set { _calendarUrls = value ?? new List<string>(); Touch(); }
     }
 
-    /// <summary>My custom names for calendar URLs (URL → name; blank/absent = auto-detect).</summary>
+    /// <summary>Custom names for calendar URLs (URL → name; blank/absent = auto-detect).</summary>
     public Dictionary<string, string> CalendarNames
     {
         get => _calendarNames;
@@ -493,7 +493,7 @@ public sealed partial class SettingsStore : INotifyPropertyChanged
     }
 
     // ---------------------------------------------------------------------
-    // Standalone reminders (my personal reminder system).
+    // Standalone reminders.
     // ---------------------------------------------------------------------
 
     public List<Reminder> Reminders

@@ -196,7 +196,7 @@ namespace Valdemex.Views
             }
         }
 
-        // MARK: - Static skeleton (built once)
+        // ---- Static skeleton (built once) ----
 
         private void BuildSkeleton()
         {
@@ -422,7 +422,7 @@ namespace Valdemex.Views
             return button;
         }
 
-        // MARK: - Data
+        // ---- Data ----
 
         private static List<Meeting> TodaysUpcomingMeetings()
         {
@@ -823,7 +823,7 @@ namespace Valdemex.Views
             _pagerHost.Children.Add(row);
         }
 
-        // MARK: - Live calendars (schedule actions)
+        // ---- Live calendars (schedule actions) ----
 
         // One openable calendar: the provider's web calendar for a configured
         // feed, labeled by whom it belongs to: calendar name first, the
@@ -1182,7 +1182,7 @@ namespace Valdemex.Views
             return row;
         }
 
-        // MARK: - License
+        // ---- License ----
 
         private void UpdatePlanChip()
         {
@@ -1387,7 +1387,7 @@ namespace Valdemex.Views
             _composerHost.Child = stack;
         }
 
-        // MARK: - Meeting links
+        // ---- Meeting links ----
 
         private static void OpenUrl(Uri? url)
         {
@@ -1437,7 +1437,7 @@ namespace Valdemex.Views
             }
         }
 
-        // MARK: - Placement
+        // ---- Placement ----
 
         private static double Clamp(double v, double lo, double hi) => Math.Max(lo, Math.Min(hi, v));
 
