@@ -36,7 +36,7 @@ public sealed class SleepModeCard : UserControl
             VerticalAlignment = VerticalAlignment.Center,
             Margin = new Thickness(12, 0, 12, 0)
         };
-        mid.Children.Add(SleepUi.Text("Sleep mode", 14, SleepUi.White, bold: true));
+        mid.Children.Add(SleepUi.Text("Sleep mode", 14, SleepUi.TextBrush, bold: true));
         _status = SleepUi.Text("", 12, SleepUi.Muted);
         _status.Margin = new Thickness(0, 2, 0, 0);
         mid.Children.Add(_status);

@@ -78,7 +78,7 @@ public sealed class SleepModeEditor : UserControl
         header.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
         var titles = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
-        titles.Children.Add(SleepUi.Text("Schedule", 14, SleepUi.White, true));
+        titles.Children.Add(SleepUi.Text("Schedule", 14, SleepUi.TextBrush, true));
         var subtitle = SleepUi.Text("Turn on and off automatically", 12, SleepUi.Muted);
         subtitle.Margin = new Thickness(0, 2, 0, 0);
         titles.Children.Add(subtitle);
@@ -191,7 +191,7 @@ public sealed class SleepModeEditor : UserControl
         alarm.Children.Add(SleepUi.GlyphBadge(SleepUi.GlyphBell, compact ? 36 : 40));
 
         var alarmTitles = new StackPanel { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(12, 0, 12, 0) };
-        alarmTitles.Children.Add(SleepUi.Text("Allow Reminder alarms", 14, SleepUi.White, true));
+        alarmTitles.Children.Add(SleepUi.Text("Allow Reminder alarms", 14, SleepUi.TextBrush, true));
         _alarmSub = SleepUi.Text(SleepEngine.AlarmsSubtitle(_store.SleepAllowReminderAlarms), 12, SleepUi.Muted);
         _alarmSub.Margin = new Thickness(0, 2, 0, 0);
         alarmTitles.Children.Add(_alarmSub);
@@ -367,7 +367,7 @@ public sealed class SleepModeEditor : UserControl
         row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         var labels = new StackPanel();
-        labels.Children.Add(SleepUi.Text(name, 14, SleepUi.White, true));
+        labels.Children.Add(SleepUi.Text(name, 14, SleepUi.TextBrush, true));
         var whenText = SleepUi.Text(when, 12, SleepUi.Muted);
         whenText.Margin = new Thickness(0, 1, 0, 0);
         labels.Children.Add(whenText);
@@ -409,7 +409,7 @@ public sealed class SleepModeEditor : UserControl
                 optionRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
                 optionRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
                 var labelColumn = new StackPanel();
-                labelColumn.Children.Add(SleepUi.Text(optionName, 13, SleepUi.White, chosen));
+                labelColumn.Children.Add(SleepUi.Text(optionName, 13, SleepUi.TextBrush, chosen));
                 var optionWhenText = SleepUi.Text(optionWhen, 12, SleepUi.Muted);
                 optionWhenText.Margin = new Thickness(0, 1, 0, 0);
                 labelColumn.Children.Add(optionWhenText);
@@ -529,7 +529,7 @@ public sealed class SleepModeEditor : UserControl
         var header = new Grid();
         header.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         header.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-        header.Children.Add(SleepUi.Text(name, 14, SleepUi.White, true));
+        header.Children.Add(SleepUi.Text(name, 14, SleepUi.TextBrush, true));
         if (slots.Count > 0)
         {
             var copyContent = SleepUi.Text("Copy to all days", 12.5, SleepUi.Accent, true);

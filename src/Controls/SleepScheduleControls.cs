@@ -336,7 +336,7 @@ internal static class SleepUi
     public static readonly Brush OrangeSoft = IndigoTheme.Brush(Color.FromRgb(0xFF, 0x95, 0x00), 0.14);
     public static readonly Brush OrangeLine = IndigoTheme.Brush(Color.FromRgb(0xFF, 0x95, 0x00), 0.55);
     public static readonly Brush Red = IndigoTheme.QuitBrush;
-    public static readonly Brush White = IndigoTheme.TextBrush;
+    public static readonly Brush TextBrush = IndigoTheme.TextBrush;
 
     // 16×16 monoline paths for the bespoke chrome.
     public const string ChevronData = "M1,2 L7,8 L13,2";
