@@ -561,7 +561,7 @@ public sealed partial class SettingsStore : INotifyPropertyChanged
             // One second before midnight of fireDate's day, so times earlier on that day still
             // count when the day is in the future; when that day is today or past, the search
             // starts from now instead.
-            var beforeFireDay = fireDate.Date.AddSeconds(-1);          // first-occurrence search starts from now
+            var beforeFireDay = fireDate.Date.AddSeconds(-1);   // first-occurrence search starts from now
             var start = DateTime.Now > beforeFireDay ? DateTime.Now : beforeFireDay;
             var first = Reminder.NextOccurrence(minutes, custom, start);
             // Returning null makes AddReminder and UpdateReminder report failure without touching

@@ -9,7 +9,6 @@ using Valdemex.Services;
 using Valdemex.Theme;
 using Brush = System.Windows.Media.Brush;
 using Brushes = System.Windows.Media.Brushes;
-using FontFamily = System.Windows.Media.FontFamily;
 
 namespace Valdemex.Views.Settings;
 
@@ -116,7 +115,7 @@ public sealed class ReminderTab : UserControl
     private void RebuildList()
     {
         _listPanel.Children.Clear();
-        System.Collections.Generic.List<Reminder> reminders = _store.Reminders.ToList();
+        List<Reminder> reminders = _store.Reminders.ToList();
 
         if (reminders.Count == 0)
         {
